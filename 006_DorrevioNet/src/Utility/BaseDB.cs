@@ -1,0 +1,6 @@
+namespace Dorrevio.Net.Utility
+{
+    public class BaseDB
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dorrevio.Net.RSE
+{
+    /// <summary>
+    /// Carries no fields; the event name alone asks the agent to shut down.
+    /// </summary>
+    public class ShutdownMessage : RSEDataObject { }
+}

@@ -1,0 +1,26 @@
+namespace Dorrevio.Net.Models.Security
+{
+    public enum ENTITY
+    {
+        /// <summary>
+        /// Starts at 1 and counts up implicitly to Backup=9.
+        /// </summary>
+        OnlineDisk = 1,
+
+        MachineAgent,
+
+        BackupConfiguration,
+
+        Company,
+
+        Domain,
+
+        User,
+
+        Restore,
+
+        Cleanup,
+
+        Backup,
+    }
+}
