@@ -31,7 +31,7 @@ namespace Dorrevio.Net.DataAccess
         //minimum disk space in MB
         public const int MINIMUM_DISKSPACE_MB = 100; //100 MB		
 
-        public const AgentLoggingLevel.LoggingLevel DEFAULT_LOGGING = AgentLoggingLevel.LoggingLevel.ALL;
+        public const AgentLoggingLevel.LoggingLevel DEFAULT_LOGGING = AgentLoggingLevel.LoggingLevel.All;
         #endregion
 
 

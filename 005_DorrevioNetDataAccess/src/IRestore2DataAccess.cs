@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Dorrevio.Net.Models.Restores;
+using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
 using Dorrevio.Net.Models.BackupsAndRestores;
 
 namespace Dorrevio.Net.DataAccess

@@ -1,15 +1,9 @@
 using log4net;
 using System.Data.SqlClient;
-using Dorrevio.Net.ApplicationChangesService;
 using Dorrevio.Net.Core.Security.LoginTicket;
-using Dorrevio.Net.DataAccess.DataCenter;
 using Dorrevio.Net.DataAccess.Security.Authorization;
 using Dorrevio.Net.DataAccessException;
-using Dorrevio.Net.ExternalAPIs.Util;
 using Dorrevio.Net.Models;
-using Dorrevio.Net.Models.BackupJob;
-using Dorrevio.Net.Models.BackupPolicy;
-using Dorrevio.Net.Models.BackupPolicy.JobSchedule.StartTimeWindow;
 using Dorrevio.Net.Models.Restores;
 using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.Utility;

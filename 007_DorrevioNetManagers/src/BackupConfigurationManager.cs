@@ -8,9 +8,7 @@ using Dorrevio.Net.Managers.Configuration;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Activity;
-using Dorrevio.Net.DataAccess.CredentialVault;
 using Dorrevio.Net.DataAccess.BackupConfigurations;
-using Dorrevio.Net.Managers.Containers;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.BackupsAndRestores;
 using Dorrevio.Net.Utility;
@@ -18,7 +16,6 @@ using Dorrevio.Net.DataAccessException;
 using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Models.Billing;
-using Dorrevio.Net.SiblingAPIs;
 
 namespace Dorrevio.Net.Managers
 {

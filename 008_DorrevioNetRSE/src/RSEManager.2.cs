@@ -33,7 +33,7 @@ namespace Dorrevio.Net.RSE
                 // not depend on delivery.
                 try
                 {
-                    request = new ServiceRequest(scope.ToUri(), HttpVerbs.Post, null);
+                    request = new ServiceRequest(scope.ToUri(), HttpVerbs.POST, null);
 
                     // The body must be created before headers are set, so both go on the same
                     // WebRequest.
@@ -66,7 +66,7 @@ namespace Dorrevio.Net.RSE
 
             try
             {
-                request = new ServiceRequest(rseUri, HttpVerbs.Get, null);
+                request = new ServiceRequest(rseUri, HttpVerbs.GET, null);
 
                 // A GET request has no body.
                 request.CreateRequest(null);

@@ -7,7 +7,6 @@
  * RestoreFileViewModel maps one file rule to a RestoreFile, parsing its filter and item type by
  * enum name.
  */
-using Dorrevio.Net.Exceptions;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.BackupsAndRestores;
 using Dorrevio.Net.Validation;

@@ -4,7 +4,6 @@
  * path and copies the datacenter as given. Coming back, it flattens the source and destination
  * machines into ids, names and flags.
  */
-using Dorrevio.Net.Exceptions;
 using Dorrevio.Net.Validation;
 using System.ComponentModel.DataAnnotations;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Dorrevio.Net.ExternalAPIs.Contexts;
 using Dorrevio.Net.Utility;
 
 namespace Dorrevio.Net.DataAccess.Core

@@ -9,7 +9,6 @@ using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.Utility;
 using log4net;
-using Dorrevio.Net.ExternalAPIs.Implementation.Mappers;
 
 namespace Dorrevio.Net.DataAccess.Users
 {

@@ -5,7 +5,6 @@ using Dorrevio.Net.Models.Activity;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Cleanup;
 using Dorrevio.Net.Models.Restores;
-using Dorrevio.Net.SiblingAPIs;
 using Dorrevio.Net.Utility;
 using System;
 using System.Collections.Generic;

@@ -2,9 +2,7 @@ using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.DorrevioSystem;
 using Dorrevio.Net.Models.RSE;
 using Dorrevio.Net.RSE;
-using Dorrevio.Net.SiblingAPIs.MessageAgent;
 using Dorrevio.Net.Utility;
-using Dorrevio.Net.Utility.Logging;
 using System.Collections.Generic;
 using System.Web;
 

@@ -18,7 +18,6 @@ using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2;
 using Dorrevio.Net.ExternalAPIs.Gallerel.Credentials;
-using Dorrevio.Net.ExternalAPIs.Gallerel.CloudServers;
 using Dorrevio.Net.Managers.Security;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Security.Authentication;

@@ -21,7 +21,6 @@ using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Configuration;
 using Dorrevio.Net.Models.Notification;
-using Dorrevio.Net.SiblingAPIs;
 using Dorrevio.Net.Utility;
 using System;
 using System.Collections.Generic;

@@ -20,7 +20,6 @@ using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.DataAccess.BackupConfigurations;
 using Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers;
-using Dorrevio.Net.Managers.DorrevioVolume;
 using Dorrevio.Net.Managers.Configuration;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.BackupsAndRestores;

@@ -9,8 +9,6 @@ using log4net;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.DataAccess.ContainerAudit;
 using Dorrevio.Net.ExternalAPIs.Gallerel;
-using Dorrevio.Net.Managers.Backup;
-using Dorrevio.Net.Managers.DorrevioVolume;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Utility;

@@ -7,23 +7,18 @@
  * SYSTEM_EMAIL and SYSTEM_EMAIL_ADDRESS application settings.
  */
 using System.Collections.Generic;
-using Dorrevio.Net.Core.AccountManagement.User;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Notification;
-using Dorrevio.Net.Models.Notifications;
 using Dorrevio.Net.Settings;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Restores;
-using Dorrevio.Net.DataAccess.Backups;
 using Dorrevio.Net.DataAccess.Security.Authorization;
-using Dorrevio.Net.Models.Configurations;
 using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Managers.Restores;
-using Dorrevio.Net.Managers.Configurations;
 using Dorrevio.Net.Templates.Email;
 using Dorrevio.Net.Templates.ViewModels;
 

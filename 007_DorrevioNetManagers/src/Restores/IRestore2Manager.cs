@@ -1,7 +1,7 @@
 using Dorrevio.Net.Models.Restores;
+using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.BackupsAndRestores;
-using Dorrevio.Net.SiblingAPIs.MessageAgent;
 using System.Collections.Generic;
 
 namespace Dorrevio.Net.Managers.Restores

@@ -12,20 +12,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dorrevio.Net.DataAccess;
-using Dorrevio.Net.DataAccess.Backups;
-using Dorrevio.Net.DataAccess.CloudAccounts;
 using Dorrevio.Net.DataAccess.Security.Authorization;
 using Dorrevio.Net.DataAccess.Users;
 using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Models;
-using Dorrevio.Net.Models.Attributes;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.BackupsAndRestores;
-using Dorrevio.Net.Models.QueryParameters;
 using Dorrevio.Net.Models.Restores;
-using Dorrevio.Net.SiblingAPIs;
+using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
 using Dorrevio.Net.Utility;
 
 namespace Dorrevio.Net.Managers.Restores
@@ -215,8 +211,8 @@ namespace Dorrevio.Net.Managers.Restores
                 foreach (BackupRestoreFile inclusion in inclusions)
                 {
                     // Inclusions must be non-null, since they are enumerated directly; each
-                    // becomes an UNFILTERED record tied to the new restore ID.
-                    inclusion.Filter = FileEnum.UNFILTERED;
+                    // becomes an Include record tied to the new restore ID.
+                    inclusion.Filter = FileEnum.Include;
                     inclusion.JobId = restoreId;
                     CreateRestoreFile(inclusion);
                 }
@@ -224,11 +220,11 @@ namespace Dorrevio.Net.Managers.Restores
                 // Now create the restore exclusion filters. 
                 if (exclusions != null)
                 {
-                    // Exclusions may be null; each one becomes a FILTERED record for the new
+                    // Exclusions may be null; each one becomes an Exclude record for the new
                     // restore.
                     foreach (BackupRestoreFile exclusion in exclusions)
                     {
-                        exclusion.Filter = FileEnum.FILTERED;
+                        exclusion.Filter = FileEnum.Exclude;
                         exclusion.JobId = restoreId;
                         CreateRestoreFile(exclusion);
                     }
@@ -310,7 +306,7 @@ namespace Dorrevio.Net.Managers.Restores
         /// <param name="filter">Filtered (exclude) or unfiltered (include)</param>
         public List<BackupRestoreFile> GetRestoreFilesForRestore(int restoreId, FileEnum filter)
         {
-            // FILTERED returns the exclusion records and UNFILTERED the inclusion records,
+            // Exclude returns the exclusion records and Include the inclusion records,
             // matching how CreateRestore tags them.
             return restoreDataAccess.GetRestoreFilesForRestore(restoreId, filter);
         }

@@ -2,7 +2,6 @@ using System;
 using System.Net.Mail;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
-using Dorrevio.Net.Models.Preferences;
 using Dorrevio.Net.Utility;
 
 

@@ -10,7 +10,6 @@ using Dorrevio.Net.DataAccess.Users;
 using System.Security;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.ExternalAPIs.Gallerel;
-using Dorrevio.Net.SiblingAPIs;
 
 namespace Dorrevio.Net.Billing
 {
