@@ -15,6 +15,7 @@ using System.Linq;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.ExternalAPIs.Gallerel;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudServers;
 using Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers;
 using Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers.Response;
 using Dorrevio.Net.Managers.Backups;
