@@ -277,6 +277,8 @@ namespace Dorrevio.Net.Managers.Authentication
             }
         }
 
+        public LoginTicketData Authenticate(string username) => ReAuthenticate(username);
+
         public static LoginTicketData ReAuthenticate(string userName)
         {
             using (new ScopeLog())

@@ -197,3 +197,26 @@ namespace Dorrevio.Net.Models.Configuration
         public TimeZoneInfo.TransitionTime DaylightTransitionStart { get; set; }
     }
 }
+
+namespace Dorrevio.Net.Models.Configuration
+{
+    /// <summary>
+    /// One backup configuration as written into the agent's configuration file.
+    /// </summary>
+    [Serializable]
+    public class BackupConfigurationBlock
+    {
+        public int Id { get; set; }
+        public string VolumeUri { get; set; }
+        public string VolumeFailoverUri { get; set; }
+        public string Name { get; set; }
+        public bool IsEnabled { get; set; }
+        public int DaysToKeepOldFileVersions { get; set; }
+        public bool KeepOldFileVersionsIndefinitely { get; set; }
+        public string BackupPrescript { get; set; }
+        public string BackupPostscript { get; set; }
+        public System.Collections.Generic.List<FileItem> Inclusions { get; set; }
+        public System.Collections.Generic.List<FileItem> Exclusions { get; set; }
+        public System.Collections.Generic.List<BackupConfigurationAgentScheduleBlock> Schedules { get; set; }
+    }
+}
