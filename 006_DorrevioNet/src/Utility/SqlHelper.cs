@@ -1,0 +1,60 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+
+namespace Dorrevio.Net.Utility
+{
+    /// <summary>
+    /// Runs stored procedures on the database named by a connection string of the YAML config
+    /// (section connectionStrings), passing the values in order as @p1..@pN.
+    /// </summary>
+    public class SqlHelper : IDisposable
+    {
+        private readonly SqlConnection mConnection;
+        private SqlTransaction mTransaction;
+
+        public SqlHelper(string dbName)
+        {
+            var cs = YamlConfManager.GetScalarValue("connectionStrings", dbName)
+                ?? throw new InvalidOperationException("No connection string for " + dbName);
+            mConnection = new SqlConnection(cs);
+            mConnection.Open();
+        }
+
+        private SqlCommand Command(string procName, object[] values)
+        {
+            var cmd = new SqlCommand(procName, mConnection, mTransaction) { CommandType = CommandType.StoredProcedure };
+            for (int i = 0; i < (values?.Length ?? 0); i++)
+                cmd.Parameters.AddWithValue("@p" + (i + 1), values[i] ?? DBNull.Value);
+            return cmd;
+        }
+
+        public SqlDataReader ExecuteReader(string procName, params object[] values) => Command(procName, values).ExecuteReader();
+
+        public object ExecuteScalar(string procName, params object[] values) => Command(procName, values).ExecuteScalar();
+
+        public int ExecuteNonQuery(string procName, params object[] values) => Command(procName, values).ExecuteNonQuery();
+
+        public DataSet ExecuteDataSet(string procName, params object[] values)
+        {
+            var ds = new DataSet();
+            using (var adapter = new SqlDataAdapter(Command(procName, values)))
+                adapter.Fill(ds);
+            return ds;
+        }
+
+        public void BeginTransaction() => mTransaction = mConnection.BeginTransaction();
+
+        public void CommitTransaction()
+        {
+            mTransaction?.Commit();
+            mTransaction = null;
+        }
+
+        public void Dispose()
+        {
+            mTransaction?.Dispose();
+            mConnection.Dispose();
+        }
+    }
+}
