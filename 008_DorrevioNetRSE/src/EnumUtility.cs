@@ -12,7 +12,9 @@ namespace Dorrevio.Net.RSE
         /// </summary>
         Idle = 0,
         Active = 1,
-        RealTime = 2
+        RealTime = 2,
+        ALL,
+        REALTIME,
     }
 
     /// <summary>
@@ -61,5 +63,30 @@ namespace Dorrevio.Net.RSE
         VolumePasswordChanged,
         VerifyVolumePassword,
         VolumePasswordVerified,
+        ACTIVATED,
+        AGENTREGISTERED,
+        AGENT_STATUS,
+        BACKUPSKIPPED,
+        BACKUPSTOPPED,
+        BROWSEBACKUP,
+        BROWSEFOLDER,
+        CHANGEVOLUMEPASSWORD,
+        CLEANUPSTOPPED,
+        CONFIGURATIONCHANGED,
+        ENABLEVOLUMEENCRYPTION,
+        LOGUPLOADFINISHED,
+        LOGUPLOADSTARTED,
+        REQUESTLOGS,
+        RESTORESTOPPED,
+        SHUTDOWN,
+        STARTBACKUP,
+        STARTCLEANUP,
+        STARTRESTORE,
+        STOPBACKUP,
+        STOPCLEANUP,
+        STOPRESTORE,
+        VERIFYVOLUMEPASSWORD,
+        VOLUMEENCRYPTIONENABLED,
+        VOLUMEPASSWORDCHANGED,
     }
 }

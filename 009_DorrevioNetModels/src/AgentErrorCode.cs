@@ -22,5 +22,8 @@ namespace Dorrevio.Net.Models
         DiskError = 501,
 
         NetworkError = 502,
+        NONE,
+        None,
+        USER_REQUEST,
     }
 }

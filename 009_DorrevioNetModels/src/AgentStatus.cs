@@ -12,5 +12,7 @@ namespace Dorrevio.Net.Models
         Unknown = 2,
 
         Disabled = 3,
+        IN_BACKUP_OR_RESTORE,
+        ONLINE,
     }
 }

@@ -20,5 +20,11 @@ namespace Dorrevio.Net.Models
         PrivateCloud,
 
         Dedicated,
+        Agent,
+        Fgc,
+        Gallerel,
+        LinuxSemiManaged,
+        MSSQL,
+        Remote,
     }
 }

@@ -9,6 +9,9 @@ namespace Dorrevio.Net.Models
 
         Legacy,
 
-        OpenStack
+        OpenStack,
+        LegacyCloudServer,
+        None,
+        OpenStackServers,
     }
 }

@@ -8,6 +8,11 @@ namespace Dorrevio.Net.Models
         Manually = 6,
         Hourly = 5,
         Daily = 3,
-        Weekly = 2
+        Weekly = 2,
+        CONTINUOUS,
+        CONTINUOUS_AUTO_PAUSE,
+        DAILY,
+        Manual,
+        WEEKLY,
     }
 }

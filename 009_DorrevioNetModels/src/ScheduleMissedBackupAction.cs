@@ -6,6 +6,8 @@ namespace Dorrevio.Net.Models
         /// Starts at 1, so an unset action (0) matches no member.
         /// </summary>
         ASAP = 1,
-        NextScheduledTime = 2
+        NextScheduledTime = 2,
+        Back,
+        BackToBasic,
     }
 }

@@ -6,6 +6,7 @@ namespace Dorrevio.Net.Models
         /// None is 0, so an unset provider reads as None. CF is 1.
         /// </summary>
         None = 0,
-        CF
+        CF,
+        OPENSTACK,
     }
 }

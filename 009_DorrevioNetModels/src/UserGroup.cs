@@ -11,6 +11,10 @@ namespace Dorrevio.Net.Models
 
         WinServices = 3,
 
-        NonManagedCloudUser = 4
+        NonManagedCloudUser = 4,
+        Customer,
+        ManagedCustomer,
+        ServiceAccount,
+        Trial,
     }
 }

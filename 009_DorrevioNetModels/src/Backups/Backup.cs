@@ -58,7 +58,17 @@ namespace Dorrevio.Net.Models.Backups
 
             StopRequested = 11,
             
-            CompletedWithErrors = 12
+            CompletedWithErrors = 12,
+            CANCELLED,
+            COMPLETED,
+            COMPLETED_WITH_ERRORS,
+            Deleted,
+            ExpiredUnread,
+            FAILED,
+            QUEUED,
+            RUN_REQUEST_SENT,
+            SKIPPED,
+            TIMEOUT,
 
         }
 

@@ -16,6 +16,7 @@ namespace Dorrevio.Net.Models.Billing
     StartBackup = 2,
     StartRestore,
     StartCleanup,
-    DailyScan
+    DailyScan,
+    RestoreStarted,
   }
 }

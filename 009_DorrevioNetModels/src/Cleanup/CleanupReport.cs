@@ -49,7 +49,10 @@ namespace Dorrevio.Net.Models.Cleanup
 
             Stopped,
 
-            CompletedWithErrors
+            CompletedWithErrors,
+            AbortedOnRequest,
+            FAILED,
+            Pending,
         }
     }
 

@@ -10,5 +10,6 @@ namespace Dorrevio.Net.Models.DorrevioSystem
         Started,
 
         Finished,
+        RequestMade,
     }
 }

@@ -7,6 +7,7 @@ namespace Dorrevio.Net.Models.Notification
     /// </summary>
     PlainText = 1,
     HTML,
-    RBA
+    RBA,
+    Html,
   }
 }

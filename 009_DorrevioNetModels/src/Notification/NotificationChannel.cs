@@ -11,6 +11,8 @@ namespace Dorrevio.Net.Models.Notification
     RSS,
     PushApple,
     PushAndroid,
-    RBA
+    RBA,
+    DEDICATED_EMAIL,
+    EMAIL,
   }
 }

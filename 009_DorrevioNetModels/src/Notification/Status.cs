@@ -7,6 +7,8 @@ namespace Dorrevio.Net.Models.Notification
     /// </summary>
     Queued = 1,
     Sent,
-    Error
+    Error,
+    Pending,
+    READY,
   }
 }

@@ -24,5 +24,14 @@ namespace Dorrevio.Net.Models.Restores
         StopRequested = 7,
         
         CompletedWithErrors = 8,
+        COMPLETED,
+        CREATION,
+        Created,
+        FAILED,
+        PARTIAL_COMPLETE,
+        RESTORE_CANCELLED,
+        RESTORE_FAILED,
+        RESTORE_REQUEST_SENT,
+        STOP_REQUESTED,
     }
 }

@@ -22,5 +22,15 @@ namespace Dorrevio.Net.Models.Security
         Cleanup,
 
         Backup,
+        BACKUPCONFIGURATION,
+        DORREVIO_AGENT,
+        MACHINEAGENT,
+        RESTORE,
+        RestoreConfiguration,
+        SM_AGENT,
+        USER,
+        USER_DOMAIN,
+        eMachine,
+        eRestore,
     }
 }

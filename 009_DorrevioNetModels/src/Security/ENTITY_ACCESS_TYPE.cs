@@ -12,5 +12,14 @@ namespace Dorrevio.Net.Models.Security
         READ,
 
         WRITE,
+        CREATE,
+        Create,
+        DISPLAY,
+        Edit,
+        Modify,
+        OWNER,
+        Read,
+        Update,
+        Write,
     }
 }

@@ -40,6 +40,13 @@ namespace Dorrevio.Net.Models.Security
 
         CloudReporting = 300,
 
-        UpdateMachineAgent = 400
+        UpdateMachineAgent = 400,
+        AccessAdminSite,
+        AccessToSnapshotDiffMerge,
+        AdminSystemsAndAgents,
+        DORREVIO_AGENT_SERVER,
+        ERASE_AGENTS,
+        IS_WIN_SERVICE,
+        SYS0028_GETMACHINEAGENTALL,
     }
 }
