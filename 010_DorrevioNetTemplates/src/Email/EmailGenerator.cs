@@ -16,7 +16,10 @@ namespace Dorrevio.Net.Templates.Email
         CloudEmailReport,
         EncryptionPasswordChanged,
         SystemDown,
-        BackupVaultRecreated
+        BackupVaultRecreated,
+        BackupReport,
+        CloudReporting,
+        RestoreReport,
     }
 
     public class EmailGenerator : Generator
