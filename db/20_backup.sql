@@ -640,7 +640,7 @@ END //
 DROP PROCEDURE IF EXISTS spGetRestoreConfigurationRemoteAgent //
 CREATE PROCEDURE spGetRestoreConfigurationRemoteAgent(IN p_id INT)
 BEGIN
-    SELECT * FROM vRestore WHERE restore_id = p_id;
+    CALL spGetRestoreConfiguration(p_id);
 END //
 DROP PROCEDURE IF EXISTS spGetRestoreSourceDatacenter //
 CREATE PROCEDURE spGetRestoreSourceDatacenter(IN p_id INT)
@@ -691,7 +691,7 @@ END //
 DROP PROCEDURE IF EXISTS spGetRestoreIdForRestoreFileId //
 CREATE PROCEDURE spGetRestoreIdForRestoreFileId(IN p_id INT)
 BEGIN
-    SELECT restore_id FROM RestoreFile WHERE restore_file_id = p_id;
+    CALL spGetRestoreForRestoreFile(p_id);
 END //
 DROP PROCEDURE IF EXISTS spGetRestoreFilesForRestore //
 CREATE PROCEDURE spGetRestoreFilesForRestore(IN p_restore INT, IN p_filter INT)
@@ -737,7 +737,7 @@ END //
 DROP PROCEDURE IF EXISTS spGetReportForRestoreRemoteAgent //
 CREATE PROCEDURE spGetReportForRestoreRemoteAgent(IN p_restore INT)
 BEGIN
-    SELECT * FROM vRestoreReport WHERE restore_id = p_restore ORDER BY id;
+    CALL spGetReportForRestore(p_restore);
 END //
 DROP PROCEDURE IF EXISTS spGetReportForRestoreHistory //
 CREATE PROCEDURE spGetReportForRestoreHistory(IN p_user INT, IN p_start DATETIME(3), IN p_end DATETIME(3))
@@ -778,7 +778,7 @@ END //
 DROP PROCEDURE IF EXISTS spGetActivityItemForRestoreRemoteAgent //
 CREATE PROCEDURE spGetActivityItemForRestoreRemoteAgent(IN p_restore INT)
 BEGIN
-    SELECT * FROM vActivity WHERE type = 'Restore' AND id = p_restore;
+    CALL spGetActivityItemForRestore(p_restore);
 END //
 DROP PROCEDURE IF EXISTS spGetActivityItemForCleanup //
 CREATE PROCEDURE spGetActivityItemForCleanup(IN p_cleanup INT)
