@@ -6,6 +6,7 @@ using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.BackupsAndRestores;
 using Dorrevio.Net.Models.Restores;
 using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
+using FileItemType = Dorrevio.Net.Models.BackupsAndRestores.FileItemType;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.DataAccess.Security.Authorization;
 using Dorrevio.Net.Models.Security;

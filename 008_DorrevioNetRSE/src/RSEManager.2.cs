@@ -56,7 +56,7 @@ namespace Dorrevio.Net.RSE
         /// <param name="rseRequestParameters">Parameter values placed on the request URI</param>
         /// <param name="authToken">authorization token</param>
         public static List<RSEResponseEvent> GetMessages(RSEScope rseScope, RSERequestParameters rseRequestParameters,
-            RSEData rseData, string authToken)
+            RSEData rseData = null, string authToken = null)
         {
             RSEHeader rseHeader = new RSEHeader(authToken);
             // Query parameters come from RSERequestParameters.ToString and are joined straight

@@ -146,7 +146,7 @@ namespace Dorrevio.Net.ViewModels.Backups
 				TimeZoneInfo timezone = TimeZoneInfo.FindSystemTimeZoneById(this.TimeZoneId);
 				isValidTimezone = true;
 			}
-			catch (Exception ex)
+			catch (System.Exception ex)
 			{
                 DorrevioException.LogException("Please provide a valid Time Zone.", ERROR_CODE.InvalidAttribute, ERROR_SEVERITY.Severe, ex);
                 isValidTimezone = false;

@@ -17,6 +17,7 @@ using System.Web;
 using Dorrevio.Net.ViewModels.BackupsAndRestores;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.Models.Restores;
+using FileItemType = Dorrevio.Net.Models.Restores.FileItemType;
 
 namespace Dorrevio.Net.ViewModels.Restore
 {

@@ -279,6 +279,18 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
 
         }
         /// <summary>
+        /// Deletes one object of a container.
+        /// </summary>
+        public void DeleteObject(string containerName, string objectName)
+        {
+            var requestUri = new Uri(CFStorageUrl + "/" + containerName + "/" + Uri.EscapeDataString(objectName));
+            DorrevioServiceRequest request = new DorrevioServiceRequest(requestUri, HttpVerbs.DELETE);
+            request.CreateRequest();
+            request.MakeRequest<string>();
+            if (request.HttpStatusCode != HttpStatusCode.NoContent && request.HttpStatusCode != HttpStatusCode.NotFound)
+                throw new Exception("Cannot delete object " + objectName + ": " + request.HttpStatusCode);
+        }
+        /// <summary>
         /// Deletes a given container
         /// </summary>
         /// <param name="containerName">containerName to be deleted</param>

@@ -88,10 +88,12 @@ namespace Dorrevio.Net.Caching
             return client.Get(key);
         }
 
-        public static bool TryGet(string key, out object value)
+        public static bool TryGet<T>(string key, out T value)
         {
             key = FormatKey(key);
-            return client.TryGet(key, out value);
+            bool found = client.TryGet(key, out object cached);
+            value = found ? (T)cached : default;
+            return found;
         }
         public static bool Remove(string key)
         {

@@ -31,7 +31,11 @@ namespace Dorrevio.Net.Utility
 
         public SqlDataReader ExecuteReader(string procName, params object[] values) => Command(procName, values).ExecuteReader();
 
-        public object ExecuteScalar(string procName, params object[] values) => Command(procName, values).ExecuteScalar();
+        public int? ExecuteScalar(string procName, params object[] values)
+        {
+            object v = Command(procName, values).ExecuteScalar();
+            return v == null || v is DBNull ? (int?)null : Convert.ToInt32(v);
+        }
 
         public int ExecuteNonQuery(string procName, params object[] values) => Command(procName, values).ExecuteNonQuery();
 

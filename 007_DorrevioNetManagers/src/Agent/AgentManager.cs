@@ -26,6 +26,7 @@ using Dorrevio.Net.Managers.Notifications;
 using Dorrevio.Net.Managers.Restores;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Models;
+using Flavor = Dorrevio.Net.Models.Flavor;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Cleanup;
 using Dorrevio.Net.Models.Notification;

@@ -32,6 +32,8 @@ namespace Dorrevio.Net.Models.BackupsAndRestores
     {
         Include = 1,
         Exclude = 2,
+        FILE = Include,
+        FOLDER = Exclude,
     }
 
     public enum FileItemType

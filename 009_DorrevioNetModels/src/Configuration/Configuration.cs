@@ -144,6 +144,9 @@ namespace Dorrevio.Net.Models.Configuration
 
     public class HeartbeatInterval : BaseModel
     {
+        /// <summary>polling_type_id values: 1-Idle, 2-Active, 3-Realtime.</summary>
+        public enum Types { Idle = 1, Active = 2, Realtime = 3 }
+
         public int Idle { get; set; }
 
         public int Active { get; set; }
@@ -153,6 +156,9 @@ namespace Dorrevio.Net.Models.Configuration
 
     public class HeartbeatTimeout : BaseModel
     {
+        /// <summary>polling_type_id values: 1-Idle, 2-Active, 3-Realtime.</summary>
+        public enum Types { Idle = 1, Active = 2, Realtime = 3 }
+
         public int Idle { get; set; }
 
         public int Active { get; set; }
@@ -162,6 +168,9 @@ namespace Dorrevio.Net.Models.Configuration
 
     public class PollingInterval : BaseModel
     {
+        /// <summary>polling_type_id values: 1-Idle, 2-Active, 3-Realtime.</summary>
+        public enum Types { Idle = 1, Active = 2, Realtime = 3 }
+
         public int Idle { get; set; }
 
         public int Active { get; set; }
@@ -171,6 +180,9 @@ namespace Dorrevio.Net.Models.Configuration
 
     public class PollingTimeout : BaseModel
     {
+        /// <summary>polling_type_id values: 1-Idle, 2-Active, 3-Realtime.</summary>
+        public enum Types { Idle = 1, Active = 2, Realtime = 3 }
+
         public int Idle { get; set; }
 
         public int Active { get; set; }

@@ -8,5 +8,7 @@ namespace Dorrevio.Net.Models.Restores
     {
         Include = 1,
         Exclude = 2,
+        FILE = Include,
+        FOLDER = Exclude,
     }
 }

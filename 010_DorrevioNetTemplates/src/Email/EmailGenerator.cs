@@ -6,7 +6,10 @@ namespace Dorrevio.Net.Templates.Email
     {
         SUBJECT,
         PLAINTEXT,
-        HTML
+        HTML,
+        Plain,
+        Html,
+        MULTI
     }
 
     public enum TemplateName
