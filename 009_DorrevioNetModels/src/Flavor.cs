@@ -26,5 +26,7 @@ namespace Dorrevio.Net.Models
         LinuxSemiManaged,
         MSSQL,
         Remote,
+        Osc,
+        Fgo,
     }
 }

@@ -1619,7 +1619,7 @@ namespace Dorrevio.Net.Managers.Agent
       {
          if (agent != null)
          {
-            var backupConfigManager = new Managers.Backups.BackupConfigurationManager(_authorizationManager);
+            var backupConfigManager = new BackupConfigurationManager(_authorizationManager);
             List<BackupConfigurationDetails> configs = backupConfigManager.GetBackupConfigurationsForMachineAgent(agent.ID);
             foreach (var config in configs)
             {

@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
+using Dorrevio.Net.ExternalAPIs.Gallerel;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2;
 using Dorrevio.Net.ExternalAPIs.Gallerel.Credentials;
@@ -304,6 +305,15 @@ namespace Dorrevio.Net.Managers.Authentication
                     return null;
                 }
             }
+        }
+
+        /// <summary>logs an admin in as the indicated user through an impersonation token; BadUser when that fails</summary>
+        public LoginTicketData AuthenticateAs(string user)
+        {
+            AuthenticatedUserInfo ui;
+            try { ui = PrivateCloudAuth_v2_0.ImpersonateUser(user, PrivateCloudAuth_v2_0.GetAdminAuthToken()); }
+            catch (Exception e) { throw new BadUser($"user {user} cannot be impersonated ({e.Message})"); }
+            return LoginTicketManager.CreateLoginTicket(ui) ?? throw new BadUser($"user {user} has no login ticket");
         }
 
         /// <summary>checks credentials. If invalid, checks how an admin may be able to login as the indicated user</summary>

@@ -216,7 +216,7 @@ namespace Dorrevio.Net.Managers.Restores
             Restore rj = this.GetRestore(restoreId, remote_call: remoteCall);
             String rseAgentKey = rj.DestinationMachine.AgentKey;
             var am_rse = new Dorrevio.Net.Managers.Agent.AgentManager(rseAgentKey);
-            var rse = am_rse.GetMachineAgent(rseAgentKey, retrieveIPs: true, retrieveAllDrives: false, retrieveContainerId: false);
+            var rse = am_rse.GetMachineAgent(rseAgentKey, getAgentStatus: true, getVaultSize: false);
 
             var status = rse.Status;
             // Status is held as a string, so it is compared with the enum value's name.
