@@ -12,6 +12,7 @@ using Dorrevio.Net.DataAccess.BackupConfigurations;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.BackupsAndRestores;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.SiblingAPIs;
 using Dorrevio.Net.DataAccessException;
 using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Managers.Authorization;

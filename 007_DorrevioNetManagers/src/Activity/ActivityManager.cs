@@ -6,6 +6,7 @@ using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Cleanup;
 using Dorrevio.Net.Models.Restores;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.SiblingAPIs;
 using System;
 using System.Collections.Generic;
 

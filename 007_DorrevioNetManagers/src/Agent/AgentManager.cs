@@ -34,6 +34,8 @@ using Dorrevio.Net.Models.DorrevioSystem;
 using Dorrevio.Net.Models.Restores;
 using Dorrevio.Net.RSE;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.Managers.DorrevioVolume;
+using Dorrevio.Net.SiblingAPIs;
 using log4net;
 using Dorrevio.Net.DataAccessException;
 using Dorrevio.Net.Settings;

@@ -22,6 +22,7 @@ using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Configuration;
 using Dorrevio.Net.Models.Notification;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.SiblingAPIs;
 using System;
 using System.Collections.Generic;
 using System.Linq;

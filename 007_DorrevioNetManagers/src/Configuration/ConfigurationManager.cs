@@ -28,6 +28,7 @@ using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.RSE;
 using Dorrevio.Net.Settings;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.Managers.DorrevioVolume;
 using System.IO;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Agent;

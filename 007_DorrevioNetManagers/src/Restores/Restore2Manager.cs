@@ -23,6 +23,7 @@ using Dorrevio.Net.Models.BackupsAndRestores;
 using Dorrevio.Net.Models.Restores;
 using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.SiblingAPIs;
 
 namespace Dorrevio.Net.Managers.Restores
 {

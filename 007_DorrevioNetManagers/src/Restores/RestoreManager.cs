@@ -18,6 +18,7 @@ using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Notification;
 using Dorrevio.Net.Models.Restores;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.SiblingAPIs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
