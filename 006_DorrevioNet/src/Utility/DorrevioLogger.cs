@@ -94,6 +94,40 @@ namespace Dorrevio.Net.Utility
             currentDomain.AssemblyLoad += LogAssemblyOnLoad;
         }
 
+        private static bool ms_setup;
+
+        /// <summary>
+        /// Logs to stderr through an appender named "console", at DEBUG with debug, INFO with
+        /// verbose and WARN otherwise, with the service's name on each line.
+        /// </summary>
+        public static void Setup(string serviceName, bool debug, bool verbose)
+        {
+            var layout = new log4net.Layout.PatternLayout("%date{yyyy-MM-dd HH:mm:ss} %-5level %property{_ServiceName}: %message%newline");
+            layout.ActivateOptions();
+            var console = new ConsoleAppender { Name = "console", Target = ConsoleAppender.ConsoleError, Layout = layout };
+            console.ActivateOptions();
+            BasicConfigurator.Configure(LogManager.GetRepository(), console);
+            GlobalContext.Properties["_ServiceName"] = serviceName;
+            InitConsole(debug ? Level.Debug : verbose ? Level.Info : Level.Warn);
+            ms_setup = true;
+        }
+
+        public static void Debug(string message) => log.Debug(message);
+
+        public static void Info(string message) => log.Info(message);
+
+        public static void Error(string message) => log.Error(message);
+
+        /// <summary>Goes straight to stderr while Setup has not run yet, as when the arguments are refused.</summary>
+        public static void Fatal(string message)
+        {
+            if (ms_setup) log.Fatal(message);
+            else Console.Error.WriteLine("FATAL " + message);
+        }
+
+        public static void Exception(string message, ERROR_CODE code, ERROR_SEVERITY severity, Exception ex) =>
+            DorrevioException.LogException(message, code, severity, ex);
+
         //these must happen after the above method has been called:
         private static void LogAssemblyOnLoad(object sender, AssemblyLoadEventArgs args)
         {

@@ -292,6 +292,8 @@ namespace Dorrevio.Net.Utility
         UPDATE_FAILURE,
         USER_CACHE_RETRIEVE_ERROR,
         VALIDATION_ERROR,
+        SERVICE_OPERATION_ERROR,
+        AUTHENTICATION_FAILURE,
         E1400 = 1400,
         E1500 = 1500,
         E3002 = 3002,

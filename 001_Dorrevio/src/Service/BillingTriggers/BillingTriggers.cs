@@ -69,7 +69,7 @@ namespace Dorrevio.Service.BillingTriggers
                             else
                             {
                                 DorrevioLog.Info($"{counter} {brief}");
-                                BillingManager.RaiseLicenseBillingEvent(agent, BillingEventTriggers.EndOfDayTask, _billingDate);
+                                BillingManager.RaiseLicenseBillingEvent(agent, BillingEventTriggers.DailyScan, _billingDate);
                             }
                             // Reached only when no exception occurred; a dry run counts the agent
                             // as queued, so dry-run totals match the agent totals.
@@ -114,8 +114,8 @@ namespace Dorrevio.Service.BillingTriggers
         }
 
         /// <summary>
-        /// Credentials are read from AppSetting, not the YAML file, under the BillingTriggersRest
-        /// keys.
+        /// Credentials are read from AppSetting, not the YAML file, under the
+        /// keys (BillingTriggers_Username, BillingTriggers_Password).
         /// </summary>
         private void AuthenticateServiceUser()
         {
@@ -127,8 +127,8 @@ namespace Dorrevio.Service.BillingTriggers
                 {
                     var ac = new AppUserCredentials
                     {
-                        Username = AppSetting.Settings[WEBSITE_SETTING.BillingTriggersRestUser.ToString()],
-                        Password = AppSetting.Settings[WEBSITE_SETTING.BillingTriggersRestPassword.ToString()]
+                        Username = AppSetting.Settings[WEBSITE_SETTING.BillingTriggers_Username.ToString()],
+                        Password = AppSetting.Settings[WEBSITE_SETTING.BillingTriggers_Password.ToString()]
                     };
 
                     var ltData = mAuthenticationManager.Authenticate(ac);

@@ -55,7 +55,7 @@ namespace Dorrevio.Service.BillingTriggers
             // may also be accepted.
             if (!DateTime.TryParse(arg, out _mBillingDate))
             {
-                Log.Fatal("Parsing billing date " + arg);
+                DorrevioLog.Fatal("Parsing billing date " + arg);
                 Environment.Exit(1);
             }
 
@@ -64,7 +64,7 @@ namespace Dorrevio.Service.BillingTriggers
             // config lookup in Main.
             if (!string.IsNullOrEmpty(_mConfigName) && !File.Exists(_mConfigName))
             {
-                Log.Fatal("No such file exists " + _mConfigName);
+                DorrevioLog.Fatal("No such file exists " + _mConfigName);
                 Environment.Exit(1);
             }
 
