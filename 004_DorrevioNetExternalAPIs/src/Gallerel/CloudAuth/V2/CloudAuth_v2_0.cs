@@ -108,8 +108,9 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2
             CloudAuthEndpoint Home(List<CloudAuthEndpoint> eps) =>
                 eps?.FirstOrDefault(e => string.Equals(e.Region, info.DefaultDatacenter, StringComparison.OrdinalIgnoreCase)) ?? eps?.FirstOrDefault();
             info.CloudFilesUrls = Endpoints(WEBSITE_SETTING.CloudAuth2_ServiceCatalog_CloudFiles_Name, WEBSITE_SETTING.CloudAuth2_ServiceCatalog_CloudFiles_Type);
-            info.CloudFilesUrl = Home(info.CloudFilesUrls)?.PublicURL;
-            info.CloudFilesSNETUrl = Home(info.CloudFilesUrls)?.InternalURL;
+            var files = Home(info.CloudFilesUrls);
+            info.CloudFilesUrl = files?.PublicURL;
+            info.CloudFilesSNETUrl = files?.InternalURL;
             info.CloudFilesTenantName = info.CloudFilesUrl?.Split('/').Last();
             info.OpenStackServersAPIUrls = Endpoints(WEBSITE_SETTING.CloudAuth2_ServiceCatalog_OpenStackServers_Name, WEBSITE_SETTING.CloudAuth2_ServiceCatalog_OpenStackServers_Type);
             info.OpenStackServersAPIUrl = Home(info.OpenStackServersAPIUrls)?.PublicURL;
