@@ -8,9 +8,9 @@ public record CloudUser(string Name, string Pass, string Key, string Id, string 
 public static class Cloud
 {
     public static readonly CloudUser[] Users = {
-        new("alice", "alice-pass", "alice-key", "900001", "10001", "DFW", "MossoCloudFS_a11ce000-0000-4000-8000-000000010001", false),
-        new("bob", "bob-pass", "bob-key", "900002", "10002", "ORD", "MossoCloudFS_b0b00000-0000-4000-8000-000000010002", false),
-        new("qbilling", "qbilling-pass", "qbilling-key", "900000", "10000", "DFW", "MossoCloudFS_0b111000-0000-4000-8000-000000010000", true),
+        new("alice", "alice-pass", "alice-key", "10001", "900001", "DFW", "MossoCloudFS_a11ce000-0000-4000-8000-000000010001", false),
+        new("bob", "bob-pass", "bob-key", "10002", "900002", "ORD", "MossoCloudFS_b0b00000-0000-4000-8000-000000010002", false),
+        new("qbilling", "qbilling-pass", "qbilling-key", "10000", "900000", "DFW", "MossoCloudFS_0b111000-0000-4000-8000-000000010000", true),
         new("zed", "zed-pass", null, "zed", null, "DFW", null, true, true) };
     static readonly string[] Regions = { "DFW", "ORD" };
     public static readonly ConcurrentDictionary<string, (CloudUser U, DateTime Exp)> Tokens = new();
