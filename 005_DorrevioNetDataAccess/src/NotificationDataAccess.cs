@@ -24,7 +24,7 @@ public class NotificationDataAccess
             {
                 // The default sender is written back onto the notification, so the caller's object
                 // keeps it after the call.
-                var sender = new NotificationAddressee(AppSetting.Settings[WEBSITE_SETTING.ERROR_NOTIFICATION_EMAIL_FROM_ADDRESS.ToString()].ToString(), AppSetting.Settings[WEBSITE_SETTING.ERROR_NOTIFICATION_EMAIL_SENDER_NAME.ToString()].ToString());
+                var sender = new NotificationAddressee(AppSetting.Settings[WEBSITE_SETTING.ERROR_NOTIFICATION_EMAIL_SENDER_NAME.ToString()].ToString(), AppSetting.Settings[WEBSITE_SETTING.ERROR_NOTIFICATION_EMAIL_FROM_ADDRESS.ToString()].ToString());
                 notification.Sender = sender;
             }
             var message = new MailMessage();
