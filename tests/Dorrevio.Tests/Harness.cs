@@ -1,0 +1,44 @@
+// Paths and one-time setup shared by the tests: the repository root, the example qbilling config,
+// and running the built qbilling. The tests expect `bash stubs/start` to have run.
+using System.Diagnostics;
+using System.Net.Http;
+using Dorrevio.Net.Utility;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Dorrevio.Tests;
+
+public static class Harness
+{
+    public static readonly string Root = FindRoot();
+    public static readonly string Config = Path.Combine(Root, "001_Dorrevio/src/Service/BillingTriggers/btriggers.yaml");
+    public static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8091/") };
+
+    static Harness() => YamlConfManager.LoadYamlConfiguration(Config);
+
+    public static void Init() { }
+
+    private static string FindRoot()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "001_Dorrevio")))
+            dir = Path.GetDirectoryName(dir);
+        return dir;
+    }
+
+    /// <summary>Runs qbilling.dll (built beside the tests) and returns its exit code and stderr.</summary>
+    public static (int Code, string Err) Qbilling(params string[] args)
+    {
+        var psi = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "qbilling.dll"));
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = Process.Start(psi);
+        var err = p.StandardError.ReadToEndAsync();
+        p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return (p.ExitCode, err.Result);
+    }
+
+    public static string Mail() => Http.GetStringAsync("mailgun/messages").Result;
+}
