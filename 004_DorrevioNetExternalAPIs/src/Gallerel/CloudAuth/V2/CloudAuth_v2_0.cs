@@ -90,6 +90,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2
             var info = new AuthenticatedUserInfo
             {
                 Username = (string)user["name"],
+                Domain = WebsiteSettingManager.Get(WEBSITE_SETTING.Dorrevio_DefaultDomain),
                 KeystoneUserId = (string)user["id"],
                 CloudAuthToken = (string)access["token"]["id"],
                 CloudAuthExpiration = (DateTime)access["token"]["expires"],
@@ -97,6 +98,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2
                 DefaultRegion = (string)(user["RAX-AUTH:defaultRegion"] ?? user["defaultRegion"]),
                 Roles = user["roles"]?.ToObject<List<Role>>() ?? new List<Role>(),
             };
+            info.AuthToken = info.CloudAuthToken;
             info.DefaultDatacenter = string.IsNullOrEmpty(region) ? info.DefaultRegion : region;
             info.HasAdminRole = info.Roles.Any(r => r.name != null && r.name.EndsWith("admin"));
             var catalog = (access["serviceCatalog"] as JArray ?? new JArray()).Cast<JObject>().ToList();
