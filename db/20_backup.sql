@@ -169,6 +169,8 @@ REPLACE INTO BackupConfiguration (backup_configuration_id, backup_configuration_
 VALUES (1, 'Agent 1 backup', 1, 900001, 10001, 1, 'seed'), (2, 'Agent 2 backup', 2, 900001, 10001, 1, 'seed');
 REPLACE INTO BackupSchedule (schedule_id, backup_configuration_id, freq_id, initial_scheduled_time, missed_backup_action_id, time_of_day, timezone_id, LUB)
 VALUES (1, 1, 3, '2026-01-01 02:00:00', 1, '02:00', 'UTC', 'seed'), (2, 2, 3, '2026-01-01 03:00:00', 1, '03:00', 'UTC', 'seed');
+REPLACE INTO BackupConfigurationFile (backup_configuration_file_id, backup_configuration_id, path, file_item_type, filter_id)
+VALUES (1, 1, '/var/www', 'Folder', 1), (2, 1, '/var/www/cache', 'Folder', 2);
 REPLACE INTO EmailAction (email_action_id, the_action) VALUES (1, 'Completed'), (2, 'Failed');
 
 -- Agent columns with the prefixes PopulateMachineAgent reads.
