@@ -165,8 +165,9 @@ CREATE TABLE IF NOT EXISTS RestoreReportErrorList (
 );
 
 -- Seed: configurations 1 and 2 belong to alice's agents 1 and 2 (Core); agent 3 has none.
-REPLACE INTO BackupConfiguration (backup_configuration_id, backup_configuration_name, machine_agent_id, project_id, domain_username_id, is_active, LUB)
-VALUES (1, 'Agent 1 backup', 1, 900001, 10001, 1, 'seed'), (2, 'Agent 2 backup', 2, 900001, 10001, 1, 'seed');
+REPLACE INTO BackupConfiguration (backup_configuration_id, backup_configuration_name, machine_agent_id, project_id, domain_username_id, is_active,
+    email_address, CompletedNotification, FailedNotification, LUB)
+VALUES (1, 'Agent 1 backup', 1, 900001, 10001, 1, 'alice@example.test', 1, 1, 'seed'), (2, 'Agent 2 backup', 2, 900001, 10001, 1, NULL, 0, 0, 'seed');
 REPLACE INTO BackupSchedule (schedule_id, backup_configuration_id, freq_id, initial_scheduled_time, missed_backup_action_id, time_of_day, timezone_id, LUB)
 VALUES (1, 1, 3, '2026-01-01 02:00:00', 1, '02:00', 'UTC', 'seed'), (2, 2, 3, '2026-01-01 03:00:00', 1, '03:00', 'UTC', 'seed');
 REPLACE INTO BackupConfigurationFile (backup_configuration_file_id, backup_configuration_id, path, file_item_type, filter_id)

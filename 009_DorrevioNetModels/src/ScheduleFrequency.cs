@@ -9,10 +9,10 @@ namespace Dorrevio.Net.Models
         Hourly = 5,
         Daily = 3,
         Weekly = 2,
-        CONTINUOUS,
-        CONTINUOUS_AUTO_PAUSE,
-        DAILY,
-        Manual,
-        WEEKLY,
+        CONTINUOUS = 7,
+        CONTINUOUS_AUTO_PAUSE = 8,
+        DAILY = Daily,
+        Manual = Manually,
+        WEEKLY = Weekly,
     }
 }

@@ -12,9 +12,9 @@ namespace Dorrevio.Net.Models
         WinServices = 3,
 
         NonManagedCloudUser = 4,
-        Customer,
-        ManagedCustomer,
-        ServiceAccount,
-        Trial,
+        Customer = NonManagedCloudUser,
+        ManagedCustomer = ManagedCloudUser,
+        ServiceAccount = WinServices,
+        Trial = 5,
     }
 }

@@ -59,16 +59,16 @@ namespace Dorrevio.Net.Models.Backups
             StopRequested = 11,
             
             CompletedWithErrors = 12,
-            CANCELLED,
-            COMPLETED,
-            COMPLETED_WITH_ERRORS,
-            Deleted,
-            ExpiredUnread,
-            FAILED,
-            QUEUED,
-            RUN_REQUEST_SENT,
-            SKIPPED,
-            TIMEOUT,
+            CANCELLED = Stopped,
+            COMPLETED = Completed,
+            COMPLETED_WITH_ERRORS = CompletedWithErrors,
+            Deleted = 13,
+            ExpiredUnread = 14,
+            FAILED = Failed,
+            QUEUED = Queued,
+            RUN_REQUEST_SENT = StartRequested,
+            SKIPPED = Skipped,
+            TIMEOUT = 15,
 
         }
 

@@ -24,14 +24,14 @@ namespace Dorrevio.Net.Models.Restores
         StopRequested = 7,
         
         CompletedWithErrors = 8,
-        COMPLETED,
-        CREATION,
-        Created,
-        FAILED,
-        PARTIAL_COMPLETE,
-        RESTORE_CANCELLED,
-        RESTORE_FAILED,
-        RESTORE_REQUEST_SENT,
-        STOP_REQUESTED,
+        COMPLETED = Completed,
+        CREATION = Creating,
+        Created = Creating,
+        FAILED = Failed,
+        PARTIAL_COMPLETE = CompletedWithErrors,
+        RESTORE_CANCELLED = Stopped,
+        RESTORE_FAILED = Failed,
+        RESTORE_REQUEST_SENT = StartRequested,
+        STOP_REQUESTED = StopRequested,
     }
 }

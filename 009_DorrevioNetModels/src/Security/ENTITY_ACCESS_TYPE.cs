@@ -12,14 +12,14 @@ namespace Dorrevio.Net.Models.Security
         READ,
 
         WRITE,
-        CREATE,
-        Create,
-        DISPLAY,
-        Edit,
-        Modify,
-        OWNER,
-        Read,
-        Update,
-        Write,
+        CREATE = READ_WRITE,
+        Create = READ_WRITE,
+        DISPLAY = READ,
+        Edit = WRITE,
+        Modify = WRITE,
+        OWNER = READ_WRITE,
+        Read = READ,
+        Update = WRITE,
+        Write = WRITE,
     }
 }

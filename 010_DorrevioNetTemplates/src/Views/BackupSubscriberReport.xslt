@@ -1,6 +1,6 @@
 <?xml version="1.0" encoding="utf-8"?>
 <!-- Cloud activity report e-mail view (CloudReportingSummaryViewModel), written for this project. The root element
-     is the mode: SUBJECT/Subject gives the subject line, any other mode (MULTI, HTML, ...) the HTML body. -->
+     is the mode: SUBJECT/Subject/Plain (the callers' subject mode) gives the subject line, any other mode (MULTI, HTML, ...) the HTML body. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
   <xsl:output method="html" omit-xml-declaration="yes" indent="no"/>
   <xsl:template match="/*">
