@@ -5,7 +5,12 @@ using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Backups;
+using Dorrevio.Net.DataAccess;
+using Dorrevio.Net.Managers.Restores;
+using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
+using Dorrevio.Net.Models.BackupsAndRestores;
+using Dorrevio.Net.Models.Restores;
 using Xunit;
 
 namespace Dorrevio.Tests;
@@ -35,5 +40,31 @@ public class NotificationTests
         var mail = Harness.Mail();
         Assert.Contains("Backup Agent 1 backup on alice-web-dfw: Completed", mail);
         Assert.Contains("4 KB", mail);
+    }
+
+    [Fact]
+    public void CompletedRestoreIsStoredAndMailedWithItsSizes()
+    {
+        var backups = new BackupManager(new AuthorizationManager(new AuthorizationDataAccess()));
+        int backupId = backups.InsertBackup(1, Backup.BackupState.Completed);
+        var restores = new Restore2Manager(new Restore2DataAccess());
+        var restore = restores.SetupRestore(new Restore
+        {
+            BackupId = backupId, BackupConfigurationId = 1, SourceDatacenter = "DFW",
+            DestinationPath = "/srv/restored", EncryptedPassword = "",
+        }, 1, 1);
+        restore = restores.CreateRestore(restore, new[] { new BackupRestoreFile { FilePath = "/var/www" } }, null, "DFW");
+
+        new RestoreManager().CompleteRestore(new RestoreReport
+        {
+            RestoreId = restore.ID, CurrentState = RestoreState.COMPLETED,
+            StartedTime = DateTime.UtcNow.AddMinutes(-2), EndedTime = DateTime.UtcNow,
+            NumFilesRestored = 7, NumBytesRestored = 3 * 1024 * 1024, ErrorList = new List<RestoreReportErrorList>(),
+        });
+
+        Assert.Equal(RestoreState.Completed, new RestoreManager().GetRestoreState(restore.ID));
+        var mail = Harness.Mail();
+        Assert.Contains("Restore to alice-web-dfw: Completed", mail);
+        Assert.Contains("3145728", mail);
     }
 }
