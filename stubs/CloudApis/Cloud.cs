@@ -12,7 +12,7 @@ public static class Cloud
         new("bob", "bob-pass", "bob-key", "10002", "900002", "ORD", "MossoCloudFS_b0b00000-0000-4000-8000-000000010002", false),
         new("qbilling", "qbilling-pass", "qbilling-key", "10000", "900000", "DFW", "MossoCloudFS_0b111000-0000-4000-8000-000000010000", true),
         new("zed", "zed-pass", null, "zed", null, "DFW", null, true, true) };
-    static readonly string[] Regions = { "DFW", "ORD" };
+    static readonly string[] Regions = { "DFW", "ORD", "LON" };
     public static readonly ConcurrentDictionary<string, (CloudUser U, DateTime Exp)> Tokens = new();
     static readonly object Unauth = new { unauthorized = new { code = 401, message = "Unable to authenticate user with credentials provided." } };
     static IResult NotFound(string what) => Results.Json(new { itemNotFound = new { code = 404, message = what + " not found." } }, statusCode: 404);
@@ -28,10 +28,14 @@ public static class Cloud
     {
         var b = Base(r);
         object Eps(string tenant, string url) => Regions.Select(g => new { region = g, tenantId = tenant, publicURL = url, internalURL = url }).ToArray();
+        // Object storage answers under a per-region host name, as the callers read the region from
+        // the host (storage.dfw.dorrevio.test); stubs/start points these names at 127.0.0.1.
+        object FilesEps(string tenant) => Regions.Select(g => $"{r.Scheme}://storage.{g.ToLowerInvariant()}.dorrevio.test:{r.Host.Port}/cloudfiles/{tenant}")
+            .Zip(Regions, (url, g) => new { region = g, tenantId = tenant, publicURL = url, internalURL = url }).ToArray();
         var roles = u.Employee ? new[] { new { name = "Racker" } }
             : u.Admin ? new[] { new { name = "identity:default" }, new { name = "identity:admin" } } : new[] { new { name = "identity:default" } };
         var catalog = u.Acct == null ? Array.Empty<object>() : new object[] {
-            new { name = "cloudFiles", type = "object-store", endpoints = Eps(u.FilesTenant, $"{b}/cloudfiles/{u.FilesTenant}") },
+            new { name = "cloudFiles", type = "object-store", endpoints = FilesEps(u.FilesTenant) },
             new { name = "cloudServersOpenStack", type = "compute", endpoints = Eps(u.Acct, $"{b}/servers/v2/{u.Acct}") },
             new { name = "cloudDatabases", type = "rax:database", endpoints = Eps(u.Acct, $"{b}/dbaas/v1.0/{u.Acct}") } };
         return new { access = new {

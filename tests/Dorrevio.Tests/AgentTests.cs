@@ -1,0 +1,77 @@
+// Agents through AgentManager and ConfigurationManager, signed in as alice: registration, reads,
+// updates, commands sent as RSE messages, the configuration file's ETag, logging level, deletion.
+using Dorrevio.Net.DataAccess;
+using Dorrevio.Net.DataAccess.Security.Authorization;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
+using Dorrevio.Net.Managers.Agent;
+using Dorrevio.Net.Managers.Authentication;
+using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Managers.Configuration;
+using Dorrevio.Net.Models;
+using Dorrevio.Net.Models.Configuration;
+using Dorrevio.Net.Models.RSE;
+using Dorrevio.Net.Models.Security;
+using Dorrevio.Net.Utility;
+using Xunit;
+
+namespace Dorrevio.Tests;
+
+public class AgentTests
+{
+    private readonly AgentManager agents;
+
+    public AgentTests()
+    {
+        Harness.Init();
+        AuthenticationManager.Authenticate(new CloudAuthCredentials("alice", "alice-pass"));
+        agents = new AgentManager(new MachineAgentDataAccess(), new AuthorizationManager(new AuthorizationDataAccess()));
+    }
+
+    private static MachineAgent Register(string name)
+    {
+        var agent = MachineAgent.Create(Flavor.DorrevioCloudServer);
+        agent.MachineName = name;
+        agent.Architecture = "64-bit";
+        agent.OS = "Linux";
+        agent.OSVersion = "Debian 12";
+        agent.AgentVersion = "2.1.0";
+        agent.PublicKey = new RSAPublicKey { ModulusHex = "C3A5F0D2", ExponentHex = 65537 };
+        agent.Datacenter = "DFW";
+        agent.HostServerType = HostServerType.OpenStack;
+        agent.HostServerId = "srv-" + name;
+        return AgentManager.Register(agent);
+    }
+
+    [Fact]
+    public void RegisteredAgentIsReadUpdatedCommandedConfiguredAndDeleted()
+    {
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        var one = Register("ag-one-" + tag);
+        var two = Register("ag-two-" + tag);
+        Assert.Equal(one.MachineName, agents.GetMachineAgent(one.ID).MachineName);
+        Assert.Equal(two.ID, agents.GetMachineAgentByServerId(two.HostServerId).ID);
+
+        var stored = agents.GetMachineAgent(one.ID);
+        string key = stored.AgentKey;
+        Assert.True(agents.UpdateAgentDetails(stored, new DorrevioCloudServer { AgentVersion = "2.2.0", Architecture = "64-bit", OS = "Linux", OSVersion = "Debian 13" }));
+        Assert.Equal("Debian 13", agents.GetMachineAgent(one.ID).OSVersion);
+
+        var commands = new AgentManager(key);
+        commands.BrowseFolder("/var");
+        commands.ShutdownAgent(stored);
+        var events = agents.GetEvents(key, new RSERequestParameters { Echo = true }).Select(e => e.data.Event).ToList();
+        Assert.Contains("BROWSEFOLDER", events);
+        Assert.Contains("SHUTDOWN", events);
+
+        var configuration = new ConfigurationManager(new AuthorizationManager(new AuthorizationDataAccess()));
+        string etag = configuration.ComputeETag(configuration.GetConfigurationFile(key));
+        Assert.Equal(etag, configuration.ComputeETag(configuration.GetConfigurationFile(key)));
+        configuration.SetLoggingLevel(new AgentLoggingLevel { MachineAgentID = one.ID, TheLoggingLevel = AgentLoggingLevel.LoggingLevel.Debug });
+        Assert.Equal(AgentLoggingLevel.LoggingLevel.Debug, configuration.GetLoggingLevel(key).TheLoggingLevel);
+        Assert.NotEqual(etag, configuration.ComputeETag(configuration.GetConfigurationFile(key)));
+
+        Assert.True(agents.DeleteAgent(two));
+        Assert.DoesNotContain(two.ID, MachineAgentDataAccess.GetMachineAgentsForProject("900001").Select(a => a.ID));
+        Assert.Throws<DorrevioException>(() => agents.GetMachineAgent(999999));
+    }
+}
