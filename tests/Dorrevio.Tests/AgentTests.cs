@@ -6,8 +6,10 @@ using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Managers.Configuration;
 using Dorrevio.Net.Models;
+using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Configuration;
 using Dorrevio.Net.Models.RSE;
 using Dorrevio.Net.Models.Security;
@@ -58,10 +60,10 @@ public class AgentTests
 
         var commands = new AgentManager(key);
         commands.BrowseFolder("/var");
-        commands.ShutdownAgent(stored);
+        Assert.True(commands.StartBackup(new BackupManager(new AuthorizationManager(new AuthorizationDataAccess())).InsertBackup(1, Backup.BackupState.Queued)));
         var events = agents.GetEvents(key, new RSERequestParameters { Echo = true }).Select(e => e.data.Event).ToList();
         Assert.Contains("BROWSEFOLDER", events);
-        Assert.Contains("SHUTDOWN", events);
+        Assert.Contains("STARTBACKUP", events);
 
         var configuration = new ConfigurationManager(new AuthorizationManager(new AuthorizationDataAccess()));
         string etag = configuration.ComputeETag(configuration.GetConfigurationFile(key));
