@@ -1,0 +1,68 @@
+// Backup configurations and backups through BackupConfigurationManager and BackupManager, signed
+// in as alice, for an agent registered here.
+using Dorrevio.Net.DataAccess.Security.Authorization;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
+using Dorrevio.Net.Managers;
+using Dorrevio.Net.Managers.Agent;
+using Dorrevio.Net.Managers.Authentication;
+using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Managers.Backups;
+using Dorrevio.Net.Models;
+using Dorrevio.Net.Models.Backups;
+using Dorrevio.Net.Models.BackupsAndRestores;
+using Dorrevio.Net.Models.Security;
+using Xunit;
+
+namespace Dorrevio.Tests;
+
+public class BackupTests
+{
+    private readonly AuthorizationManager authorization = new AuthorizationManager(new AuthorizationDataAccess());
+
+    public BackupTests()
+    {
+        Harness.Init();
+        AuthenticationManager.Authenticate(new CloudAuthCredentials("alice", "alice-pass"));
+    }
+
+    [Fact]
+    public void ConfigurationIsCreatedScheduledAndItsBackupQueuedRunAndReported()
+    {
+        var agent = MachineAgent.Create(Flavor.DorrevioCloudServer);
+        agent.MachineName = "bk-" + Guid.NewGuid().ToString("N")[..6];
+        agent.Architecture = "64-bit"; agent.OS = "Linux"; agent.OSVersion = "Debian 12"; agent.AgentVersion = "2.1.0";
+        agent.PublicKey = new RSAPublicKey { ModulusHex = "C3A5F0D2", ExponentHex = 65537 };
+        agent.Datacenter = "DFW"; agent.HostServerType = HostServerType.OpenStack; agent.HostServerId = "srv-" + agent.MachineName;
+        agent = new AgentManager((string)null).GetMachineAgent(AgentManager.Register(agent).ID);
+
+        var configs = new BackupConfigurationManager(authorization);
+        int configId = configs.CreateBackupConfiguration(new BackupConfiguration { SourceMachine = agent, BackupConfigurationName = "Nightly", IsActive = true, NumVersionRetenDays = 30 });
+        configs.SetBackupConfigurationFiles(configId, new[] { new BackupRestoreFile { FilePath = "/etc", FileItemType = FileItemType.Folder } }, null);
+        configs.CreateBackupConfigurationSchedule(new BackupConfigurationSchedule
+        {
+            BackupConfigurationId = configId, Frequency = ScheduleFrequency.Daily, TimeOfDay = "01:30",
+            MissedBackupAction = ScheduleMissedBackupAction.ASAP, InitialScheduledTime = DateTime.UtcNow.Date, TimeZoneId = "UTC",
+        });
+        var details = configs.GetBackupConfiguration(configId);
+        Assert.Equal("Nightly", details.Config.BackupConfigurationName);
+        Assert.Equal("/etc", Assert.Single(details.Inclusions).FilePath);
+        Assert.Equal(ScheduleFrequency.Daily, details.Schedule.Frequency);
+        Assert.False(string.IsNullOrEmpty(new AgentManager((string)null).GetMachineAgent(agent.ID).VaultGuid));
+
+        var backups = new BackupManager(authorization);
+        int backupId = backups.InsertBackup(configId, Backup.BackupState.Queued);
+        Assert.Contains(backups.GetQueuedBackups(agent.ID), b => b.ID == backupId);
+        backups.UpdateBackupState(backupId, Backup.BackupState.InProgress);
+        Assert.Contains(backups.GetRunningBackups(agent.ID), b => b.ID == backupId);
+        backups.CompleteBackup(new BackupReport
+        {
+            BackupId = backupId, BackupConfigurationId = configId, CurrentState = Backup.BackupState.COMPLETED, TotalErrors = 2,
+            StartedTime = DateTime.UtcNow.AddMinutes(-1), EndedTime = DateTime.UtcNow, FilesBackedUp = 3, BytesBackedUp = 300,
+            ErrorList = new List<BackupReportErrorList>(),
+        });
+        Assert.Equal(Backup.BackupState.CompletedWithErrors, backups.GetCompletedBackupReport(backupId).CurrentState);
+
+        configs.DeleteBackupConfiguration(configId);
+        Assert.DoesNotContain(configs.GetBackupConfigurationsForMachineAgent(agent.ID), c => c.Config.ID == configId);
+    }
+}
