@@ -278,6 +278,33 @@ class Tds(TcpClient client)
                 var b = m[p..(p + len)]; p += len;
                 return t == 0x22 ? b : t == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
             }
+            case 0xF3: // table-valued: its rows reach MariaDB joined by commas, columns by ':'
+            {
+                for (int i = 0; i < 3; i++) p += 1 + m[p] * 2; // database, schema, type name
+                int cols = BitConverter.ToUInt16(m, p); p += 2;
+                var types = new List<byte[]>();
+                for (int c = 0; c < (cols == 0xFFFF ? 0 : cols); c++)
+                {
+                    p += 6; int start = p, k = m[p];
+                    p += k is 0x6A or 0x6C ? 4 : k is 0xE7 or 0xA7 or 0xEF or 0xAF ? 8 : k is 0xA5 or 0xAD ? 3
+                        : k is 0x26 or 0x68 or 0x6D or 0x6F or 0x6E or 0x2A or 0x29 or 0x2B ? 2 : 1;
+                    types.Add(m[start..p]); p += 1 + m[p] * 2; // column name
+                }
+                while (m[p] == 0x10 || m[p] == 0x11) { int n = BitConverter.ToUInt16(m, p + 1); p += 3 + n * (m[p] == 0x10 ? 3 : 2); }
+                p++; // end of metadata
+                var rows = new List<string>();
+                while (m[p++] == 0x01)
+                {
+                    var row = new List<string>();
+                    foreach (var ti in types)
+                    {
+                        var buf = ti.Concat(m[p..]).ToArray(); int q = 0;
+                        row.Add(Convert.ToString(ReadParam(buf, ref q), System.Globalization.CultureInfo.InvariantCulture)); p += q - ti.Length;
+                    }
+                    rows.Add(string.Join(":", row));
+                }
+                return string.Join(",", rows);
+            }
             default: throw new NotSupportedException($"parameter type 0x{t:X2}");
         }
     }

@@ -1,5 +1,6 @@
 // Backup configurations and backups through BackupConfigurationManager and BackupManager, signed
 // in as alice, for an agent registered here.
+using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.DataAccess.Security.Authorization;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.Managers;
@@ -7,9 +8,11 @@ using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Backups;
+using Dorrevio.Net.Managers.Cleanup;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.BackupsAndRestores;
+using Dorrevio.Net.Models.Cleanup;
 using Dorrevio.Net.Models.Security;
 using Xunit;
 
@@ -25,16 +28,20 @@ public class BackupTests
         AuthenticationManager.Authenticate(new CloudAuthCredentials("alice", "alice-pass"));
     }
 
-    [Fact]
-    public void ConfigurationIsCreatedScheduledAndItsBackupQueuedRunAndReported()
+    private static MachineAgent RegisterAgent()
     {
         var agent = MachineAgent.Create(Flavor.DorrevioCloudServer);
         agent.MachineName = "bk-" + Guid.NewGuid().ToString("N")[..6];
         agent.Architecture = "64-bit"; agent.OS = "Linux"; agent.OSVersion = "Debian 12"; agent.AgentVersion = "2.1.0";
         agent.PublicKey = new RSAPublicKey { ModulusHex = "C3A5F0D2", ExponentHex = 65537 };
         agent.Datacenter = "DFW"; agent.HostServerType = HostServerType.OpenStack; agent.HostServerId = "srv-" + agent.MachineName;
-        agent = new AgentManager((string)null).GetMachineAgent(AgentManager.Register(agent).ID);
+        return new AgentManager((string)null).GetMachineAgent(AgentManager.Register(agent).ID);
+    }
 
+    [Fact]
+    public void ConfigurationIsCreatedScheduledAndItsBackupQueuedRunAndReported()
+    {
+        var agent = RegisterAgent();
         var configs = new BackupConfigurationManager(authorization);
         int configId = configs.CreateBackupConfiguration(new BackupConfiguration { SourceMachine = agent, BackupConfigurationName = "Nightly", IsActive = true, NumVersionRetenDays = 30 });
         configs.SetBackupConfigurationFiles(configId, new[] { new BackupRestoreFile { FilePath = "/etc", FileItemType = FileItemType.Folder } }, null);
@@ -64,5 +71,40 @@ public class BackupTests
 
         configs.DeleteBackupConfiguration(configId);
         Assert.DoesNotContain(configs.GetBackupConfigurationsForMachineAgent(agent.ID), c => c.Config.ID == configId);
+    }
+
+    [Fact]
+    public void CleanupIsQueuedStartedReportedAndPurgesSnapshots()
+    {
+        var agent = RegisterAgent();
+        int configId = new BackupConfigurationManager(authorization).CreateBackupConfiguration(new BackupConfiguration { SourceMachine = agent, BackupConfigurationName = "Weekly", IsActive = true });
+        agent = new AgentManager((string)null).GetMachineAgent(agent.ID);
+        var backups = new BackupManager(authorization);
+        foreach (int snapshot in new[] { 7, 9 })
+            backups.CompleteBackup(new BackupReport
+            {
+                BackupId = backups.InsertBackup(configId, Backup.BackupState.InProgress), BackupConfigurationId = configId, SnapshotId = snapshot,
+                CurrentState = Backup.BackupState.COMPLETED, StartedTime = DateTime.UtcNow, EndedTime = DateTime.UtcNow, ErrorList = new List<BackupReportErrorList>(),
+            });
+        Assert.Equal(new[] { 7, 9 }, backups.GetMachineSnapshots(agent.ID));
+        var cleanups = new CleanupManager(new CleanupDataAccess(new AuthorizationDataAccess()), new MachineAgentDataAccess(), authorization);
+
+        int cleanupId = cleanups.CreateCleanup(agent.ID);
+        cleanups.QueueCleanup(cleanupId);
+        Assert.Contains(cleanups.GetQueuedCleanups(agent.ID), c => c.CleanupReportId == cleanupId);
+        cleanups.StartCleanup(cleanupId, "");
+        cleanups.CleanupInProgress(cleanupId);
+        Assert.Contains(cleanups.GetRunningCleanups(agent.ID), c => c.CleanupReportId == cleanupId);
+        cleanups.AddCleanupReport(new CleanupReport
+        {
+            CleanupReportId = cleanupId, SourceMachine = agent, CleanupState = CleanupReport.CleanupStates.Completed,
+            FileBytesBefore = 1000, FileBytesAfter = 400, StartedTime = DateTime.UtcNow.AddMinutes(-1), EndedTime = DateTime.UtcNow,
+            PurgedSnapshotIds = new[] { 7, 8 }, ErrorList = new List<CleanupReportErrorList>(),
+        });
+        var report = cleanups.GetCompletedCleanupReport(cleanupId);
+        Assert.Equal(CleanupReport.CleanupStates.Completed, report.CleanupState);
+        Assert.Equal(400, report.FileBytesAfter);
+        Assert.DoesNotContain(cleanups.GetRunningCleanups(agent.ID), c => c.CleanupReportId == cleanupId);
+        Assert.Equal(new[] { 9 }, backups.GetMachineSnapshots(agent.ID));
     }
 }

@@ -25,7 +25,13 @@ namespace Dorrevio.Net.Utility
         {
             var cmd = new SqlCommand(procName, mConnection, mTransaction) { CommandType = CommandType.StoredProcedure };
             for (int i = 0; i < (values?.Length ?? 0); i++)
-                cmd.Parameters.AddWithValue("@p" + (i + 1), values[i] ?? DBNull.Value);
+            {
+                // A list of SqlDataRecord goes as a table-valued parameter.
+                if (values[i] is System.Collections.Generic.IEnumerable<Microsoft.SqlServer.Server.SqlDataRecord> rows)
+                    cmd.Parameters.Add(new SqlParameter("@p" + (i + 1), SqlDbType.Structured) { Value = rows });
+                else
+                    cmd.Parameters.AddWithValue("@p" + (i + 1), values[i] ?? DBNull.Value);
+            }
             return cmd;
         }
 

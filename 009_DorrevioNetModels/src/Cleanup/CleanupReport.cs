@@ -50,9 +50,9 @@ namespace Dorrevio.Net.Models.Cleanup
             Stopped,
 
             CompletedWithErrors,
-            AbortedOnRequest,
-            FAILED,
-            Pending,
+            AbortedOnRequest = Stopped,
+            FAILED = Failed,
+            Pending = 8,
         }
     }
 
