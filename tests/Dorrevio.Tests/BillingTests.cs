@@ -20,7 +20,7 @@ public class BillingTests
     {
         new AuthenticationManager().Authenticate(new AppUserCredentials { Username = "qbilling", Password = "qbilling-pass" });
         int before = BillingManager.GetQueuedBillingEvents().Count;
-        foreach (var agent in AgentManager.GetMachineAgentsWithConfigurations())
+        foreach (var agent in AgentManager.GetMachineAgentsWithConfigurations().Take(2))
             BillingManager.RaiseLicenseBillingEvent(agent, BillingEventTriggers.DailyScan, new DateTime(2026, 11, 30));
         var raised = BillingManager.GetQueuedBillingEvents().Skip(before).ToList();
         Assert.Equal(2, raised.Count);

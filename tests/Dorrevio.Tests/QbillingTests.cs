@@ -1,6 +1,9 @@
 // The qbilling service as it is started: scan, dry run, error exits and the single-instance lock.
 using System.Text.RegularExpressions;
 using Dorrevio.Net.Billing;
+using Dorrevio.Net.Managers.Agent;
+using Dorrevio.Net.Managers.Authentication;
+using Dorrevio.Net.Models.Security.Authentication;
 using Xunit;
 
 namespace Dorrevio.Tests;
@@ -10,6 +13,13 @@ public class QbillingTests
     static QbillingTests() => Harness.Init();
 
     private static int Queued() => BillingManager.GetQueuedBillingEvents().Count;
+
+    /// <summary>Agents with a backup configuration (the seeded agents 1 and 2, and any that other tests configured).</summary>
+    private static int Configured()
+    {
+        new AuthenticationManager().Authenticate(new AppUserCredentials { Username = "qbilling", Password = "qbilling-pass" });
+        return AgentManager.GetMachineAgentsWithConfigurations().Count;
+    }
     private static int Summaries() => Regex.Matches(Harness.Mail(), "BillingTriggers Service Summary \\(DFW\\)").Count;
 
     [Fact]
@@ -18,9 +28,10 @@ public class QbillingTests
         int queued = Queued(), mails = Summaries();
         var (code, err) = Harness.Qbilling("-c", Harness.Config, "-n", "-v");
         Assert.Equal(0, code);
-        Assert.Contains("(1/2) (not) billing account 900001 for agent 1", err);
-        Assert.Contains("(2/2) (not) billing account 900001 for agent 2", err);
-        Assert.Contains("Totals: 2 events over 2 agents in 2 datacenters (DFW, LON)", err);
+        int n = Configured();
+        Assert.Contains($"(1/{n}) (not) billing account 900001 for agent 1", err);
+        Assert.Contains($"(2/{n}) (not) billing account 900001 for agent 2", err);
+        Assert.Contains($"Totals: {n} events over {n} agents in 2 datacenters (DFW, LON)", err);
         Assert.Equal(queued, Queued());
         Assert.Equal(mails, Summaries());
     }
@@ -32,7 +43,7 @@ public class QbillingTests
         var (code, err) = Harness.Qbilling("-c", Harness.Config, "-v", "-d", "2026-12-01");
         Assert.True(code == 0, err);
         var events = BillingManager.GetQueuedBillingEvents();
-        Assert.Equal(queued + 2, events.Count);
+        Assert.Equal(queued + Configured(), events.Count);
         Assert.Contains(events.Skip(queued), e => e.HostServerId == "srv-alice-lon-0002" && e.ServerDatacenter == "LON");
         Assert.Equal(mails + 1, Summaries());
         Assert.Contains("LON: 1 of 1 events successfully queued for billing.", Harness.Mail());
