@@ -14,6 +14,7 @@ using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.BackupsAndRestores;
 using Dorrevio.Net.Models.Cleanup;
 using Dorrevio.Net.Models.Security;
+using Dorrevio.Net.Utility;
 using Xunit;
 
 namespace Dorrevio.Tests;
@@ -106,5 +107,22 @@ public class BackupTests
         Assert.Equal(400, report.FileBytesAfter);
         Assert.DoesNotContain(cleanups.GetRunningCleanups(agent.ID), c => c.CleanupReportId == cleanupId);
         Assert.Equal(new[] { 9 }, backups.GetMachineSnapshots(agent.ID));
+    }
+
+    [Fact]
+    public void ScheduleWhosePreviousSlotPassedUnqueuedIsMissedAndAConfigurationNeedsAnAgent()
+    {
+        var backups = new BackupManager(authorization);
+        var schedule = new BackupConfigurationSchedule
+        {
+            Frequency = ScheduleFrequency.Daily, TimeOfDay = DateTime.UtcNow.AddHours(-1).ToString("HH:mm"),
+            MissedBackupAction = ScheduleMissedBackupAction.Back, InitialScheduledTime = DateTime.UtcNow.AddDays(-3), TimeZoneId = "UTC",
+        };
+        Assert.True(backups.IsScheduledBackupMissed(schedule, out var missed));
+        Assert.True(missed < DateTime.UtcNow.AddHours(-23));
+        schedule.LastQueuedTime = DateTime.UtcNow.AddMinutes(-30);
+        Assert.False(backups.IsScheduledBackupMissed(schedule, out _));
+
+        Assert.Throws<DorrevioException>(() => new BackupConfigurationManager(authorization).CreateBackupConfiguration(new BackupConfiguration { BackupConfigurationName = "Orphan" }));
     }
 }
