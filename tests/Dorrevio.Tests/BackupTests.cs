@@ -9,10 +9,14 @@ using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Managers.Cleanup;
+using Dorrevio.Net.Managers.Restores;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.BackupsAndRestores;
 using Dorrevio.Net.Models.Cleanup;
+using Dorrevio.Net.Models.Restores;
+using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
+using FileItemType = Dorrevio.Net.Models.BackupsAndRestores.FileItemType;
 using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.Utility;
 using Xunit;
@@ -69,6 +73,23 @@ public class BackupTests
             ErrorList = new List<BackupReportErrorList>(),
         });
         Assert.Equal(Backup.BackupState.CompletedWithErrors, backups.GetCompletedBackupReport(backupId).CurrentState);
+        Assert.Contains(backups.GetCompletedBackups(configId), b => b.BackupId == backupId);
+        Assert.Contains(backups.GetBackupsAvailableForRestore(), r => r.BackupConfigurationId == configId);
+
+        details.Config.BackupConfigurationName = "Nightly renamed";
+        configs.UpdateBackupConfiguration(details.Config);
+        Assert.Equal("Nightly renamed", configs.GetBackupConfiguration(configId).Config.BackupConfigurationName);
+
+        var restores = new Restore2Manager(new Restore2DataAccess());
+        var restore = restores.CreateRestore(restores.SetupRestore(new Restore { BackupId = backupId, BackupConfigurationId = configId, SourceDatacenter = "DFW", EncryptedPassword = "" }, agent.ID, agent.ID),
+            new[] { new BackupRestoreFile { FilePath = "/etc/hosts" }, new BackupRestoreFile { FilePath = "/etc/passwd" } }, null, "DFW");
+        Assert.Equal(2, restores.GetRestoreFilesForRestore(restore.ID, FileEnum.Include).Count);
+        new RestoreManager().CompleteRestore(new RestoreReport
+        {
+            RestoreId = restore.ID, CurrentState = RestoreState.COMPLETED, NumFilesRestored = 2, NumBytesRestored = 900,
+            StartedTime = DateTime.UtcNow, EndedTime = DateTime.UtcNow, ErrorList = new List<RestoreReportErrorList>(),
+        });
+        Assert.Equal(2, new RestoreManager().GetCompletedRestoreReport(restore.ID).NumFilesRestored);
 
         configs.DeleteBackupConfiguration(configId);
         Assert.DoesNotContain(configs.GetBackupConfigurationsForMachineAgent(agent.ID), c => c.Config.ID == configId);
