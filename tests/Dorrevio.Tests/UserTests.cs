@@ -1,0 +1,49 @@
+// Users and their rights: sign-in tickets, per-entity access granted and revoked, user records.
+using Dorrevio.Net.DataAccess.Security.Authorization;
+using Dorrevio.Net.DataAccess.Users;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
+using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2;
+using Dorrevio.Net.Managers.Authentication;
+using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Managers.Users;
+using Dorrevio.Net.Models.Security;
+using Xunit;
+
+namespace Dorrevio.Tests;
+
+public class UserTests
+{
+    static UserTests() => Harness.Init();
+
+    [Fact]
+    public void SignedInUserIsGrantedAndRevokedAccessToAnotherAccountsAgent()
+    {
+        var ticket = AuthenticationManager.Authenticate(new CloudAuthCredentials("bob", "bob-pass"));
+        Assert.Equal("900002", ticket.CloudAccountId);
+        Assert.Equal(10002, ticket.UserDomainID);
+
+        var rights = new AuthorizationManager(new AuthorizationDataAccess());
+        Assert.False(rights.HasEntityAccess(ENTITY.MachineAgent, 1, ENTITY_ACCESS_TYPE.READ_WRITE));
+        rights.GrantEntityAccess(ENTITY.MachineAgent, 1);
+        Assert.True(rights.HasEntityAccess(ENTITY.MachineAgent, 1, ENTITY_ACCESS_TYPE.READ_WRITE));
+        rights.RevokeEntityAccess(ENTITY.MachineAgent, 1);
+        Assert.False(rights.HasEntityAccess(ENTITY.MachineAgent, 1, ENTITY_ACCESS_TYPE.READ_WRITE));
+    }
+
+    [Fact]
+    public void DeleteEventDeactivatesAUserWhoseAccountIsOpen()
+    {
+        var users = new UserManager(new UserDataAccess());
+        Assert.Equal("bob", users.GetUser(10002).UserName);
+        try
+        {
+            users.UpdateUser("bob", "DELETE", PrivateCloudAuth_v2_0.GetAdminAuthToken(false));
+            Assert.False(users.GetUser(10002).IsActive);
+        }
+        finally
+        {
+            new UserDataAccess().UpdateActive(10002, true);
+        }
+        Assert.True(users.GetUser(10002).IsActive);
+    }
+}
