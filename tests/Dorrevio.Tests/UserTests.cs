@@ -5,7 +5,10 @@ using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2;
 using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Managers.CloudReporting;
+using Dorrevio.Net.Managers.Settings;
 using Dorrevio.Net.Managers.Users;
+using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Security;
 using Xunit;
 
@@ -45,5 +48,29 @@ public class UserTests
             new UserDataAccess().UpdateActive(10002, true);
         }
         Assert.True(users.GetUser(10002).IsActive);
+    }
+
+    [Fact]
+    public void DailySubscriberGetsTheCloudReportForTheAccountsAgents()
+    {
+        AuthenticationManager.Authenticate(new CloudAuthCredentials("bob", "bob-pass"));
+        var settings = new SettingsManager();
+        try
+        {
+            settings.SetEmailReportingPreference(new CloudReportingPreference { IsSubscribedDaily = true, EmailAddress = "bob-daily@example.test" });
+            Assert.True(settings.GetEmailReportingPreference().IsSubscribedDaily);
+            var reporting = new CloudReportingManager();
+            var subscribers = reporting.GetDailyEmailSubscribers();
+            Assert.Contains("bob-daily@example.test", subscribers["900002"]);
+
+            reporting.QueueUpEmails("900002", subscribers["900002"], CloudReportingManager.EmailType.Daily);
+            var mail = Harness.Mail();
+            Assert.Contains("Cloud Backup Daily Report", mail);
+            Assert.Contains("bob-app-dfw", mail);
+        }
+        finally
+        {
+            settings.SetEmailReportingPreference(new CloudReportingPreference { IsSubscribedWeekly = true, EmailAddress = "bob@example.test" });
+        }
     }
 }
