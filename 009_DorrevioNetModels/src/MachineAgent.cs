@@ -466,6 +466,10 @@ namespace Dorrevio.Net.Models
                     return new PrivateCloud();
                 case Flavor.Dedicated:
                     return new Dedicated();
+                case Flavor.Agent:
+                case Flavor.MSSQL:
+                case Flavor.Remote:
+                    return new RemoteMachineAgent(flavor);
                 default:
                     return null;
             }
@@ -734,6 +738,30 @@ namespace Dorrevio.Net.Models
         public override Flavor Flavor
         {
             get { return Flavor.Dedicated; }
+        }
+
+        public override string FriendlyName
+        {
+            get { return base.MachineName; }
+        }
+    }
+
+    /// <summary>
+    /// An agent known to a row only by its id and datacenter, such as the source of a restore or
+    /// activity in another data centre (flavors Agent, MSSQL and Remote).
+    /// </summary>
+    public class RemoteMachineAgent : MachineAgent
+    {
+        private readonly Flavor flavor;
+
+        public RemoteMachineAgent(Flavor flavor)
+        {
+            this.flavor = flavor;
+        }
+
+        public override Flavor Flavor
+        {
+            get { return flavor; }
         }
 
         public override string FriendlyName
