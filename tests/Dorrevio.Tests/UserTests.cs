@@ -73,4 +73,18 @@ public class UserTests
             settings.SetEmailReportingPreference(new CloudReportingPreference { IsSubscribedWeekly = true, EmailAddress = "bob@example.test" });
         }
     }
+
+    [Fact]
+    public void TicketsComeFromATokenAByNameReauthenticationAndAnImpersonation()
+    {
+        var first = AuthenticationManager.Authenticate(new CloudAuthCredentials("alice", "alice-pass"));
+        Assert.Equal("900001", AuthenticationManager.AuthenticateToken(first.AuthToken).CloudAccountId);
+        Assert.Null(AuthenticationManager.AuthenticateToken("no-such-token"));
+        Assert.Equal("alice", AuthenticationManager.ReAuthenticate("alice").Username);
+
+        var impersonated = new AuthenticationManager().AuthenticateAs("bob");
+        Assert.Equal("bob", impersonated.Username);
+        Assert.Equal("900002", impersonated.CloudAccountId);
+        Assert.Throws<BadUser>(() => new AuthenticationManager().AuthenticateAs("nobody"));
+    }
 }

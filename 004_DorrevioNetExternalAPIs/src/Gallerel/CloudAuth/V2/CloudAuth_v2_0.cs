@@ -198,6 +198,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth.V2
             string token = (string)answer["access"]["token"]["id"];
             var info = CloudAuth_v2_0.ToUserInfo(CloudAuth_v2_0.Call(InternalUrl, "/tokens/" + token, HttpVerbs.GET, null, adminToken), null);
             info.IsImpersonation = true;
+            info.ImpersonatorId = WebsiteSettingManager.Get(WEBSITE_SETTING.Cloud_Auth_Admin_UserName);
             return info;
         }
     }
