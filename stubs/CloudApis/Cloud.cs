@@ -27,17 +27,15 @@ public static class Cloud
     static object Access(HttpRequest r, CloudUser u, string tok, DateTime exp)
     {
         var b = Base(r);
-        object Eps(string tenant, string url) => Regions.Select(g => new { region = g, tenantId = tenant, publicURL = url, internalURL = url }).ToArray();
-        // Object storage answers under a per-region host name, as the callers read the region from
-        // the host (storage.dfw.dorrevio.test); stubs/start points these names at 127.0.0.1.
-        object FilesEps(string tenant) => Regions.Select(g => $"{r.Scheme}://storage.{g.ToLowerInvariant()}.dorrevio.test:{r.Host.Port}/cloudfiles/{tenant}")
-            .Zip(Regions, (url, g) => new { region = g, tenantId = tenant, publicURL = url, internalURL = url }).ToArray();
+        object Eps(string tenant, Func<string, string> url) => Regions.Select(g => new { region = g, tenantId = tenant, publicURL = url(g), internalURL = url(g) }).ToArray();
         var roles = u.Employee ? new[] { new { name = "Racker" } }
             : u.Admin ? new[] { new { name = "identity:default" }, new { name = "identity:admin" } } : new[] { new { name = "identity:default" } };
         var catalog = u.Acct == null ? Array.Empty<object>() : new object[] {
-            new { name = "cloudFiles", type = "object-store", endpoints = FilesEps(u.FilesTenant) },
-            new { name = "cloudServersOpenStack", type = "compute", endpoints = Eps(u.Acct, $"{b}/servers/v2/{u.Acct}") },
-            new { name = "cloudDatabases", type = "rax:database", endpoints = Eps(u.Acct, $"{b}/dbaas/v1.0/{u.Acct}") } };
+            // Object storage answers under a per-region host name, as the callers read the region
+            // from the host (storage.dfw.dorrevio.test); stubs/start points these names at 127.0.0.1.
+            new { name = "cloudFiles", type = "object-store", endpoints = Eps(u.FilesTenant, g => $"{r.Scheme}://storage.{g.ToLowerInvariant()}.dorrevio.test:{r.Host.Port}/cloudfiles/{u.FilesTenant}") },
+            new { name = "cloudServersOpenStack", type = "compute", endpoints = Eps(u.Acct, _ => $"{b}/servers/v2/{u.Acct}") },
+            new { name = "cloudDatabases", type = "rax:database", endpoints = Eps(u.Acct, _ => $"{b}/dbaas/v1.0/{u.Acct}") } };
         return new { access = new {
             token = new { id = tok, expires = exp.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"), tenant = new { id = u.Acct, name = u.Acct } },
             user = new { id = u.Id, name = u.Name, defaultRegion = u.Region, roles }, serviceCatalog = catalog } };

@@ -224,16 +224,20 @@ class Tds(TcpClient client)
         int dot = proc.LastIndexOf('.'); if (dot >= 0) proc = proc[(dot + 1)..];
         Console.WriteLine($"rpc: {proc}({string.Join(", ", vals.Select(v => v is DBNull ? "null" : v is byte[] b ? $"<{b.Length} bytes>" : v?.ToString()))})");
         // SQL Server fills parameters that the caller leaves out from their defaults; MariaDB
-        // procedures have none, so those are sent as NULL.
-        try
-        {
-            using var q = new MySqlCommand("SELECT COUNT(*) FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = DATABASE() AND SPECIFIC_NAME = @n AND ROUTINE_TYPE = 'PROCEDURE' AND PARAMETER_MODE IS NOT NULL", db, tx);
-            q.Parameters.AddWithValue("@n", proc);
-            for (long want = Convert.ToInt64(q.ExecuteScalar()); vals.Count < want;) vals.Add(DBNull.Value);
-        }
+        // procedures have none, so those are sent as NULL. Counts are looked up once per procedure.
+        try { for (long want = ParamCounts.GetOrAdd(db.Database + "." + proc, _ => ParamCount(proc)); vals.Count < want;) vals.Add(DBNull.Value); }
         catch (Exception) { }
         var sql = $"CALL `{proc.Replace("`", "")}`({string.Join(",", vals.Select(_ => "?"))})";
         Exec(sql, vals, o, 0xFE);
+    }
+
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> ParamCounts = new();
+
+    long ParamCount(string proc)
+    {
+        using var q = new MySqlCommand("SELECT COUNT(*) FROM information_schema.PARAMETERS WHERE SPECIFIC_SCHEMA = DATABASE() AND SPECIFIC_NAME = @n AND ROUTINE_TYPE = 'PROCEDURE' AND PARAMETER_MODE IS NOT NULL", db, tx);
+        q.Parameters.AddWithValue("@n", proc);
+        return Convert.ToInt64(q.ExecuteScalar());
     }
 
     static object ReadParam(byte[] m, ref int p)
