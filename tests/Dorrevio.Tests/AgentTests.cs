@@ -12,7 +12,6 @@ using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Configuration;
 using Dorrevio.Net.Models.RSE;
-using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.Utility;
 using Xunit;
 
@@ -29,27 +28,11 @@ public class AgentTests
         agents = new AgentManager(new MachineAgentDataAccess(), new AuthorizationManager(new AuthorizationDataAccess()));
     }
 
-    private static MachineAgent Register(string name)
-    {
-        var agent = MachineAgent.Create(Flavor.DorrevioCloudServer);
-        agent.MachineName = name;
-        agent.Architecture = "64-bit";
-        agent.OS = "Linux";
-        agent.OSVersion = "Debian 12";
-        agent.AgentVersion = "2.1.0";
-        agent.PublicKey = new RSAPublicKey { ModulusHex = "C3A5F0D2", ExponentHex = 65537 };
-        agent.Datacenter = "DFW";
-        agent.HostServerType = HostServerType.OpenStack;
-        agent.HostServerId = "srv-" + name;
-        return AgentManager.Register(agent);
-    }
-
     [Fact]
     public void RegisteredAgentIsReadUpdatedCommandedConfiguredAndDeleted()
     {
-        string tag = Guid.NewGuid().ToString("N")[..6];
-        var one = Register("ag-one-" + tag);
-        var two = Register("ag-two-" + tag);
+        var one = AgentManager.Register(Harness.NewAgent("ag-one"));
+        var two = AgentManager.Register(Harness.NewAgent("ag-two"));
         Assert.Equal(one.MachineName, agents.GetMachineAgent(one.ID).MachineName);
         Assert.Equal(two.ID, agents.GetMachineAgentByServerId(two.HostServerId).ID);
 

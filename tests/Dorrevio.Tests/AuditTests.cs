@@ -85,12 +85,7 @@ public class AuditTests
     [Fact]
     public void InactiveAgentMarkedDeletedIsListedForDataDeletion()
     {
-        var agent = MachineAgent.Create(Flavor.DorrevioCloudServer);
-        agent.MachineName = "er-" + Guid.NewGuid().ToString("N")[..6];
-        agent.Architecture = "64-bit"; agent.OS = "Linux"; agent.OSVersion = "Debian 12"; agent.AgentVersion = "2.1.0";
-        agent.PublicKey = new Dorrevio.Net.Models.Security.RSAPublicKey { ModulusHex = "C3A5F0D2", ExponentHex = 65537 };
-        agent.Datacenter = "DFW"; agent.HostServerType = HostServerType.OpenStack; agent.HostServerId = "srv-" + agent.MachineName;
-        int id = AgentManager.Register(agent).ID;
+        int id = AgentManager.Register(Harness.NewAgent("er")).ID;
         new AgentManager(new MachineAgentDataAccess(), authorization).UpdateActive(id, false);
 
         new AuthenticationManager().Authenticate(new AppUserCredentials { Username = "qbilling", Password = "qbilling-pass" });

@@ -17,7 +17,6 @@ using Dorrevio.Net.Models.Cleanup;
 using Dorrevio.Net.Models.Restores;
 using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
 using FileItemType = Dorrevio.Net.Models.BackupsAndRestores.FileItemType;
-using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.Utility;
 using Xunit;
 
@@ -33,15 +32,8 @@ public class BackupTests
         AuthenticationManager.Authenticate(new CloudAuthCredentials("alice", "alice-pass"));
     }
 
-    private static MachineAgent RegisterAgent()
-    {
-        var agent = MachineAgent.Create(Flavor.DorrevioCloudServer);
-        agent.MachineName = "bk-" + Guid.NewGuid().ToString("N")[..6];
-        agent.Architecture = "64-bit"; agent.OS = "Linux"; agent.OSVersion = "Debian 12"; agent.AgentVersion = "2.1.0";
-        agent.PublicKey = new RSAPublicKey { ModulusHex = "C3A5F0D2", ExponentHex = 65537 };
-        agent.Datacenter = "DFW"; agent.HostServerType = HostServerType.OpenStack; agent.HostServerId = "srv-" + agent.MachineName;
-        return new AgentManager((string)null).GetMachineAgent(AgentManager.Register(agent).ID);
-    }
+    private static MachineAgent RegisterAgent() =>
+        new AgentManager((string)null).GetMachineAgent(AgentManager.Register(Harness.NewAgent("bk")).ID);
 
     [Fact]
     public void ConfigurationIsCreatedScheduledAndItsBackupQueuedRunAndReported()

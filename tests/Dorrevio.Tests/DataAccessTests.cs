@@ -5,7 +5,6 @@ using Dorrevio.Net.DataAccess.BackupConfigurations;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
 using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Models;
-using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.Utility;
 using Xunit;
 
@@ -19,27 +18,20 @@ public class DataAccessTests
         AuthenticationManager.Authenticate(new CloudAuthCredentials("alice", "alice-pass"));
     }
 
-    private static MachineAgent NewAgent(string name)
+    /// <summary>An agent with its hashed key and vault as the data access stores them.</summary>
+    private static MachineAgent NewAgent(string prefix)
     {
-        var agent = MachineAgent.Create(Flavor.DorrevioCloudServer);
-        agent.MachineName = name;
+        var agent = Harness.NewAgent(prefix);
         agent.HashedAgentKey = Guid.NewGuid().ToString("N");
         agent.VaultGuid = Guid.NewGuid().ToString();
-        agent.Architecture = "64-bit";
-        agent.OS = "Linux";
-        agent.OSVersion = "Debian 12";
-        agent.PublicKey = new RSAPublicKey { ModulusHex = "C3A5F0D2", ExponentHex = 65537 };
-        agent.Datacenter = "DFW";
-        agent.HostServerType = HostServerType.OpenStack;
-        agent.HostServerId = "srv-" + name;
         return agent;
     }
 
     [Fact]
     public void AgentsAreRegisteredReadUpdatedAndDeleted()
     {
-        var first = MachineAgentDataAccess.RegisterAgent(NewAgent("da-one-" + Guid.NewGuid().ToString("N")[..6]));
-        var second = MachineAgentDataAccess.RegisterAgent(NewAgent("da-two-" + Guid.NewGuid().ToString("N")[..6]));
+        var first = MachineAgentDataAccess.RegisterAgent(NewAgent("da-one"));
+        var second = MachineAgentDataAccess.RegisterAgent(NewAgent("da-two"));
         Assert.NotEqual(first.ID, second.ID);
 
         var read = MachineAgentDataAccess.GetMachineAgentByMachineId(first.ID);

@@ -2,6 +2,8 @@
 // and running the built qbilling. The tests expect `bash stubs/start` to have run.
 using System.Diagnostics;
 using System.Net.Http;
+using Dorrevio.Net.Models;
+using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.Utility;
 using Xunit;
 
@@ -41,4 +43,20 @@ public static class Harness
     }
 
     public static string Mail() => Http.GetStringAsync("mailgun/messages").Result;
+
+    /// <summary>An unregistered Linux cloud-server agent in DFW, named prefix plus a unique suffix.</summary>
+    public static MachineAgent NewAgent(string prefix)
+    {
+        var agent = MachineAgent.Create(Flavor.DorrevioCloudServer);
+        agent.MachineName = prefix + "-" + Guid.NewGuid().ToString("N")[..6];
+        agent.Architecture = "64-bit";
+        agent.OS = "Linux";
+        agent.OSVersion = "Debian 12";
+        agent.AgentVersion = "2.1.0";
+        agent.PublicKey = new RSAPublicKey { ModulusHex = "C3A5F0D2", ExponentHex = 65537 };
+        agent.Datacenter = "DFW";
+        agent.HostServerType = HostServerType.OpenStack;
+        agent.HostServerId = "srv-" + agent.MachineName;
+        return agent;
+    }
 }
