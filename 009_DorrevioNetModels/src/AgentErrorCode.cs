@@ -23,7 +23,7 @@ namespace Dorrevio.Net.Models
 
         NetworkError = 502,
         NONE,
-        None,
-        USER_REQUEST,
+        None = NONE,
+        USER_REQUEST = 505,
     }
 }

@@ -13,6 +13,6 @@ namespace Dorrevio.Net.Models
 
         Disabled = 3,
         IN_BACKUP_OR_RESTORE,
-        ONLINE,
+        ONLINE = Online,
     }
 }

@@ -21,8 +21,8 @@ namespace Dorrevio.Net.Models
 
         Dedicated,
         Agent,
-        Fgc,
-        Gallerel,
+        Fgc = DorrevioCloudServer,
+        Gallerel = 10,
         LinuxSemiManaged,
         MSSQL,
         Remote,

@@ -10,8 +10,8 @@ namespace Dorrevio.Net.Models
         Legacy,
 
         OpenStack,
-        LegacyCloudServer,
-        None,
-        OpenStackServers,
+        LegacyCloudServer = Legacy,
+        None = Unknown,
+        OpenStackServers = OpenStack,
     }
 }

@@ -59,4 +59,22 @@ public class AgentTests
         Assert.DoesNotContain(two.ID, MachineAgentDataAccess.GetMachineAgentsForProject("900001").Select(a => a.ID));
         Assert.Throws<DorrevioException>(() => agents.GetMachineAgent(999999));
     }
+
+    [Fact]
+    public void CloudServerAgentsSyncNameAndStatusFromTheComputeService()
+    {
+        Assert.Equal((int)Flavor.DorrevioCloudServer, agents.GetAgentFlavor(""));
+        foreach (var server in new[] { "srv-900001-a", "srv-900001-b" })
+        {
+            var agent = Harness.NewAgent("sync");
+            agent.HostServerId = server;
+            agent = agents.GetMachineAgent(AgentManager.Register(agent).ID);
+            agents.SyncCloudServer(agent);
+            Assert.Equal(server.Replace("srv", "server"), agent.MachineName);
+            Assert.Equal("ACTIVE", agent.HostServerStatus);
+        }
+        var unknown = agents.GetMachineAgent(AgentManager.Register(Harness.NewAgent("sync")).ID);
+        agents.SyncCloudServer(unknown);
+        Assert.Equal("DELETED", unknown.HostServerStatus);
+    }
 }

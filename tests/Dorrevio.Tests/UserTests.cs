@@ -64,9 +64,9 @@ public class UserTests
             Assert.Contains("bob-daily@example.test", subscribers["900002"]);
 
             reporting.QueueUpEmails("900002", subscribers["900002"], CloudReportingManager.EmailType.Daily);
-            var mail = Harness.Mail();
-            Assert.Contains("Cloud Backup Daily Report", mail);
-            Assert.Contains("bob-app-dfw", mail);
+            var mail = System.Text.Json.Nodes.JsonNode.Parse(Harness.Mail()).AsArray().Last();
+            Assert.Contains("Cloud Backup Daily Report", (string)mail["subject"]);
+            Assert.Contains("bob-app-dfw", (string)mail["html"]);
         }
         finally
         {

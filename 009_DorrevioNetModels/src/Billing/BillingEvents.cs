@@ -17,6 +17,6 @@ namespace Dorrevio.Net.Models.Billing
     StartRestore,
     StartCleanup,
     DailyScan,
-    RestoreStarted,
+    RestoreStarted = StartRestore,
   }
 }

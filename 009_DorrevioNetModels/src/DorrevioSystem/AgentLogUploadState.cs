@@ -10,6 +10,6 @@ namespace Dorrevio.Net.Models.DorrevioSystem
         Started,
 
         Finished,
-        RequestMade,
+        RequestMade = Requested,
     }
 }

@@ -8,6 +8,6 @@ namespace Dorrevio.Net.Models.Notification
     PlainText = 1,
     HTML,
     RBA,
-    Html,
+    Html = HTML,
   }
 }

@@ -12,7 +12,7 @@ namespace Dorrevio.Net.Models.Notification
     PushApple,
     PushAndroid,
     RBA,
-    DEDICATED_EMAIL,
-    EMAIL,
+    DEDICATED_EMAIL = Email,
+    EMAIL = Email,
   }
 }

@@ -8,7 +8,7 @@ namespace Dorrevio.Net.Models.Notification
     Queued = 1,
     Sent,
     Error,
-    Pending,
-    READY,
+    Pending = Queued,
+    READY = Queued,
   }
 }

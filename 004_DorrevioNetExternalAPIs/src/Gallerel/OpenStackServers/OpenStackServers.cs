@@ -53,7 +53,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers
                 // server ID; every other failure gets the generic message.
                 if (request.HttpStatusCode == HttpStatusCode.NotFound)
                 {
-                    throw new DorrevioException($"Server {serverId} not found ({ex.Message})", ex);
+                    throw new DorrevioException($"Server {serverId} not found ({ex.Message})", ex) { ErrorCode = ERROR_CODE.ServerIdNotFound };
                 }
                 throw new DorrevioException("Error getting server details: " + ex.Message, ex);
             }
