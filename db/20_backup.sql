@@ -481,6 +481,7 @@ DROP PROCEDURE IF EXISTS spDeleteBackup //
 CREATE PROCEDURE spDeleteBackup(IN p_cfg INT, IN p_lub VARCHAR(255))
 BEGIN
     UPDATE Backup SET is_deleted = 1, is_active = 0, LUB = p_lub, LUD = UTC_TIMESTAMP(3) WHERE backup_configuration_id = p_cfg;
+    UPDATE BackupConfiguration SET is_active = 0, LUB = p_lub, LUD = UTC_TIMESTAMP(3) WHERE backup_configuration_id = p_cfg;
 END //
 DROP PROCEDURE IF EXISTS spGetBackupConfigurationIdForBackup //
 CREATE PROCEDURE spGetBackupConfigurationIdForBackup(IN p_id INT)

@@ -62,9 +62,9 @@ namespace Dorrevio.Net.DataAccess
                 List<ActivityItem> activities = new List<ActivityItem>();
 
                 AuthorizationDataAccess authorizationDataAccess = new AuthorizationDataAccess();
-                // The machine agent id is passed as the key of a BackupConfiguration check
-                // requiring WRITE access; a refusal skips the query entirely.
-                bool isAuthorized = authorizationDataAccess.HasEntityAccess(Models.Security.ENTITY.BackupConfiguration, machineAgentID, ENTITY_ACCESS_TYPE.WRITE);
+                // The caller needs WRITE access to the machine agent; a refusal skips the query
+                // entirely.
+                bool isAuthorized = authorizationDataAccess.HasEntityAccess(Models.Security.ENTITY.MachineAgent, machineAgentID, ENTITY_ACCESS_TYPE.WRITE);
 
                 if (isAuthorized)
                 {

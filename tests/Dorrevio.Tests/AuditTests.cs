@@ -2,6 +2,8 @@
 using System.Net.Http;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
+using Dorrevio.Net.DataAccess.BackupConfigurations;
+using Dorrevio.Net.Managers;
 using Dorrevio.Net.DataAccess.ContainerAudit;
 using Dorrevio.Net.DataAccess.Kronos;
 using Dorrevio.Net.DataAccess.Security.Authorization;
@@ -49,6 +51,12 @@ public class AuditTests
         var feed = new ActivityManager().GetSystemActivity(2);
         Assert.Contains(feed, a => a.Type == ActivityType.Backup && a.ID == backupId);
         Assert.Contains(feed, a => a.Type == ActivityType.Restore && a.ID == restore.ID && a.BackupId == backupId);
+
+        var agent = new AgentManager((string)null).GetMachineAgent(AgentManager.Register(Harness.NewAgent("act")).ID);
+        int configId = new BackupConfigurationManager(authorization).CreateBackupConfiguration(new BackupConfiguration { SourceMachine = agent, BackupConfigurationName = "Activity", IsActive = true });
+        int newBackupId = backups.InsertBackup(configId, Backup.BackupState.Completed);
+        Assert.Contains(new ActivityManager().GetSystemActivity(agent.ID), a => a.Type == ActivityType.Backup && a.ID == newBackupId);
+        Assert.Throws<DorrevioException>(() => new ActivityManager().GetSystemActivity(3));
     }
 
     [Fact]
@@ -83,9 +91,15 @@ public class AuditTests
     }
 
     [Fact]
-    public void InactiveAgentMarkedDeletedIsListedForDataDeletion()
+    public void InactiveAgentMarkedDeletedIsListedForDataDeletionAndItsScheduleStops()
     {
         int id = AgentManager.Register(Harness.NewAgent("er")).ID;
+        var configs = new BackupConfigurationManager(authorization);
+        int configId = configs.CreateBackupConfiguration(new BackupConfiguration
+            { SourceMachine = new AgentManager((string)null).GetMachineAgent(id), BackupConfigurationName = "Eraser", IsActive = true });
+        configs.CreateBackupConfigurationSchedule(new BackupConfigurationSchedule
+            { BackupConfigurationId = configId, Frequency = ScheduleFrequency.Daily, TimeOfDay = "02:00", TimeZoneId = "UTC", MissedBackupAction = ScheduleMissedBackupAction.ASAP });
+        Assert.Contains(new BackupConfigurationDataAccess().GetAllScheduledBackups(), s => s.BackupConfigurationId == configId);
         new AgentManager(new MachineAgentDataAccess(), authorization).UpdateActive(id, false);
 
         new AuthenticationManager().Authenticate(new AppUserCredentials { Username = "qbilling", Password = "qbilling-pass" });
@@ -95,5 +109,8 @@ public class AuditTests
         inactive.IsDeleted = true;
         eraser.UpdateAgentAsDeleted(inactive, "DataEraser test");
         Assert.Contains(eraser.GetMachineAgentsMarkedForDataDeletion(), a => a.ID == id);
+        var scheduled = new BackupConfigurationDataAccess().GetAllScheduledBackups();
+        Assert.DoesNotContain(scheduled, s => s.BackupConfigurationId == configId);
+        Assert.Contains(scheduled, s => s.BackupConfigurationId == 1);
     }
 }

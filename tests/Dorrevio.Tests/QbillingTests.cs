@@ -29,8 +29,8 @@ public class QbillingTests
         var (code, err) = Harness.Qbilling("-c", Harness.Config, "-n", "-v");
         Assert.Equal(0, code);
         int n = Configured();
-        Assert.Contains($"(1/{n}) (not) billing account 900001 for agent 1", err);
-        Assert.Contains($"(2/{n}) (not) billing account 900001 for agent 2", err);
+        Assert.Matches($@"\(\d+/{n}\) \(not\) billing account 900001 for agent 1 ", err);
+        Assert.Matches($@"\(\d+/{n}\) \(not\) billing account 900001 for agent 2 ", err);
         Assert.Contains($"Totals: {n} events over {n} agents in 2 datacenters (DFW, LON)", err);
         Assert.Equal(queued, Queued());
         Assert.Equal(mails, Summaries());
