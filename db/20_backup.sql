@@ -618,14 +618,18 @@ BEGIN
 END //
 DROP PROCEDURE IF EXISTS spUpdateRestore //
 CREATE PROCEDURE spUpdateRestore(IN p_id INT, IN p_backup INT, IN p_cfg INT, IN p_src INT, IN p_dst INT, IN p_state INT,
-    IN p_user INT, IN p_path VARCHAR(2000), IN p_overwrite TINYINT(1), IN p_password TEXT, IN p_lub VARCHAR(255))
+    IN p_user INT, IN p_path VARCHAR(2000), IN p_overwrite TINYINT(1), IN p_password TEXT, IN p_lub VARCHAR(255),
+    IN p_src_dc VARCHAR(10), IN p_cfg_name VARCHAR(255), IN p_src_name VARCHAR(255))
 BEGIN
+    -- The last three are optional: an 11-value caller keeps the stored source datacenter and names.
     IF NOT EXISTS (SELECT 1 FROM Restore WHERE restore_id = p_id) THEN
         SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'spUpdateRestore: unknown restore_id';
     END IF;
     UPDATE Restore SET backup_id = p_backup, backup_configuration_id = p_cfg, machine_agent_id = COALESCE(p_src, machine_agent_id),
         dest_machine_agent_id = p_dst, restore_state_id = p_state, domain_username_id = p_user, destination_path = p_path,
-        overwrite_files = COALESCE(p_overwrite, 0), encrypted_password = p_password, LUB = p_lub, LUD = UTC_TIMESTAMP(3)
+        overwrite_files = COALESCE(p_overwrite, 0), encrypted_password = p_password, LUB = p_lub, LUD = UTC_TIMESTAMP(3),
+        source_datacenter = COALESCE(p_src_dc, source_datacenter), backup_configuration_name = COALESCE(p_cfg_name, backup_configuration_name),
+        source_machine_name = COALESCE(p_src_name, source_machine_name)
     WHERE restore_id = p_id;
 END //
 DROP PROCEDURE IF EXISTS spUpdateRestoreState //

@@ -1,5 +1,5 @@
 // Example of a library caller: loads the example config, signs in as the seeded customer alice,
-// registers an agent, creates a backup configuration for it and queues a backup.
+// registers an agent, creates a scheduled backup configuration for it and queues a backup.
 // Run after `bash stubs/start`: dotnet run --project examples/LibraryExample [config.yaml]
 using Dorrevio.Net.DataAccess.Security.Authorization;
 using Dorrevio.Net.ExternalAPIs.Gallerel.CloudAuth;
@@ -42,7 +42,12 @@ int configId = configs.CreateBackupConfiguration(new BackupConfiguration
     SourceMachine = agent, BackupConfigurationName = "Example backup", IsActive = true, NumVersionRetenDays = 30,
 });
 configs.SetBackupConfigurationFiles(configId, new[] { new BackupRestoreFile { FilePath = "/etc", FileItemType = FileItemType.Folder } }, null);
-Console.WriteLine($"Created backup configuration {configId} backing up /etc");
+configs.CreateBackupConfigurationSchedule(new BackupConfigurationSchedule
+{
+    BackupConfigurationId = configId, Frequency = ScheduleFrequency.Daily, TimeOfDay = "02:00",
+    MissedBackupAction = ScheduleMissedBackupAction.ASAP, InitialScheduledTime = DateTime.UtcNow.Date, TimeZoneId = "UTC",
+});
+Console.WriteLine($"Created backup configuration {configId} backing up /etc daily at 02:00 UTC");
 
 var backups = new BackupManager(authorization);
 int backupId = backups.InsertBackup(configId, Backup.BackupState.Queued);

@@ -3,7 +3,6 @@ using System.Net.Http;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.DataAccess.BackupConfigurations;
-using Dorrevio.Net.Managers;
 using Dorrevio.Net.DataAccess.ContainerAudit;
 using Dorrevio.Net.DataAccess.Kronos;
 using Dorrevio.Net.DataAccess.Security.Authorization;
@@ -53,7 +52,7 @@ public class AuditTests
         Assert.Contains(feed, a => a.Type == ActivityType.Restore && a.ID == restore.ID && a.BackupId == backupId);
 
         var agent = new AgentManager((string)null).GetMachineAgent(AgentManager.Register(Harness.NewAgent("act")).ID);
-        int configId = new BackupConfigurationManager(authorization).CreateBackupConfiguration(new BackupConfiguration { SourceMachine = agent, BackupConfigurationName = "Activity", IsActive = true });
+        int configId = Harness.NewConfiguration(agent, "Activity");
         int newBackupId = backups.InsertBackup(configId, Backup.BackupState.Completed);
         Assert.Contains(new ActivityManager().GetSystemActivity(agent.ID), a => a.Type == ActivityType.Backup && a.ID == newBackupId);
         Assert.Throws<DorrevioException>(() => new ActivityManager().GetSystemActivity(3));
@@ -94,11 +93,7 @@ public class AuditTests
     public void InactiveAgentMarkedDeletedIsListedForDataDeletionAndItsScheduleStops()
     {
         int id = AgentManager.Register(Harness.NewAgent("er")).ID;
-        var configs = new BackupConfigurationManager(authorization);
-        int configId = configs.CreateBackupConfiguration(new BackupConfiguration
-            { SourceMachine = new AgentManager((string)null).GetMachineAgent(id), BackupConfigurationName = "Eraser", IsActive = true });
-        configs.CreateBackupConfigurationSchedule(new BackupConfigurationSchedule
-            { BackupConfigurationId = configId, Frequency = ScheduleFrequency.Daily, TimeOfDay = "02:00", TimeZoneId = "UTC", MissedBackupAction = ScheduleMissedBackupAction.ASAP });
+        int configId = Harness.NewConfiguration(new AgentManager((string)null).GetMachineAgent(id), "Eraser");
         Assert.Contains(new BackupConfigurationDataAccess().GetAllScheduledBackups(), s => s.BackupConfigurationId == configId);
         new AgentManager(new MachineAgentDataAccess(), authorization).UpdateActive(id, false);
 

@@ -91,7 +91,7 @@ public class BackupTests
     public void CleanupIsQueuedStartedReportedAndPurgesSnapshots()
     {
         var agent = RegisterAgent();
-        int configId = new BackupConfigurationManager(authorization).CreateBackupConfiguration(new BackupConfiguration { SourceMachine = agent, BackupConfigurationName = "Weekly", IsActive = true });
+        int configId = Harness.NewConfiguration(agent, "Weekly");
         agent = new AgentManager((string)null).GetMachineAgent(agent.ID);
         var backups = new BackupManager(authorization);
         foreach (int snapshot in new[] { 7, 9 })

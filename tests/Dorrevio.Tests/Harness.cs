@@ -2,6 +2,9 @@
 // and running the built qbilling. The tests expect `bash stubs/start` to have run.
 using System.Diagnostics;
 using System.Net.Http;
+using Dorrevio.Net.DataAccess.Security.Authorization;
+using Dorrevio.Net.Managers;
+using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Security;
 using Dorrevio.Net.Utility;
@@ -58,5 +61,18 @@ public static class Harness
         agent.HostServerType = HostServerType.OpenStack;
         agent.HostServerId = "srv-" + agent.MachineName;
         return agent;
+    }
+
+    /// <summary>A backup configuration of the agent with its daily schedule, as a caller creates one.</summary>
+    public static int NewConfiguration(MachineAgent agent, string name)
+    {
+        var configs = new BackupConfigurationManager(new AuthorizationManager(new AuthorizationDataAccess()));
+        int id = configs.CreateBackupConfiguration(new BackupConfiguration { SourceMachine = agent, BackupConfigurationName = name, IsActive = true });
+        configs.CreateBackupConfigurationSchedule(new BackupConfigurationSchedule
+        {
+            BackupConfigurationId = id, Frequency = ScheduleFrequency.Daily, TimeOfDay = "01:30",
+            MissedBackupAction = ScheduleMissedBackupAction.ASAP, InitialScheduledTime = DateTime.UtcNow.Date, TimeZoneId = "UTC",
+        });
+        return id;
     }
 }

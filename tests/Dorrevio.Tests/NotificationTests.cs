@@ -6,10 +6,13 @@ using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.DataAccess;
+using Dorrevio.Net.Managers.Notifications;
 using Dorrevio.Net.Managers.Restores;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.BackupsAndRestores;
+using Dorrevio.Net.Models.Notification;
+using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
 using Dorrevio.Net.Models.Restores;
 using Xunit;
 
@@ -66,5 +69,40 @@ public class NotificationTests
         var mail = Harness.Mail();
         Assert.Contains("Restore to alice-web-dfw: Completed", mail);
         Assert.Contains("3145728", mail);
+    }
+
+    [Fact]
+    public void RestoreOfTwoFilesStartsThroughBothManagersAndItsReportMailsEachRecipientOnce()
+    {
+        int backupId = new BackupManager(new AuthorizationManager(new AuthorizationDataAccess())).InsertBackup(1, Backup.BackupState.Completed);
+        var restores = new Restore2Manager(new Restore2DataAccess());
+        int NewRestore()
+        {
+            // A restore still being created, as Restore2Manager.CreateRestore stores it before it starts it.
+            int id = new Restore2DataAccess().CreateRestore(restores.SetupRestore(new Restore
+                { BackupId = backupId, BackupConfigurationId = 1, SourceDatacenter = "DFW", DestinationPath = "/srv/restored", EncryptedPassword = "" }, 1, 1), null, null);
+            foreach (var path in new[] { "/var/www/index.html", "/var/www/app.js" })
+                restores.CreateRestoreFile(new BackupRestoreFile { FilePath = path, Filter = FileEnum.Include, JobId = id });
+            return id;
+        }
+        int first = NewRestore(), second = NewRestore();
+        new RestoreManager().StartRestore(first, "enc-first");
+        restores.StartRestore(second, "enc-second", "DFW");
+        foreach (var (id, password) in new[] { (first, "enc-first"), (second, "enc-second") })
+        {
+            Assert.Equal(password, restores.GetRestore(id).EncryptedPassword);
+            Assert.Equal(RestoreState.StartRequested, restores.GetRestore(id).RestoreState);
+            Assert.Equal(2, restores.GetRestoreFilesForRestore(id, FileEnum.Include).Count);
+        }
+
+        var recipients = new List<string> { $"one-{second}@example.test", $"two-{second}@example.test" };
+        NotificationManager.NotifyRestoreReport(recipients, new RestoreReport
+        {
+            RestoreId = second, CurrentState = RestoreState.COMPLETED, StartedTime = DateTime.UtcNow, EndedTime = DateTime.UtcNow,
+            ErrorList = new List<RestoreReportErrorList>(),
+        }, NotificationChannel.Email);
+        var mails = System.Text.Json.Nodes.JsonNode.Parse(Harness.Mail()).AsArray();
+        foreach (var recipient in recipients)
+            Assert.Single(mails, m => ((string)m["to"]).Contains(recipient));
     }
 }

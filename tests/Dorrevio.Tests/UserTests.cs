@@ -66,6 +66,7 @@ public class UserTests
             reporting.QueueUpEmails("900002", subscribers["900002"], CloudReportingManager.EmailType.Daily);
             var mail = System.Text.Json.Nodes.JsonNode.Parse(Harness.Mail()).AsArray().Last();
             Assert.Contains("Cloud Backup Daily Report", (string)mail["subject"]);
+            Assert.Contains("<h2>Backup report</h2>", (string)mail["html"]);
             Assert.Contains("bob-app-dfw", (string)mail["html"]);
         }
         finally
@@ -85,6 +86,8 @@ public class UserTests
         var impersonated = new AuthenticationManager().AuthenticateAs("bob");
         Assert.Equal("bob", impersonated.Username);
         Assert.Equal("900002", impersonated.CloudAccountId);
+        Assert.Equal(10002, impersonated.UserDomainID);
+        Assert.True(new AuthorizationManager(new AuthorizationDataAccess()).HasFeatureAccess(FEATURE.StartBackup));
         Assert.Throws<BadUser>(() => new AuthenticationManager().AuthenticateAs("nobody"));
     }
 }

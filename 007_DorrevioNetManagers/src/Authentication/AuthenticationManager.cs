@@ -313,6 +313,8 @@ namespace Dorrevio.Net.Managers.Authentication
             AuthenticatedUserInfo ui;
             try { ui = PrivateCloudAuth_v2_0.ImpersonateUser(user, PrivateCloudAuth_v2_0.GetAdminAuthToken()); }
             catch (Exception e) { throw new BadUser($"user {user} cannot be impersonated ({e.Message})"); }
+            // The impersonation answer carries no database id; it comes from the user's record.
+            ui.ID = new Dorrevio.Net.DataAccess.Users.UserDataAccess().GetUserByUserName(user)?.ID ?? throw new BadUser($"user {user} is not a Cloud Backup user");
             return LoginTicketManager.CreateLoginTicket(ui) ?? throw new BadUser($"user {user} has no login ticket");
         }
 

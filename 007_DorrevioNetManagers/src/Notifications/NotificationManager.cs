@@ -103,11 +103,10 @@ namespace Dorrevio.Net.Managers.Notifications
 
                 msg.Status = Status.Pending;
                 msg.ContentType = ContentType.Html;
-
-                // Here SendNotification runs inside the loop, once per recipient pass, unlike
-                // NotifyBackupReport which sends once after the loop.
-                NotificationDataAccess.SendNotification(msg);
             }
+
+            // One message for all recipients, sent once after the loop as in NotifyBackupReport.
+            NotificationDataAccess.SendNotification(msg);
         }
 
         public static void NotifyBackupVaultRecreated(List<string> recipients, MachineAgent agent, NotificationChannel channel)
@@ -138,10 +137,10 @@ namespace Dorrevio.Net.Managers.Notifications
 
                 msg.Status = Status.Pending;
                 msg.ContentType = ContentType.Html;
-
-                // Sent once per recipient pass, as in NotifyRestoreReport.
-                NotificationDataAccess.SendNotification(msg);
             }
+
+            // Sent once after the loop, as in NotifyRestoreReport.
+            NotificationDataAccess.SendNotification(msg);
         }
     }
 }

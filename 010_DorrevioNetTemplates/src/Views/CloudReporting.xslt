@@ -5,9 +5,9 @@
   <xsl:output method="html" omit-xml-declaration="yes" indent="no"/>
   <xsl:template match="/*">
     <xsl:choose>
-      <xsl:when test="name()='SUBJECT' or name()='Subject'"><xsl:value-of select="ReportType"/> backup report <xsl:value-of select="StartPeriod"/> - <xsl:value-of select="EndPeriod"/></xsl:when>
+      <xsl:when test="name()='SUBJECT' or name()='Subject'">Backup report <xsl:value-of select="StartPeriod"/> - <xsl:value-of select="EndPeriod"/></xsl:when>
       <xsl:otherwise><html><body>
-        <h2><xsl:value-of select="ReportType"/> backup report</h2>
+        <h2>Backup report</h2>
         <p>Account <xsl:value-of select="AccountId"/>, period <xsl:value-of select="StartPeriod"/> - <xsl:value-of select="EndPeriod"/></p>
         <h3>Computers with activity</h3>
         <xsl:apply-templates select="MachinesWithActivity"/>
