@@ -1184,6 +1184,9 @@ INSERT IGNORE INTO AgentTimingSetting (category, type_id, value) VALUES
 -- Settings of the Development environment. The *_Password rows in WebsiteSettingsDataAccess's
 -- encrypted list, and MAILGUN_API_KEY (with MAILGUN_API_KEY_VECTOR as its secret), hold Crypto
 -- ciphertext made with the HashingSalt value; the plain passwords are '<username>-pass' and key-test.
+-- S3AgentLogsAccessKey is Crypto ciphertext made with the AppSalt value (plain: dev-log-key). The
+-- settings that name the one user a gate lets through (ADMIN_DOMAINNAME, CLOUD_DOMAIN_API_CONNECTING_USERNAME,
+-- DiffAgentUserName, MachineAgent_Service_Username, RAXCLOUD_END_USER, ...) name the service user qbilling.
 REPLACE INTO WebsiteSetting (env, culture, the_key, the_value, LUB) VALUES
     ('Development', '', 'Dorrevio_CloudAuth_API', 'http://127.0.0.1:8091/identity/v2.0', 'seed'),
     ('Development', '', 'Dorrevio_CloudAuth_API_Internal', 'http://127.0.0.1:8091/identity/v2.0', 'seed'),
@@ -1245,7 +1248,7 @@ REPLACE INTO WebsiteSetting (env, culture, the_key, the_value, LUB) VALUES
     ('Development', '', 'FeederDigestService_Password', 'EAAAAMdPMlQ93wUwtHwTgAqLcP071ZANfSIvmtiL2cBINNDZ6f/zBa8aslFk1XsDGDSajw==', 'seed'),
     ('Development', '', 'RAXCLOUD_MONGODB_CONNECTING_USERNAME', 'qbilling', 'seed'),
     ('Development', '', 'CONNECTING_DOMAIN_USERNAME', 'qbilling', 'seed'),
-    ('Development', '', 'ADMIN_DOMAINNAME', 'DORREVIO', 'seed'),
+    ('Development', '', 'ADMIN_DOMAINNAME', 'qbilling', 'seed'),
     ('Development', '', 'ADMIN_USERNAME', 'qbilling', 'seed'),
     ('Development', '', 'AdminUserName', 'qbilling', 'seed'),
     ('Development', '', 'ADVANCED_BACKUP_ALERTS_SENDER_EMAIL', 'alerts@example.test', 'seed'),
@@ -1268,17 +1271,17 @@ REPLACE INTO WebsiteSetting (env, culture, the_key, the_value, LUB) VALUES
     ('Development', '', 'AgentLogFileUploadPath', 'http://127.0.0.1:8091/cloudfiles/agentlogs', 'seed'),
     ('Development', '', 'LogUpload_AccountKey', 'dev-log-key', 'seed'),
     ('Development', '', 'S3AGENTLOGS', 'http://127.0.0.1:8091/cloudfiles/agentlogs', 'seed'),
-    ('Development', '', 'S3AgentLogsAccessKey', 'dev-log-key', 'seed'),
+    ('Development', '', 'S3AgentLogsAccessKey', 'EAAAANOFo12hYtvF/hUSe+OvJeMkXA7SoGx1QC0YEYWEDQny', 'seed'),
     ('Development', '', 'BACKUP_VAULT_SETTINGS_FILE_PATH', 'settings/vault.yaml', 'seed'),
     ('Development', '', 'BestSchedulerExceptionProcessorUsername', 'bestscheduler', 'seed'),
-    ('Development', '', 'CLOUD_DOMAIN_API_CONNECTING_USERNAME', 'clouddomainapi', 'seed'),
-    ('Development', '', 'DiffAgentUserName', 'diffagent', 'seed'),
+    ('Development', '', 'CLOUD_DOMAIN_API_CONNECTING_USERNAME', 'qbilling', 'seed'),
+    ('Development', '', 'DiffAgentUserName', 'qbilling', 'seed'),
     ('Development', '', 'FirstGenVaultUploadUsername', 'firstgenvaultupload', 'seed'),
     ('Development', '', 'FirstGenWorkFlowProcsesorUsername', 'firstgenworkflow', 'seed'),
-    ('Development', '', 'MachineAgent_Service_Username', 'machineagentservice', 'seed'),
+    ('Development', '', 'MachineAgent_Service_Username', 'qbilling', 'seed'),
     ('Development', '', 'ObjectReferenceExceptionUsername', 'objectreferenceexception', 'seed'),
     ('Development', '', 'PortalDefaultDomainUserName', 'dataeraserservice', 'seed'),
-    ('Development', '', 'RAXCLOUD_END_USER', 'cloudenduser', 'seed'),
+    ('Development', '', 'RAXCLOUD_END_USER', 'qbilling', 'seed'),
     ('Development', '', 'SRA_SYSTEM_ADMIN_USERNAME', 'sraadmin', 'seed'),
     ('Development', '', 'SYSTEM_ADMIN_USERNAME', 'systemadmin', 'seed'),
     ('Development', '', 'WEBSITE_USERNAME', 'qbilling', 'seed'),

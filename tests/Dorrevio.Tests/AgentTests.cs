@@ -11,6 +11,7 @@ using Dorrevio.Net.Managers.Configuration;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.Configuration;
+using Dorrevio.Net.Models.DorrevioSystem;
 using Dorrevio.Net.Models.RSE;
 using Dorrevio.Net.Utility;
 using Xunit;
@@ -76,5 +77,21 @@ public class AgentTests
         var unknown = agents.GetMachineAgent(AgentManager.Register(Harness.NewAgent("sync")).ID);
         agents.SyncCloudServer(unknown);
         Assert.Equal("DELETED", unknown.HostServerStatus);
+    }
+
+    [Fact]
+    public void RequestedLogsAreUploadedAndListedWithTemporaryUrls()
+    {
+        var commands = new AgentManager(agents.GetMachineAgent(1).AgentKey);
+        string requestId = commands.RequestLogs();
+        commands.UpdateLogUploadState(requestId, AgentLogUploadState.Started);
+        var log = commands.GetLogFile(requestId);
+        Harness.Http.PutAsync(log.FileName, new System.Net.Http.StringContent("agent log " + requestId)).Result.EnsureSuccessStatusCode();
+        commands.UpdateLogUploadState(requestId, AgentLogUploadState.Finished);
+
+        var listed = Assert.Single(commands.GetLogFilesList(), l => l.RequestId == requestId);
+        Assert.Equal(AgentLogUploadState.Finished, listed.CurrentState);
+        Assert.Contains("temp_url_sig=", listed.TempUrl);
+        Assert.Equal("agent log " + requestId, Harness.Http.GetStringAsync(commands.GetLogFile(requestId).TempUrl).Result);
     }
 }

@@ -68,9 +68,20 @@ public class AuditTests
         string files = LoginTicketDataAccess.GetCurrent().GetCloudFilesStorageUrl("DFW").PublicURL;
         Harness.Http.PutAsync($"{files}/{agent.ContainerName}/audit-object", new ByteArrayContent(new byte[1000])).Result.EnsureSuccessStatusCode();
 
-        new ContainerAuditManager(new ContainerAuditDataAccess()).RecordContainerSnapshot(agent);
+        var audit = new ContainerAuditManager(new ContainerAuditDataAccess());
+        audit.RecordContainerSnapshot(agent);
         Assert.True(agent.TotalStorage > 0);
         Assert.Equal(1, agent.TotalObjectsInVolume);
+        Assert.Throws<UnauthorizedAccessException>(() => audit.GetMachineAgentsNotDeleted());
+
+        // The container audit service (signed in to the cloud, so that it has object storage) lists every
+        // account's agents and records each snapshot.
+        AuthenticationManager.Authenticate(new CloudAuthCredentials("qbilling", "qbilling-pass"));
+        var listed = audit.GetMachineAgentsNotDeleted().Where(a => a.CloudAccountId is 900001 or 900002).ToList();
+        Assert.Contains(listed, a => a.ID == 1);
+        Assert.Contains(listed, a => a.ID == 3);
+        foreach (var each in listed)
+            audit.RecordContainerSnapshot(each);
     }
 
     [Fact]

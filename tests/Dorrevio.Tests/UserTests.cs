@@ -10,6 +10,7 @@ using Dorrevio.Net.Managers.Settings;
 using Dorrevio.Net.Managers.Users;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Security;
+using Dorrevio.Net.Models.Security.Authentication;
 using Xunit;
 
 namespace Dorrevio.Tests;
@@ -59,18 +60,25 @@ public class UserTests
         {
             settings.SetEmailReportingPreference(new CloudReportingPreference { IsSubscribedDaily = true, EmailAddress = "bob-daily@example.test" });
             Assert.True(settings.GetEmailReportingPreference().IsSubscribedDaily);
+
+            // The cloud-report service mails the subscribers of every account.
+            new AuthenticationManager().Authenticate(new AppUserCredentials { Username = "qbilling", Password = "qbilling-pass" });
             var reporting = new CloudReportingManager();
             var subscribers = reporting.GetDailyEmailSubscribers();
             Assert.Contains("bob-daily@example.test", subscribers["900002"]);
+            foreach (var (account, emails) in subscribers)
+                reporting.QueueUpEmails(account, emails, CloudReportingManager.EmailType.Daily);
 
-            reporting.QueueUpEmails("900002", subscribers["900002"], CloudReportingManager.EmailType.Daily);
-            var mail = System.Text.Json.Nodes.JsonNode.Parse(Harness.Mail()).AsArray().Last();
+            var mails = System.Text.Json.Nodes.JsonNode.Parse(Harness.Mail()).AsArray();
+            Assert.All(subscribers.Values.SelectMany(e => e), e => Assert.Contains(mails, m => ((string)m["to"]).Contains(e)));
+            var mail = mails.Last(m => ((string)m["to"]).Contains("bob-daily@example.test"));
             Assert.Contains("Cloud Backup Daily Report", (string)mail["subject"]);
             Assert.Contains("<h2>Backup report</h2>", (string)mail["html"]);
             Assert.Contains("bob-app-dfw", (string)mail["html"]);
         }
         finally
         {
+            AuthenticationManager.Authenticate(new CloudAuthCredentials("bob", "bob-pass"));
             settings.SetEmailReportingPreference(new CloudReportingPreference { IsSubscribedWeekly = true, EmailAddress = "bob@example.test" });
         }
     }
