@@ -1298,6 +1298,12 @@ REPLACE INTO WebsiteSetting (env, culture, the_key, the_value, LUB) VALUES
     ('Development', '', 'MAILGUN_URL', 'http://127.0.0.1:8091/mailgun', 'seed'),
     ('Development', '', 'MOSSO_URI', 'http://127.0.0.1:8091/servers', 'seed'),
     ('Development', '', 'OS_NAME', 'Linux', 'seed'),
+    -- This service's API in the other data centres: stubs/SiblingApi.
+    ('Development', '', 'Dorrevio_API', 'http://127.0.0.1:8092', 'seed'), ('Development', '', 'Dorrevio_API_Version', 'v1', 'seed'),
+    ('Development', '', 'Dorrevio_UK_API', 'http://127.0.0.1:8092', 'seed'), ('Development', '', 'Dorrevio_UK_API_Version', 'v1', 'seed'),
+    ('Development', '', 'Dorrevio_SYD_API', 'http://127.0.0.1:8092', 'seed'), ('Development', '', 'Dorrevio_SYD_API_Version', 'v1', 'seed'),
+    ('Development', '', 'Dorrevio_IAD_API', 'http://127.0.0.1:8092', 'seed'), ('Development', '', 'Dorrevio_IAD_API_Version', 'v1', 'seed'),
+    ('Development', '', 'Dorrevio_HKG_API', 'http://127.0.0.1:8092', 'seed'), ('Development', '', 'Dorrevio_HKG_API_Version', 'v1', 'seed'),
     ('Development', '', 'TestMode', 'true', 'seed'),
     ('Development', '', 'EnableRbac', 'false', 'seed'),
     ('Development', '', 'Async_Logging', 'false', 'seed');
