@@ -1,10 +1,10 @@
 /*
  * Reads records that live in another data centre from that data centre's own API instance. The
  * instance's base URL and version come from the Dorrevio_API settings (Dorrevio_UK_API for LON,
- * Dorrevio_SYD_API, Dorrevio_IAD_API, Dorrevio_HKG_API), and each call carries the signed-in user's
- * token, which that instance checks as this one does. MachineAgent is abstract, so each agent in an
- * answer (on its own, or a Backup's and BackupReport's machines) is built by its flavor with
- * MachineAgent.Create, as the data-access code builds them.
+ * Dorrevio_SYD_API, Dorrevio_IAD_API, Dorrevio_HKG_API), and each call carries the signed-in
+ * user's cloud token as X-Auth-Token, which that instance checks as this one does. MachineAgent is
+ * abstract, so each agent in an answer (on its own, or a Backup's and BackupReport's machines) is
+ * built by its flavor with MachineAgent.Create, as the data-access code builds them.
  */
 using System;
 using System.Collections.Specialized;
@@ -30,7 +30,7 @@ namespace Dorrevio.Net.SiblingAPIs
             var api = (WEBSITE_SETTING)Enum.Parse(typeof(WEBSITE_SETTING), prefix);
             var version = (WEBSITE_SETTING)Enum.Parse(typeof(WEBSITE_SETTING), prefix + "_Version");
             var uri = new Uri($"{WebsiteSettingManager.Get(api).TrimEnd('/')}/{WebsiteSettingManager.Get(version)}/{path}");
-            var request = new ServiceRequest(uri, HttpVerbs.GET, new NameValueCollection { { "X-Auth-Token", LoginTicketDataAccess.GetCurrent().AuthToken } });
+            var request = new ServiceRequest(uri, HttpVerbs.GET, new NameValueCollection { { "X-Auth-Token", LoginTicketDataAccess.GetCurrent().CloudFilesToken } });
             request.CreateRequest(null);
             return JsonConvert.DeserializeObject<T>(request.MakeRequest(), new JsonSerializerSettings
             {
