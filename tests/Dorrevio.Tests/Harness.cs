@@ -47,6 +47,10 @@ public static class Harness
 
     public static string Mail() => Http.GetStringAsync("mailgun/messages").Result;
 
+    /// <summary>The mails sent so far whose recipients include the address, oldest first.</summary>
+    public static List<System.Text.Json.Nodes.JsonNode> MailsTo(string address) =>
+        System.Text.Json.Nodes.JsonNode.Parse(Mail()).AsArray().Where(m => ((string)m["to"]).Contains(address)).ToList();
+
     /// <summary>An unregistered Linux cloud-server agent in DFW, named prefix plus a unique suffix.</summary>
     public static MachineAgent NewAgent(string prefix)
     {

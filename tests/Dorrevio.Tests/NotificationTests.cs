@@ -101,8 +101,7 @@ public class NotificationTests
             RestoreId = second, CurrentState = RestoreState.COMPLETED, StartedTime = DateTime.UtcNow, EndedTime = DateTime.UtcNow,
             ErrorList = new List<RestoreReportErrorList>(),
         }, NotificationChannel.Email);
-        var mails = System.Text.Json.Nodes.JsonNode.Parse(Harness.Mail()).AsArray();
         foreach (var recipient in recipients)
-            Assert.Single(mails, m => ((string)m["to"]).Contains(recipient));
+            Assert.Single(Harness.MailsTo(recipient));
     }
 }

@@ -66,7 +66,7 @@ public class SiblingTests
         });
         Assert.Equal(RestoreState.Completed, restoreManager.GetRestoreState(id));
         Assert.Equal("alice-db-lon", restoreManager.GetCompletedRestoreReport(id).SourceMachine.MachineName);
-        var mail = System.Text.Json.Nodes.JsonNode.Parse(Harness.Mail()).AsArray().Single(m => ((string)m["to"]).Contains($"lon-{id}@example.test"));
+        var mail = Assert.Single(Harness.MailsTo($"lon-{id}@example.test"));
         Assert.Contains("Restore to alice-web-dfw: Completed", (string)mail["subject"]);
 
         Assert.Equal(2, new ActivityManager().GetActivityItemForRestore(id).SourceMachine.ID);

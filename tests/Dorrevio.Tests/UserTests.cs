@@ -69,9 +69,8 @@ public class UserTests
             foreach (var (account, emails) in subscribers)
                 reporting.QueueUpEmails(account, emails, CloudReportingManager.EmailType.Daily);
 
-            var mails = System.Text.Json.Nodes.JsonNode.Parse(Harness.Mail()).AsArray();
-            Assert.All(subscribers.Values.SelectMany(e => e), e => Assert.Contains(mails, m => ((string)m["to"]).Contains(e)));
-            var mail = mails.Last(m => ((string)m["to"]).Contains("bob-daily@example.test"));
+            Assert.All(subscribers.Values.SelectMany(e => e), e => Assert.NotEmpty(Harness.MailsTo(e)));
+            var mail = Harness.MailsTo("bob-daily@example.test").Last();
             Assert.Contains("Cloud Backup Daily Report", (string)mail["subject"]);
             Assert.Contains("<h2>Backup report</h2>", (string)mail["html"]);
             Assert.Contains("bob-app-dfw", (string)mail["html"]);
