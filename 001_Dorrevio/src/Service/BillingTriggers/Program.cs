@@ -108,9 +108,8 @@ namespace Dorrevio.Service.BillingTriggers
                 DorrevioLog.Setup(serviceName, _mDebug, _mVerbose);
                 (singleton = DorrevioUtil.ApplicationLock(serviceName)).Start();
 
-                // An empty-string config name is not null, so it is passed on here rather than
-                // falling back to the service's default config.
-                var configFile = _mConfigName != null ? _mConfigName :
+                // An empty or absent config name falls back to the service's default config.
+                var configFile = !string.IsNullOrEmpty(_mConfigName) ? _mConfigName :
                     DorrevioUtil.GetAppConfig(serviceName);
                 YamlConfManager.LoadYamlConfiguration(configFile);
 
