@@ -409,6 +409,16 @@ namespace Dorrevio.Net.ViewModels
             return result;
         }
 
+        private const string REDACTED_VALUE = "[REDACTED]";
+
+        private static bool IsSensitiveHeader(string name)
+        {
+            string lower = name.ToLowerInvariant();
+            return lower.Contains("auth") || lower.Contains("cookie") || lower.Contains("password")
+                || lower.Contains("token") || lower.Contains("key") || lower.Contains("secret")
+                || lower.Contains("credential");
+        }
+
         private static string CollectionToString(Microsoft.AspNetCore.Http.IHeaderDictionary dictionary)
         {
             if (dictionary == null || dictionary.Count == 0)
@@ -421,7 +431,8 @@ namespace Dorrevio.Net.ViewModels
             {
                 if (key.GetType().Equals(typeof(string)))
                 {
-                    result += string.Format(LOG_COLLECTION_FORMAT, key, dictionary[key.ToString()]);
+                    result += string.Format(LOG_COLLECTION_FORMAT, key,
+                        IsSensitiveHeader(key.ToString()) ? REDACTED_VALUE : dictionary[key.ToString()].ToString());
                 }
             }
             return result;
@@ -439,7 +450,7 @@ namespace Dorrevio.Net.ViewModels
             {
                 if (key.GetType().Equals(typeof(string)))
                 {
-                    result += string.Format(LOG_COLLECTION_FORMAT, key, cookies[key.ToString()]);
+                    result += string.Format(LOG_COLLECTION_FORMAT, key, REDACTED_VALUE);
                 }
             }
             return result;
