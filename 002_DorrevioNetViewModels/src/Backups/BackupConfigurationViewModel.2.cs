@@ -236,7 +236,7 @@ namespace Dorrevio.Net.ViewModels.Backups
 
                         // The second StartsWith implies the first, so only paths under the folder
                         // followed by a separator match here.
-                        if (this.Exclusions.Any(e => e != bcFile && e.FileItemType == FileItemType.Folder.ToString() && bcFile.FilePath.StartsWith(e.FilePath) && bcFile.FilePath.StartsWith(e.FilePath + fileSeparator.ToString())))
+                        if (this.Exclusions.Any(e => e != bcFile && e.FileItemType == FileItemType.Folder.ToString() && ((bcFile.FilePath.StartsWith(e.FilePath) && e.FilePath.EndsWith(fileSeparator.ToString())) || bcFile.FilePath.StartsWith(e.FilePath + fileSeparator.ToString()))))
 						{
                             yield return new ValidationResult("Please do not explicitly exclude any files already excluded under a folder.", new List<string>() { "Exclusions" });
                         }
@@ -349,15 +349,15 @@ namespace Dorrevio.Net.ViewModels.Backups
 
         public static implicit operator BackupConfigurationDetails(BackupConfigurationViewModel viewModel)
         {
-            // Inclusions and Exclusions must be non-null here, because ConvertAll is called on
-            // both. The schedule cast applies the UTC shift and may change DayOfWeekId on this
-            // instance.
+            // Inclusions must be non-null here, because ConvertAll is called on it; null
+            // Exclusions become an empty list. The schedule cast applies the UTC shift and may
+            // change DayOfWeekId on this instance.
             return new BackupConfigurationDetails(
                 viewModel,
                 (BackupConfigurationSchedule)viewModel,
                 viewModel,
                 viewModel.Inclusions.ConvertAll((i) => (BackupRestoreFile)i),
-                viewModel.Exclusions.ConvertAll((e) => (BackupRestoreFile)e)
+                viewModel.Exclusions == null ? new List<BackupRestoreFile>() : viewModel.Exclusions.ConvertAll((e) => (BackupRestoreFile)e)
             );
         }
 
@@ -412,9 +412,8 @@ namespace Dorrevio.Net.ViewModels.Backups
 				if(vm.DayOfWeekId > 6)
 					vm.DayOfWeekId = 0;
 
-                // The time is stored as a 24-hour "HH:mm" string in UTC. It is read back with "hh"
-                // and "tt" without converting from UTC, so the loaded view model shows the UTC
-                // clock time, not the local time.
+                // The time is stored as a 24-hour "HH:mm" string in UTC. It is converted back to
+                // the schedule's time zone when the view model is loaded.
                 utcTime = TimeZoneInfo.ConvertTimeToUtc(localTime, timezone).ToString("HH:mm");
             }
 
@@ -481,6 +480,18 @@ namespace Dorrevio.Net.ViewModels.Backups
                 Exclusions = model.Exclusions.Select(x => (BackupRestoreFileViewModel)x).ToList(),
                 LastBackupStatus = model.Config.LastBackupStatus
             };
+
+            // Show the stored UTC start time in the schedule's time zone and undo the day shift.
+            if (!string.IsNullOrEmpty(model.Schedule.TimeOfDay))
+            {
+                DateTime utcStart = DateTime.SpecifyKind(DateTime.UtcNow.Date + DateTime.Parse(model.Schedule.TimeOfDay).TimeOfDay, DateTimeKind.Utc);
+                DateTime localStart = TimeZoneInfo.ConvertTimeFromUtc(utcStart, TimeZoneInfo.FindSystemTimeZoneById(model.Schedule.TimeZoneId));
+                viewModel.StartTimeHour = Convert.ToInt32(localStart.ToString("hh"));
+                viewModel.StartTimeMinute = localStart.Minute;
+                viewModel.StartTimeAmPm = localStart.ToString("tt");
+                if (viewModel.DayOfWeekId.HasValue)
+                    viewModel.DayOfWeekId = (viewModel.DayOfWeekId.Value + (localStart.Date - utcStart.Date).Days + 7) % 7;
+            }
             return viewModel;
         }
     }
