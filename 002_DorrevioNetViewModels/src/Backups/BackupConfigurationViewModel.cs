@@ -282,7 +282,7 @@ namespace Dorrevio.Net.ViewModels.Backups
 
                         // Only folder plus separator counts here. An exclusion at "C:\Data\Old"
                         // under an excluded "C:\Data" is flagged, but one at "C:\Data2" is not.
-                        if (Exclusions.Any(e => e != bcFile && e.FileItemType == FileItemType.Folder.ToString() && bcFile.FilePath.StartsWith(e.FilePath) && bcFile.FilePath.StartsWith(e.FilePath + fileSeparator.ToString())))
+                        if (Exclusions.Any(e => e != bcFile && e.FileItemType == FileItemType.Folder.ToString() && ((bcFile.FilePath.StartsWith(e.FilePath) && e.FilePath.EndsWith(fileSeparator.ToString())) || bcFile.FilePath.StartsWith(e.FilePath + fileSeparator.ToString()))))
                         {
                             yield return new ValidationResult("Please do not explicitly exclude any files already excluded under a folder.", new[] { "Exclusions" });
                         }
@@ -328,7 +328,7 @@ namespace Dorrevio.Net.ViewModels.Backups
                 (BackupConfigurationSchedule)viewModel,
                 viewModel,
                 viewModel.Inclusions.ConvertAll(i => (BackupRestoreFile)i),
-                viewModel.Exclusions.ConvertAll(e => (BackupRestoreFile)e)
+                viewModel.Exclusions == null ? new List<BackupRestoreFile>() : viewModel.Exclusions.ConvertAll(e => (BackupRestoreFile)e)
             );
         }
 
@@ -423,10 +423,10 @@ namespace Dorrevio.Net.ViewModels.Backups
                 BackupConfigurationScheduleId = model.Schedule.ID,
                 MissedBackupActionId = (int)model.Schedule.MissedBackupAction,
                 Frequency = model.Schedule.Frequency.ToString(),
-                StartTimeHour = string.IsNullOrEmpty(model.Schedule.TimeOfDay) ? (int?)null : Convert.ToInt32(DateTime.Parse(model.Schedule.TimeOfDay).ToString("hh")),
-                StartTimeMinute = string.IsNullOrEmpty(model.Schedule.TimeOfDay) ? (int?)null : DateTime.Parse(model.Schedule.TimeOfDay).Minute,
-                StartTimeAmPm = string.IsNullOrEmpty(model.Schedule.TimeOfDay) ? string.Empty : DateTime.Parse(model.Schedule.TimeOfDay).ToString("tt"),
-                DayOfWeekId = (int?)model.Schedule.DayOfWeek,
+                StartTimeHour = string.IsNullOrEmpty(model.Schedule.TimeOfDay) ? (int?)null : Convert.ToInt32(LocalStartTime(model.Schedule).ToString("hh")),
+                StartTimeMinute = string.IsNullOrEmpty(model.Schedule.TimeOfDay) ? (int?)null : LocalStartTime(model.Schedule).Minute,
+                StartTimeAmPm = string.IsNullOrEmpty(model.Schedule.TimeOfDay) ? string.Empty : LocalStartTime(model.Schedule).ToString("tt"),
+                DayOfWeekId = LocalDayOfWeekId(model.Schedule),
                 HourInterval = model.Schedule.HourInterval,
                 TimeZoneId = model.Schedule.TimeZoneId,
                 NextScheduledRunTime = model.Schedule.NextScheduledRun,
@@ -448,6 +448,22 @@ namespace Dorrevio.Net.ViewModels.Backups
 
                 LastBackupStatus = model.Config.LastBackupStatus
             };
+        }
+
+        private static DateTime LocalStartTime(BackupConfigurationSchedule schedule)
+        {
+            TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(schedule.TimeZoneId);
+            DateTime utcStartTime = DateTime.SpecifyKind(DateTime.Parse(schedule.TimeOfDay), DateTimeKind.Utc);
+            return TimeZoneInfo.ConvertTimeFromUtc(utcStartTime, timeZone);
+        }
+
+        private static int? LocalDayOfWeekId(BackupConfigurationSchedule schedule)
+        {
+            int? dayOfWeekId = (int?)schedule.DayOfWeek;
+            if (dayOfWeekId == null || string.IsNullOrEmpty(schedule.TimeOfDay)) { return dayOfWeekId; }
+            DateTime utcStartTime = DateTime.SpecifyKind(DateTime.Parse(schedule.TimeOfDay), DateTimeKind.Utc);
+            int dayShift = (LocalStartTime(schedule).Date - utcStartTime.Date).Days;
+            return (dayOfWeekId.Value + dayShift + 7) % 7;
         }
     }
 }
