@@ -202,8 +202,8 @@ namespace Dorrevio.Net.ViewModels.Cleanup
             // Savings never go below zero. For example, 1000 bytes before and 1200 after shows as
             // 0.
             vm.TotalByteSavings = DorrevioUtil.FormatBytes(report.FileBytesBefore - report.FileBytesAfter > 0 ? report.FileBytesBefore - report.FileBytesAfter : 0);
-            // Diagnostics shows Reason, not the stored report's Diagnostics.
-            vm.Diagnostics = report.Reason;
+            // Diagnostics shows the stored report's Diagnostics.
+            vm.Diagnostics = report.Diagnostics;
             vm.ErrorList = report.ErrorList.Select<CleanupReportErrorList, ShowCleanupReportError>(e => (ShowCleanupReportError)e).ToList();
 
             vm.Datacenter = report.SourceMachine.Datacenter;
