@@ -90,7 +90,7 @@ namespace Dorrevio.Net.ViewModels.Cleanup
                 BytesAfter = DorrevioUtil.FormatBytes(report.FileBytesAfter),
                 ProtectedBytes = DorrevioUtil.FormatBytes(report.ProtectedBytes),
                 TotalByteSavings = DorrevioUtil.FormatBytes(((report.FileBytesBefore - report.FileBytesAfter) > 0 ? (report.FileBytesBefore - report.FileBytesAfter) : 0)),
-                Diagnostics = report.Reason,
+                Diagnostics = report.Diagnostics,
                 ErrorList = report.ErrorList.Select(e => (ShowCleanupReportError)e).ToList(),
                 Datacenter = report.SourceMachine.Datacenter,
                 MachineAgentId = report.SourceMachine.ID,
