@@ -433,13 +433,22 @@ namespace Dorrevio.Net.ViewModels
             string str = string.Empty;
             foreach ( object k in dictionary.Keys )
             {
-                // Header names are strings, so every header passes this check and is written.
+                // Header names are strings, so every header passes this check and is written;
+                // credential headers are written with a placeholder in place of their value.
                 if ( k.GetType().Equals( typeof( string ) ) )
                 {
-                    str += string.Format(LOG_COLLECTION_FORMAT, k, dictionary[k.ToString()]);
+                    str += string.Format(LOG_COLLECTION_FORMAT, k, IsCredentialHeader( k.ToString() ) ? "[redacted]" : dictionary[k.ToString()].ToString());
                 }
             }
             return str;
+        }
+
+        private static bool IsCredentialHeader( string name )
+        {
+            return string.Equals( name, "Authorization", StringComparison.OrdinalIgnoreCase )
+                || string.Equals( name, "Proxy-Authorization", StringComparison.OrdinalIgnoreCase )
+                || string.Equals( name, "Cookie", StringComparison.OrdinalIgnoreCase )
+                || string.Equals( name, "X-Auth-Token", StringComparison.OrdinalIgnoreCase );
         }
 
         private static string CollectionToString( IRequestCookieCollection cookies )
@@ -454,9 +463,9 @@ namespace Dorrevio.Net.ViewModels
             {
                 if ( k.GetType().Equals( typeof( string ) ) )
                 {
-                    // Cookie values are written as sent, so a quote or brace inside a value passes
-                    // straight into the log text.
-                    str += string.Format(LOG_COLLECTION_FORMAT, k, cookies[k.ToString()]);
+                    // Cookie names are written as sent, while each value is replaced by a
+                    // placeholder.
+                    str += string.Format(LOG_COLLECTION_FORMAT, k, "[redacted]");
                 }
             }
             return str;
