@@ -218,8 +218,8 @@ namespace Dorrevio.Net.ViewModels.Restore
                     	// separator, e.g. folder "/data/tmp" catches "/data/tmp/x.log".
                     	if (Exclusions.Any(e => e != bcFile 
 												&& e.FileItemType == FileItemType.Folder.ToString() 
-												&& bcFile.FilePath.StartsWith(e.FilePath) 
-												&& bcFile.FilePath.StartsWith(e.FilePath + fileSeparator)))
+												&& ((bcFile.FilePath.StartsWith(e.FilePath) && e.FilePath.EndsWith(fileSeparator.ToString())) 
+												|| bcFile.FilePath.StartsWith(e.FilePath + fileSeparator))))
                     	{
                         	yield return new ValidationResult(
                             	"Please do not explicitly exclude any files already excluded under a folder.",
