@@ -163,8 +163,8 @@ namespace Dorrevio.Net.ViewModels.Restore
                         }
 
                         // Is this backup file already excluded under an excluded folder?
-                        if (Exclusions.Any(e => e != bcFile && e.FileItemType == FileItemType.Folder.ToString() && bcFile.FilePath.StartsWith(e.FilePath) &&
-                            bcFile.FilePath.StartsWith(e.FilePath + fileSeparator.ToString())))
+                        if (Exclusions.Any(e => e != bcFile && e.FileItemType == FileItemType.Folder.ToString() && ((bcFile.FilePath.StartsWith(e.FilePath) && e.FilePath.EndsWith(fileSeparator.ToString())) ||
+                            bcFile.FilePath.StartsWith(e.FilePath + fileSeparator.ToString()))))
                         {
                             yield return new ValidationResult("Please do not explicitly exclude any files already excluded under a folder.", new string[] { nameof(Exclusions) });
                         }
