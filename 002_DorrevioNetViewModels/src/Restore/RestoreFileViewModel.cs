@@ -18,6 +18,7 @@ namespace Dorrevio.Net.ViewModels.Restore
         /// <summary>
         /// filter
         /// </summary>
+        [Required]
         public string Filter { get; set; }
 
         /// <summary>
