@@ -69,7 +69,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
                 serviceRequest.CreateRequest(null);
                 serviceRequest.WebRequest.ContentType = "application/atom+xml";
                 serviceRequest.RequestBody = jsonBillingEvent;
-                serviceRequest.IgnoreSSLCertificateErrors = true;
+                serviceRequest.IgnoreSSLCertificateErrors = false;
                 serviceRequest.WebRequest.Headers.Add($"X-Auth-Token: {adminAuthToken}");
                 try
                 {
@@ -96,6 +96,13 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
                             atomHopperResponse.HttpResponseMessage =
                                 serviceRequest.GetResponseBody();
                             atomHopperResponse.HttpResponseCode = (int)serviceRequest.HttpStatusCode;
+                        }
+                        else
+                        {
+                            if (e.Response is HttpWebResponse errResp)
+                                atomHopperResponse.HttpResponseCode = (int)errResp.StatusCode;
+                            atomHopperResponse.HttpResponseMessage = e.Message;
+                            DorrevioException.LogException("Error while posting atom hopper event ", "PostEvent", ERROR_CODE.ATOM_HOPPER_ERROR, ERROR_SEVERITY.INFO, e);
                         }
                     }
                     else
