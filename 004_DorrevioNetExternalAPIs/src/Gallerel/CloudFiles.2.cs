@@ -151,7 +151,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
                     }
                     else
                     {
-                        cfContainerUrl = new StringBuilder(CFStorageUrl).Append("/").Append(ContainerName).Append(RESPONSE_FORMAT).Append(string.Format("&limit={0}&marker={1}", LIMIT, markerObjectName));
+                        cfContainerUrl = new StringBuilder(CFStorageUrl).Append("/").Append(ContainerName).Append(RESPONSE_FORMAT).Append(string.Format("&limit={0}&marker={1}", LIMIT, Uri.EscapeDataString(markerObjectName)));
                     }
                     log.Debug("Get all objects in container DorrevioServiceRequest URL : " + cfContainerUrl);
                     var objectRequest = new DorrevioServiceRequest(new Uri(cfContainerUrl.ToString()), HttpVerbs.GET);
@@ -266,6 +266,8 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
 
                 // Verify if the objects are indeed deleted from the container
                 CFContainerMetaData cfContainerMetaData = GetContainerMetaData(containerName);
+                if (cfContainerMetaData == null)
+                    return false;
                 if (cfContainerMetaData.TotalObjects <= 0)
                     return true;
 
@@ -307,7 +309,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
                     isContainerEmptied = EmptyContainer(containerName, string.Empty);
 
                     CFContainerMetaData cfContainerMetaData = GetContainerMetaData(containerName);
-                    if (cfContainerMetaData.TotalObjects == 0)
+                    if (cfContainerMetaData != null && cfContainerMetaData.TotalObjects == 0)
                         isContainerEmptied = true;
 
                     if (isContainerEmptied)
