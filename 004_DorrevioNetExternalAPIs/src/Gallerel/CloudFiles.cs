@@ -112,7 +112,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
                             Append("/").
                             Append(ContainerName).
                             Append(RESPONSE_FORMAT).
-                            Append(string.Format("&limit={0}&marker={1}", LIMIT, markerObjectName));
+                            Append(string.Format("&limit={0}&marker={1}", LIMIT, Uri.EscapeDataString(markerObjectName)));
                     }
 
                     log.Debug("Get all objects in container DorrevioServiceRequest URL : " + sb);
@@ -237,6 +237,10 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
                 }
 
                 CFContainerMetaData objectCount = GetContainerMetaData(containerName);
+                if (objectCount == null)
+                {
+                    return false;
+                }
                 if (objectCount.TotalObjects <= 0)
                 {
                     return true;
@@ -262,7 +266,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel
                     isDeleteContainerSuccess = EmptyContainer(containerName, string.Empty);
 
                     CFContainerMetaData objectCount = GetContainerMetaData(containerName);
-                    if (objectCount.TotalObjects == 0)
+                    if (objectCount != null && objectCount.TotalObjects == 0)
                     {
                         isDeleteContainerSuccess = true;
                     }
