@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers.Response;
@@ -121,17 +122,22 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers
             serverInfo.ServerStatus = cloudServer.status;
 
             if (cloudServer.addresses != null){
+                bool isolatedSeen = false;
                 foreach (var addresseType in cloudServer.addresses)
                 {
                     // Keys are compared case-sensitively. Every key other than "public" or
-                    // "private" writes to the same list, so with several isolated networks only
-                    // the last one enumerated is kept.
+                    // "private" is gathered into the same list, so all isolated networks are kept.
                     if(addresseType.Key == "public")
                         cloudServer.AllIpAddresses.@public = addresseType.Value;
                     else if(addresseType.Key == "private")
                         cloudServer.AllIpAddresses.@private = addresseType.Value;
+                    else if (!isolatedSeen)
+                    {
+                        cloudServer.AllIpAddresses.isloatedNetworksIp = addresseType.Value.ToList();
+                        isolatedSeen = true;
+                    }
                     else
-                        cloudServer.AllIpAddresses.isloatedNetworksIp = addresseType.Value;
+                        cloudServer.AllIpAddresses.isloatedNetworksIp.AddRange(addresseType.Value);
                 }
             }
 

@@ -128,9 +128,9 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers
             server.ServerStatus = cloudServer.status;
             if (cloudServer.addresses != null)
             {
-                // Key "public" and key "private" go to their own groups; any other network key
-                // goes to isloatedNetworksIp, where a later such key replaces an earlier one's
-                // list.
+                // Key "public" and key "private" go to their own groups; every other network
+                // key's addresses are gathered into isloatedNetworksIp.
+                bool isolatedSeen = false;
                 foreach (var ipAddress in cloudServer.addresses)
                 {
                     if (ipAddress.Key == "public")
@@ -141,9 +141,14 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers
                     {
                         cloudServer.AllIpAddresses.@private = ipAddress.Value;
                     }
+                    else if (!isolatedSeen)
+                    {
+                        cloudServer.AllIpAddresses.isloatedNetworksIp = new List<IPDetails>(ipAddress.Value);
+                        isolatedSeen = true;
+                    }
                     else
                     {
-                        cloudServer.AllIpAddresses.isloatedNetworksIp = ipAddress.Value;
+                        cloudServer.AllIpAddresses.isloatedNetworksIp.AddRange(ipAddress.Value);
                     }
                 }
 
