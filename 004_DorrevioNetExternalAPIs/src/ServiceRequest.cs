@@ -50,11 +50,13 @@ namespace Dorrevio.Net.ExternalAPIs
                 if (viewModel != null)
                 {
                     RequestBody = JsonConvert.SerializeObject(viewModel, Newtonsoft.Json.Formatting.Indented);
-                    if (this.RequestVerb == HttpVerbs.POST || this.RequestVerb == HttpVerbs.DELETE)
+                    if (this.RequestVerb == HttpVerbs.GET || this.RequestVerb == HttpVerbs.DELETE)
                     {
                         string query = ServiceUri.Query;
                         reqUri += (String.IsNullOrEmpty(query) ? @"?" : query);
                         reqUri += this.RequestBody;
+                        if (this.RequestVerb == HttpVerbs.GET)
+                            RequestBody = string.Empty;
                     }
                 }
 
