@@ -224,7 +224,7 @@ namespace Dorrevio.Net.DataAccess
             catch (Exception e)
             {
                 DorrevioException.LogException("ActivityDataAccess", "PopulateActivity | " + a.Type.ToString(), ERROR_CODE.DATA_ACCESS_POPULATE_FAILED, ERROR_SEVERITY.ERROR, e);
-                return null;
+                throw;
             }
         }
 
@@ -263,7 +263,7 @@ namespace Dorrevio.Net.DataAccess
             catch (Exception e)
             {
                 DorrevioException.LogException("ActivityDataAccess", "PopulateActivity | " + a.Type.ToString(), ERROR_CODE.DATA_ACCESS_POPULATE_FAILED, ERROR_SEVERITY.ERROR, e);
-                return null;
+                throw;
             }
         }
     }

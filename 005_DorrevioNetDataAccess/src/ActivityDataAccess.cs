@@ -6,7 +6,7 @@
  * configuration id and checks access on that configuration. Rows go through PopulateActivity,
  * which builds both machines with MachineAgentDataAccess, or PopulateActivityRemoteAgent, which
  * also reads a backup id and builds the source machine from plain columns. Both mappers log any
- * mapping error and return null instead of throwing.
+ * mapping error and throw it on.
  */
 using System;
 using System.Collections.Generic;
@@ -304,10 +304,10 @@ namespace Dorrevio.Net.DataAccess
             catch (Exception e)
             {
                 // a.Type holds whatever was set before the failure, so an error while parsing id
-                // or type logs the type's earlier value. Only logging happens here; returning null
-                // lets the caller's loop continue with the next row.
+                // or type logs the type's earlier value. The error is logged and thrown on, so no
+                // null item reaches the caller's list.
                 DorrevioException.LogException("ActivityDataAccess", "PopulateActivity | " + a.Type.ToString(), ERROR_CODE.ACTIVITY_PROBLEM, ERROR_SEVERITY.CRITICAL, e);
-                return null;
+                throw;
             }
         }
 
@@ -343,8 +343,7 @@ namespace Dorrevio.Net.DataAccess
 
                     a.SourceMachine = MachineAgent.Create(Flavor.Remote);
                     // A NULL source_machine_agent_id becomes an empty string, which
-                    // Convert.ToInt32 rejects, so the whole row falls to the catch block and maps
-                    // to null.
+                    // Convert.ToInt32 rejects, so the whole row falls to the catch block.
                     a.SourceMachine.ID = Convert.ToInt32(dr["source_machine_agent_id"].ToString());
                     // A NULL machine name or datacenter becomes an empty string here rather than
                     // null.
@@ -360,7 +359,7 @@ namespace Dorrevio.Net.DataAccess
                 catch (Exception e)
                 {
                     DorrevioException.LogException("ActivityDataAccess", "PopulateActivity | " + a.Type.ToString(), ERROR_CODE.ACTIVITY_PROBLEM, ERROR_SEVERITY.CRITICAL, e);
-                    return null;
+                    throw;
                 }
             }
         }
