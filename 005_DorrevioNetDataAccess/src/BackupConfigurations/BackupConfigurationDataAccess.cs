@@ -269,7 +269,7 @@ namespace Dorrevio.Net.DataAccess.BackupConfigurations
                 BackupConfigurationSchedule schedule = new BackupConfigurationSchedule();
 
                 AuthorizationDataAccess ada = new AuthorizationDataAccess();
-                bool authorized = ada.HasEntityAccess(ENTITY.BackupConfiguration, backupConfigurationId, ENTITY_ACCESS_TYPE.Create);
+                bool authorized = ada.HasEntityAccess(ENTITY.BackupConfiguration, backupConfigurationId, ENTITY_ACCESS_TYPE.Read);
 
                 if (authorized)
                 {
