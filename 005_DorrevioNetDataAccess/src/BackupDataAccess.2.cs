@@ -191,7 +191,7 @@ namespace Dorrevio.Net.DataAccess
         public void SetBackupConfigurationFiles(int backupConfigId, IEnumerable<BackupRestoreFile> backupConfigFiles)
         {
             AuthorizationDataAccess authorizationDataAccess = new AuthorizationDataAccess();
-            if (authorizationDataAccess.HasEntityAccess(ENTITY.BackupConfiguration, Convert.ToInt32(backupConfigId), ENTITY_ACCESS_TYPE.READ))
+            if (authorizationDataAccess.HasEntityAccess(ENTITY.BackupConfiguration, Convert.ToInt32(backupConfigId), ENTITY_ACCESS_TYPE.UPDATE))
             {
                 using (SqlHelper sqlHelper = new SqlHelper("Backup"))
                 {
@@ -452,7 +452,7 @@ namespace Dorrevio.Net.DataAccess
         {
             Validator.ValidateObject(backupConfiguration, new ValidationContext(backupConfiguration), false);
             AuthorizationDataAccess authorizationDataAccess = new AuthorizationDataAccess();
-            if (authorizationDataAccess.HasEntityAccess(ENTITY.BackupConfiguration, backupConfiguration.ID, ENTITY_ACCESS_TYPE.DELETE))
+            if (authorizationDataAccess.HasEntityAccess(ENTITY.BackupConfiguration, backupConfiguration.ID, ENTITY_ACCESS_TYPE.UPDATE))
             {
                 backupConfiguration.LUB = LoginTicketDataAccess.GetCurrent().AuditName;
                 using (SqlHelper sqlHelper = new SqlHelper("Backup"))
@@ -476,7 +476,7 @@ namespace Dorrevio.Net.DataAccess
         public void DeleteBackupConfiguration(int backupConfigurationId)
         {
             AuthorizationDataAccess authorizationDataAccess = new AuthorizationDataAccess();
-            if (authorizationDataAccess.HasEntityAccess(ENTITY.BackupConfiguration, backupConfigurationId, ENTITY_ACCESS_TYPE.UPDATE))
+            if (authorizationDataAccess.HasEntityAccess(ENTITY.BackupConfiguration, backupConfigurationId, ENTITY_ACCESS_TYPE.DELETE))
             {
                 string LUB = LoginTicketDataAccess.GetCurrent().AuditName;
                 int userDomainId = LoginTicketDataAccess.GetCurrent().UserDomainID;
@@ -590,7 +590,7 @@ namespace Dorrevio.Net.DataAccess
             using (new ScopeLog())
             {
                 AuthorizationDataAccess authorizationDataAccess = new AuthorizationDataAccess();
-                if (authorizationDataAccess.HasEntityAccess(ENTITY.BackupConfiguration, model.BackupConfigurationId, ENTITY_ACCESS_TYPE.READ))
+                if (authorizationDataAccess.HasEntityAccess(ENTITY.BackupConfiguration, model.BackupConfigurationId, ENTITY_ACCESS_TYPE.UPDATE))
                 {
                     string LUB = LoginTicketDataAccess.GetCurrent().AuditName;
                     using (SqlHelper sqlHelper = new SqlHelper("Backup"))
