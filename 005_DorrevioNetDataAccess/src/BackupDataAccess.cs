@@ -242,7 +242,7 @@ public class BackupDataAccess
     public void SetBackupConfigurationFiles(int backupConfigId, IEnumerable<BackupRestoreFile> backupConfigFiles)
     {
         AuthorizationDataAccess authorizationDA = new AuthorizationDataAccess();
-        bool isAuthorized = authorizationDA.HasEntityAccess(ENTITY.BackupConfiguration, backupConfigId, ENTITY_ACCESS_TYPE.Read);
+        bool isAuthorized = authorizationDA.HasEntityAccess(ENTITY.BackupConfiguration, backupConfigId, ENTITY_ACCESS_TYPE.Modify);
 
         if (isAuthorized)
         {
@@ -748,7 +748,7 @@ public class BackupDataAccess
         using (var l = new ScopeLog())
         {
             AuthorizationDataAccess authorizationDA = new AuthorizationDataAccess();
-            bool isAuthorized = authorizationDA.HasEntityAccess(ENTITY.BackupConfiguration, model.BackupConfigurationId, ENTITY_ACCESS_TYPE.Read);
+            bool isAuthorized = authorizationDA.HasEntityAccess(ENTITY.BackupConfiguration, model.BackupConfigurationId, ENTITY_ACCESS_TYPE.Modify);
 
             if (isAuthorized)
             {
@@ -1188,6 +1188,14 @@ public class BackupDataAccess
                     SqlDataReader reader = sqlHelper.ExecuteReader("spDeleteBackup", backupConfigurationId, LUB);
                     reader.Close();
                 }
+            }
+            else
+            {
+                throw DorrevioException.LogException("BackupDataAccess",
+                                                 "DELETE all backups for backup configuration",
+                                                 ERROR_CODE.RestrictedObjectAccess,
+                                                 ERROR_SEVERITY.Moderate,
+                                                 new DataAccessException.DorrevioDirectObjectReferenceException("Not authorized to delete backups for this backup configuration."));
             }
         }
     }
