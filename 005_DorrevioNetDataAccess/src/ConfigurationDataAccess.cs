@@ -85,13 +85,13 @@ namespace Dorrevio.Net.DataAccess
             switch (sdr["task_name"].ToString())
             {
               case "Backup":
-                diskSpace.Backup = Convert.ToInt32(sdr["min_space"] ?? MINIMUM_DISKSPACE_MB);
+                diskSpace.Backup = sdr["min_space"] == DBNull.Value ? MINIMUM_DISKSPACE_MB : Convert.ToInt32(sdr["min_space"]);
                 break;
               case "Restore":
-                diskSpace.Restore = Convert.ToInt32(sdr["min_space"] ?? MINIMUM_DISKSPACE_MB);
+                diskSpace.Restore = sdr["min_space"] == DBNull.Value ? MINIMUM_DISKSPACE_MB : Convert.ToInt32(sdr["min_space"]);
                 break;
               case "Cleanup":
-                diskSpace.Cleanup = Convert.ToInt32(sdr["min_space"] ?? MINIMUM_DISKSPACE_MB);
+                diskSpace.Cleanup = sdr["min_space"] == DBNull.Value ? MINIMUM_DISKSPACE_MB : Convert.ToInt32(sdr["min_space"]);
                 break;
             }
           }
