@@ -86,7 +86,7 @@ namespace Dorrevio.Net.Billing
                     billingEvent.HostServerId = reader["server_id"].Equals(DBNull.Value) ? null : reader["server_id"].ToString();
                     billingEvent.HostServerGuid = reader["host_guid"].Equals(DBNull.Value) ? null : reader["host_guid"].ToString();
 
-                    if (reader["server_datacenter"] != null)
+                    if (!reader["server_datacenter"].Equals(DBNull.Value))
                     {
                         billingEvent.ServerDatacenter = reader["server_datacenter"].ToString();
                     }
