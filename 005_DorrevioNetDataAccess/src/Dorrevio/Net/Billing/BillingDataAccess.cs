@@ -67,7 +67,7 @@ namespace Dorrevio.Net.Billing
                         // string.
                         billingEvent.HostServerId = DBNull.Value.Equals(dr["server_id"]) ? null : dr["server_id"].ToString();
                         billingEvent.HostServerGuid = DBNull.Value.Equals(dr["host_guid"]) ? null : dr["host_guid"].ToString();
-                        if (dr["server_datacenter"] != null)
+                        if (!DBNull.Value.Equals(dr["server_datacenter"]))
                         {
                             billingEvent.ServerDatacenter = dr["server_datacenter"].ToString();
                         }
