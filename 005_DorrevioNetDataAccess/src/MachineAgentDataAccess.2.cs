@@ -572,9 +572,11 @@ namespace Dorrevio.Net.DataAccess
             {
                 using (var helper = new SqlHelper(Constants.SqlSetting.Core.ToString()))
                 {
+                    bool isDeleted = false;
                     try
                     {
                         helper.ExecuteScalar("spDeleteMachineAgent", agent.ID, currentUser.AuditName);
+                        isDeleted = true;
                     }
                     catch (Exception exception)
                     {
@@ -584,9 +586,12 @@ namespace Dorrevio.Net.DataAccess
                     }
                     finally
                     {
-                        // Access is revoked in finally, so the caller loses rights to the agent
-                        // even when the delete procedure fails.
-                        authorizationDataAccess.RevokeEntityAccess(ENTITY.DORREVIO_AGENT, agent.ID);
+                        // Access is revoked only when the delete procedure succeeded, so the
+                        // caller keeps rights to the agent if it fails.
+                        if (isDeleted)
+                        {
+                            authorizationDataAccess.RevokeEntityAccess(ENTITY.DORREVIO_AGENT, agent.ID);
+                        }
                     }
                 }
             }
@@ -815,6 +820,11 @@ namespace Dorrevio.Net.DataAccess
 
             if (authorizationDataAccess.HasEntityAccess(ENTITY.DORREVIO_AGENT, logFile.MachineAgentId, ENTITY_ACCESS_TYPE.CREATE))
             {
+                if (string.IsNullOrEmpty(GetAgentLogFile(logFile.MachineAgentId, logFile.RequestId).RequestId))
+                {
+                    throw DorrevioException.LogException("Unauthorized", ERROR_CODE.UNAUTHORIZED, ERROR_SEVERITY.Logic, new DorrevioDirectObjectReferenceException());
+                }
+
                 try
                 {
                     using (var helper = new SqlHelper(Constants.SqlSetting.Core.ToString()))
