@@ -27,7 +27,7 @@ public class NotificationDataAccess
                 var sender = new NotificationAddressee(AppSetting.Settings[WEBSITE_SETTING.ERROR_NOTIFICATION_EMAIL_SENDER_NAME.ToString()].ToString(), AppSetting.Settings[WEBSITE_SETTING.ERROR_NOTIFICATION_EMAIL_FROM_ADDRESS.ToString()].ToString());
                 notification.Sender = sender;
             }
-            var message = new MailMessage();
+            using var message = new MailMessage();
 
             foreach (var recipient in notification.Recipients)
             {
