@@ -86,7 +86,7 @@ namespace Dorrevio.Net.DataAccess.Security.Authentication
                         userInfo.OpenStackServersAPIUrls = appUser.OpenStackServersAPIUrls;
                         userInfo.HasAdminRole = appUser.HasAdminRole;
                     }
-                    return true;
+                    return !string.IsNullOrEmpty(apiKey);
                 }
                 catch (DorrevioException ex)
                 {
@@ -111,7 +111,8 @@ namespace Dorrevio.Net.DataAccess.Security.Authentication
             using( new ScopeLog() )
             {
                 AuthenticatedUserInfo authUserInfo = CloudAuth_v2_0.Authenticate( auth, true, true );
-                if( ( ProvisionUser( authUserInfo ) ) != null )
+                if( authUserInfo != null
+                    && ( ProvisionUser( authUserInfo ) ) != null )
                 {
                     return authUserInfo;
                 }
