@@ -202,6 +202,15 @@ namespace Dorrevio.Net.DataAccess.Security.Authorization
 					sh.ExecuteNonQuery("spDirectObjRef_Delete", DomainUserID, EntityType, EntityID, DomainUserName.ToUpper(), cloudAccountId);
 					}
 				}
+
+			if (string.IsNullOrEmpty(cloudAccountId) || cloudAccountId == "0")
+				cacheKey = String.Format("{0}_{1}_{2}", "DirectObjectAccess", DomainUserID, EntityType.ToString());
+			else
+				cacheKey = String.Format("{0}_{1}_{2}", "DirectObjectAccess", cloudAccountId, EntityType.ToString());
+
+			IDictionary<int, DirectObjectAccess> listEntityID = DorrevioCache.Get<IDictionary<int, DirectObjectAccess>>(cacheKey);
+			if (listEntityID != null)
+				listEntityID.Remove(EntityID);
 			}
 		}
 }
