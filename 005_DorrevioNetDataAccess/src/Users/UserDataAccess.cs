@@ -237,6 +237,8 @@ namespace Dorrevio.Net.DataAccess.Users
                         (int)user.Group
                     );
                 }
+
+                DorrevioCache.Remove(string.Format("User_{0}", user.ID));
                 return true;
             }
         }
