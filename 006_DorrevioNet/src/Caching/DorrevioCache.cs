@@ -121,9 +121,9 @@ namespace Dorrevio.Net.Caching
         private static string FormatKey(string key)
         {
             key = DorrevioCachePrefix + key.Trim();
-            if (key.Length < 250)
-                return key;
             var bytes = System.Text.Encoding.UTF8.GetBytes(key);
+            if (bytes.Length < 250)
+                return key;
             return BitConverter.ToString(System.Security.Cryptography.SHA512.Create().ComputeHash(bytes));
         }
     }
