@@ -14,9 +14,9 @@ namespace Dorrevio.Net.Utility
             //from "AssemblyDescription" string provided via
             // ext:msbuild:AddAttributes in Dorrevio.Net.Utility.csproj :
             // <hash>^<date>
-            var ass = Assembly.GetEntryAssembly();
+            var ass = typeof(Build).Assembly;
             string adesc = ass.                              // note format in csproj
-                GetCustomAttribute<AssemblyDescriptionAttribute>().Description;
+                GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description ?? string.Empty;
             string[] elems = adesc.Split("^");
             if (elems.Length > 1) {
                 Hash = elems[0];

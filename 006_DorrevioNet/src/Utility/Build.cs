@@ -12,11 +12,11 @@ namespace Dorrevio.Net.Utility
 
         static Build()
         {
-            Assembly assembly = Assembly.GetEntryAssembly();
+            Assembly assembly = typeof(Build).Assembly;
 
             // Get the custom attribute
             AssemblyDescriptionAttribute descriptionAttribute = assembly.GetCustomAttribute<AssemblyDescriptionAttribute>();
-            string description = descriptionAttribute.Description;
+            string description = descriptionAttribute?.Description ?? string.Empty;
 
             // Split the description into hash and date
             string[] parts = description.Split("^");
