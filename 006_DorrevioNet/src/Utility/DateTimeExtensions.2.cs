@@ -4,7 +4,7 @@ namespace Dorrevio.Net.Utility
     {
         public static DateTime EndOfDay(this DateTime date)
         {
-            return new DateTime(date.Year, date.Month, date.Day, 23, 59, 59, 99);
+            return new DateTime(date.Year, date.Month, date.Day, 23, 59, 59, 999);
         }
 
         public static DateTime StartOfDay(this DateTime date)

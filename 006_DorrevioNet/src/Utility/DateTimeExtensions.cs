@@ -12,7 +12,7 @@ namespace Dorrevio.Net.Utility
         /// <returns></returns>
         public static DateTime EndOfDay(this DateTime date)
         {
-            return new DateTime(date.Year, date.Month, date.Day, 23, 59, 59, 99);
+            return new DateTime(date.Year, date.Month, date.Day, 23, 59, 59, 999);
         }
         /// <summary>
         /// Returns the given Date with Time set at the start of the Day
