@@ -7,7 +7,7 @@ namespace Dorrevio.Net.Utility
     [Serializable]
     public class DorrevioException : Exception
     {
-        public string ExceptionID => Guid.NewGuid().ToString();
+        public string ExceptionID { get; } = Guid.NewGuid().ToString();
 
         public DorrevioException() : base(){}
         public DorrevioException(string message) : base(message) {}
