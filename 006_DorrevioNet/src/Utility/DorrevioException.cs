@@ -8,9 +8,11 @@ namespace Dorrevio.Net.Utility
     public class DorrevioException : Exception
     {
 
+        private readonly string _exceptionID = System.Guid.NewGuid().ToString();
+
         public string ExceptionID
         {
-            get { return System.Guid.NewGuid().ToString(); }
+            get { return _exceptionID; }
         }
 
         /// <summary>
