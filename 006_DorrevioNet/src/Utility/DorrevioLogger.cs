@@ -155,7 +155,8 @@ namespace Dorrevio.Net.Utility
                 //"If there is an uninlining in the runtime JIT then both these
                 //offsets can be Native." So not listing them mght turn into a bug:
                 ReferenceEquals(f1, f2)
-                || f1.GetNativeOffset() == f2.GetNativeOffset());
+                || (f1.GetMethod() == f2.GetMethod()
+                    && f1.GetNativeOffset() == f2.GetNativeOffset()));
 
             StackTrace exstack = new StackTrace(ex);
             if (exstack.FrameCount == 0) //traceless exception
