@@ -22,7 +22,7 @@ namespace Dorrevio.Net.Utility
             if (idx < 0) {
                 return trace;
             }
-            int cap = idx + (int)keep_sysframes;
+            int cap = idx + 1 + (int)keep_sysframes;
             int cut = lines.Count() - cap;
             if (cut <= 0) {
                 return trace;
