@@ -144,6 +144,11 @@ namespace Dorrevio.Net.Managers.Agent
                                 DorrevioException.LogException(string.Format("ServerID not found  {0} | {1}", machineAgent.HostServerId, machineAgent.ID),
                                     ERROR_CODE.UNEXPECTED_END_OF_STREAM, ERROR_SEVERITY.Warning, dorrevio);
                             }
+                            else
+                            {
+                                log.Error($"Error syncing server {machineAgent.HostServerId} for agent {machineAgent.ID} ({dorrevio.Message})");
+                                log.Debug(dorrevio.Message, dorrevio);
+                            }
                         } 
 
 
@@ -165,6 +170,11 @@ namespace Dorrevio.Net.Managers.Agent
                                 machineAgent.HostServerStatus = "DELETED";
                                 DorrevioException.LogException(string.Format("ServerID not found  {0} | {1}", machineAgent.HostServerId, machineAgent.ID),
                                     ERROR_CODE.UNEXPECTED_END_OF_STREAM, ERROR_SEVERITY.Warning, dorrevio);
+                            }
+                            else
+                            {
+                                log.Error($"Error syncing server {machineAgent.HostServerId} for agent {machineAgent.ID} ({dorrevio.Message})");
+                                log.Debug(dorrevio.Message, dorrevio);
                             }
                         }
 
@@ -727,8 +737,6 @@ namespace Dorrevio.Net.Managers.Agent
             var hashedKey = Hashing.SHAHash(uniqueId, machineAgentSalt);
             machineAgent.HashedAgentKey = hashedKey;
             machineAgent.AgentKey = uniqueId;
-            machineAgent.StorageLocation = (StorageLocation)Enum.Parse(typeof(StorageLocation),machineAgent.Datacenter, true);
-
             if (machineAgent.Flavor != Flavor.Agent_Ftp)
             {
                 machineAgent.UseServiceNet = IsServiceNetAvailableForCurrentUser(machineAgent.Datacenter);
@@ -746,6 +754,8 @@ namespace Dorrevio.Net.Managers.Agent
 
                 machineAgent.UseServiceNet = false;
             }
+
+            machineAgent.StorageLocation = (StorageLocation)Enum.Parse(typeof(StorageLocation),machineAgent.Datacenter, true);
 
             machineAgent = MachineAgentDataAccess.RegisterAgent(machineAgent);
 
@@ -1268,7 +1278,7 @@ namespace Dorrevio.Net.Managers.Agent
             }
 
             // public all agent installed without a server
-            ma.PublicIPAddress = ip.Ipv4[0].ToLowerInvariant();
+            ma.PublicIPAddress = (ip.Ipv4?.FirstOrDefault() ?? ip.Ipv6?.FirstOrDefault())?.ToLowerInvariant();
 
             if (LoginTicketManager.GetActiveLoginTicket().IsPrivilegedUser
                 || ma.Flavor == Flavor.Agent_Docker

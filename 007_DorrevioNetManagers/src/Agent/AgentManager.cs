@@ -408,9 +408,6 @@ namespace Dorrevio.Net.Managers.Agent
          machineAgent.HashedAgentKey = hashedAgentKey;
          machineAgent.AgentKey = agentKey;
 
-         // Datacenter must name a StorageLocation member, matched case-insensitively; otherwise
-         // Enum.Parse throws and nothing is registered.
-         machineAgent.StorageLocation = (StorageLocation) Enum.Parse(typeof (StorageLocation), machineAgent.Datacenter, true);
          // ServiceNet is decided for every flavor except Fgo, which keeps the UseServiceNet value
          // it came with.
          if( machineAgent.Flavor != Flavor.Fgo )
@@ -432,6 +429,9 @@ namespace Dorrevio.Net.Managers.Agent
              }
              machineAgent.UseServiceNet = false;
          }
+         // Datacenter must name a StorageLocation member, matched case-insensitively; otherwise
+         // Enum.Parse throws and nothing is registered.
+         machineAgent.StorageLocation = (StorageLocation) Enum.Parse(typeof (StorageLocation), machineAgent.Datacenter, true);
          // The data access may return null; in that case no RSE registration notice is sent and
          // null is returned.
          machineAgent = MachineAgentDataAccess.RegisterAgent(machineAgent);
@@ -732,12 +732,17 @@ namespace Dorrevio.Net.Managers.Agent
                         if (ex.ErrorCode == ERROR_CODE.ServerIdNotFound)
                         {
                            // A missing server id marks the host status DELETED and logs a warning.
-                           // Other DorrevioException codes are swallowed and leave the previous
+                           // Other DorrevioException codes are logged and leave the previous
                            // values.
                            machineAgent.HostServerStatus = "DELETED";
 
                            string logMsg = String.Format("ServerID not found  {0} | {1}", machineAgent.HostServerId, machineAgent.ID);
                            DorrevioException.LogException(logMsg, ERROR_CODE.ServerIdNullReference, ERROR_SEVERITY.Warning, ex);
+                        }
+                        else
+                        {
+                           log.Error($"Error syncing server {machineAgent.HostServerId} for agent {machineAgent.ID} ({ex.Message})");
+                           log.Debug(ex.Message, ex);
                         }
                      }
                      break;
@@ -763,6 +768,11 @@ namespace Dorrevio.Net.Managers.Agent
 
                            string logMsg = String.Format("ServerID not found  {0} | {1}", machineAgent.HostServerId, machineAgent.ID);
                            DorrevioException.LogException(logMsg, ERROR_CODE.ServerIdNullReference, ERROR_SEVERITY.Warning, ex);
+                        }
+                        else
+                        {
+                           log.Error($"Error syncing server {machineAgent.HostServerId} for agent {machineAgent.ID} ({ex.Message})");
+                           log.Debug(ex.Message, ex);
                         }
                      }
                      break;
@@ -1142,9 +1152,9 @@ namespace Dorrevio.Net.Managers.Agent
          // A null IP set passes without any lookup.
          if (ip == null) return true;
 
-         // Requires at least one IPv4 address. The first one, lowercased, becomes the public IP
+         // The first IPv4 address, or else the first IPv6 one, lowercased, becomes the public IP
          // unless the lookup below overwrites it.
-         ma.PublicIPAddress = ip.Ipv4[0].ToLowerInvariant();
+         ma.PublicIPAddress = (ip.Ipv4?.FirstOrDefault() ?? ip.Ipv6?.FirstOrDefault())?.ToLowerInvariant();
 
          // Privileged tickets and agents of flavor Osc or Fgo pass without a server lookup.
          LoginTicketData loginTicket = LoginTicketManager.GetActiveLoginTicket();
