@@ -183,7 +183,7 @@ namespace Dorrevio.Net.Managers.Authentication
                 if (ui.IsInDatabase && ui.IsInCloud) {
                     adminTicket = LoginTicketManager.CreateLoginTicket (ui);
                     if (adminTicket != null) {
-                        LoginTicketManager.UpdateLoginTicket (ui, adminTicket.CloudFilesToken);
+                        LoginTicketManager.UpdateLoginTicket (ui, adminTicket.AuthToken);
                     }
                     else {
                         DorrevioException.LogException ("Error while creating login adminTicket(Authenticate Agent). Possibly a memcache issue.", ERROR_CODE.CONFIG_SETTING_NOT_FOUND, ERROR_SEVERITY.CRITICAL, new Exception ());
