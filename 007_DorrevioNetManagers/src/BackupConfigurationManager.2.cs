@@ -169,7 +169,7 @@ namespace Dorrevio.Net.Managers
                     DateTime? nextTimeStamp = null;
                     var backupManager = new BackupManager(this._authorizationManager);
                     nextTimeStamp = backupManager.GetNextScheduledTime(detail.Schedule);
-                    if (nextTimeStamp == DateTime.MinValue.ToUniversalTime())
+                    if (nextTimeStamp == DateTime.MinValue || nextTimeStamp == DateTime.MinValue.ToUniversalTime())
                     { nextTimeStamp = null; }
 
                     detail.Schedule.NextScheduledRun = nextTimeStamp;
