@@ -178,7 +178,7 @@ namespace Dorrevio.Net.Managers
                     DateTime? dtScheduledTime = null;
                     var backupMgr = new BackupManager(_authorizationManager);
                     dtScheduledTime = backupMgr.GetNextScheduledTime(detail.Schedule);
-                    if (dtScheduledTime == DateTime.MinValue.ToUniversalTime())
+                    if (dtScheduledTime == DateTime.MinValue || dtScheduledTime == DateTime.MinValue.ToUniversalTime())
                     {
                         dtScheduledTime = null;
                     }
