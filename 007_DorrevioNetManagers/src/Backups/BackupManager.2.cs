@@ -331,9 +331,9 @@ namespace Dorrevio.Net.Managers.Backups
 				{
 					if (!lastQueuedTime.HasValue || lastQueuedTime.Value < previouslyScheduledTime)
 					{
-						// This mode compares the current slot with the initial time; the relative
-						// mode below compares the earlier slot instead.
-						if (scheduledTime >= initialScheduleTime)
+						// This mode, like the relative mode below, compares the earlier slot with
+						// the initial time.
+						if (previouslyScheduledTime >= initialScheduleTime)
 						{
 							missedSchedule = previouslyScheduledTime;
 							return true;
@@ -506,7 +506,7 @@ namespace Dorrevio.Net.Managers.Backups
 
 						// Moves forward to the configured weekday; the step back below then makes
 						// period 0 the latest weekly slot not after now.
-						while (nextScheduledDT.DayOfWeek != backupSchedule.DayOfWeek)
+						while (backupSchedule.DayOfWeek.HasValue && nextScheduledDT.DayOfWeek != backupSchedule.DayOfWeek)
 							nextScheduledDT = nextScheduledDT.AddDays(1);
 
 						if (nextScheduledDT > DateTime.UtcNow)
