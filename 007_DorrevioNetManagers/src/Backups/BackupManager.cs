@@ -367,7 +367,7 @@ namespace Dorrevio.Net.Managers.Backups
 
                 if (DateTime.UtcNow > currentScheduledTime.AddMinutes(5) &&
                     (!lastQueued.HasValue || lastQueued.Value < lastScheduledTime) &&
-                   currentScheduledTime >= backupConfigScheduleTime)
+                   lastScheduledTime >= backupConfigScheduleTime)
                 {
                         missedSchedule = lastScheduledTime;
                         return true;
@@ -498,7 +498,7 @@ namespace Dorrevio.Net.Managers.Backups
                         // back a week if that lands after now. Example: Monday 02:00 at Wednesday
                         // 09:00 reaches next Monday, which is in the future, so period 0 is this
                         // week's Monday 02:00.
-                        while (scheduledTime.DayOfWeek != backupSchedule.DayOfWeek)
+                        while (backupSchedule.DayOfWeek.HasValue && scheduledTime.DayOfWeek != backupSchedule.DayOfWeek)
                         {
                             scheduledTime = scheduledTime.AddDays(1);
                         }
