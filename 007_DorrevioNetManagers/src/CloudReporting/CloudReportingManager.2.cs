@@ -222,9 +222,9 @@ namespace Dorrevio.Net.Managers.CloudReporting
         {
             using (ScopeLog slog = new ScopeLog())
             {
+                bool isAccountActive = true;  // assume true as that is default behavior
                 try {
 
-                    bool isAccountActive = true;  // assume true as that is default behavior
 
                     if (accountId > 0)
                     {
@@ -241,8 +241,8 @@ namespace Dorrevio.Net.Managers.CloudReporting
                         isAccountActive = _userManager.GetAccountStatusInCms(accountId, adminToken, "CloudReporting-WinService");
                         // Pauses for the configured number of seconds after each CMS call, which
                         // throttles requests when many accounts are processed in a row. A missing
-                        // or non-numeric setting throws, and the catch below then treats the
-                        // account as active.
+                        // or non-numeric setting throws, and the catch below then keeps the
+                        // status CMS returned.
                         Thread.Sleep(Convert.ToInt32(YamlConfManager.GetScalarValue("appSetting", "CMSRequestSleepTime")) * 1000);
 
                         if (!isAccountActive)
@@ -263,8 +263,8 @@ namespace Dorrevio.Net.Managers.CloudReporting
                     return isAccountActive;   // returns true if account is active
                 } catch (Exception exe)
                 {
-                    log.Error("BeforeMailCheckCMS, got into exception, but returned true (excpected behaviour). Backup report will be sent to the user. Account Id :" + accountId.ToString());
-                    return true;   // Unlikely, but return true in case of exception
+                    log.Error("BeforeMailCheckCMS, got into exception, returned " + isAccountActive.ToString() + ". Account Id :" + accountId.ToString(), exe);
+                    return isAccountActive;   // Unlikely; true unless CMS reported the account closed
                 }
             }
         }

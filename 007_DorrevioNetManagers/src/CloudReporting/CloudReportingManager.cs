@@ -251,10 +251,10 @@ namespace Dorrevio.Net.Managers.CloudReporting
             // including errors, lets the report be sent.
             using (var logScope = new ScopeLog())
             {
+                // The default is true, so an unchecked account is treated as open.
+                bool status = true;
                 try
                 {
-                    // The default is true, so an unchecked account is treated as open.
-                    bool status = true;
 
                     if (accountId > 0)
                     {
@@ -279,15 +279,14 @@ namespace Dorrevio.Net.Managers.CloudReporting
                         int waitTimeBetweenTwoRequests = (Convert.ToInt32(YamlConfManager.GetScalarValue("appSetting", "CMSRequestSleepTime"))) * 1000;
                         // The configured value is in seconds; for example, a value of 2 pauses
                         // this thread for 2000 ms after each CMS call. A non-numeric value throws,
-                        // and the catch block then returns true.
+                        // and the catch block then returns the status CMS gave.
                         System.Threading.Thread.Sleep(waitTimeBetweenTwoRequests);
 
                         if (!status)
                         {
                             log.Debug($"Proceeding to update domainusername table and deactivating the cloud account - {accountId.ToString()}");
                             // Deactivation happens before returning false. If it throws, the catch
-                            // block returns true and the report is still sent for the closed
-                            // account.
+                            // block still returns false for the closed account.
                             _userManager.DeactivateCloudAccount(accountId, false);
                             log.Debug("Updated domainusername table and deactivated account.");
                             log.Info("Key:CMS-ClosedAccount:  AccountId: " + accountId.ToString());
@@ -303,10 +302,10 @@ namespace Dorrevio.Net.Managers.CloudReporting
                 }
                 catch (Exception e)
                 {
-                    // Every exception is swallowed and reported as an open account, so a CMS
-                    // outage never blocks reports.
-                    log.Error("BeforeMailCheckCMS, got into exception, but returned true (excpected behaviour). Backup report will be sent to the user. Account Id :" + accountId.ToString());
-                    return true;
+                    // Every exception is swallowed and, unless CMS reported the account closed,
+                    // reported as an open account, so a CMS outage never blocks reports.
+                    log.Error("BeforeMailCheckCMS, got into exception, returned " + status.ToString() + ". Account Id :" + accountId.ToString(), e);
+                    return status;
                 }
             }
         }
