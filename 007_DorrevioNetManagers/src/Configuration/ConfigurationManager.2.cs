@@ -613,14 +613,13 @@ namespace Dorrevio.Net.Managers.Configuration
             
             DateTime dt = new DateTime(year, transitionTime.Month, day, transitionTime.TimeOfDay.Hour, transitionTime.TimeOfDay.Minute, 0);
             // A transition time that lands in the skipped hour is invalid in this zone, so the
-            // returned time is pulled back one hour. The hour must be at least 1 here, or the
-            // DateTime constructor throws.
+            // returned time is pulled back one hour, which may fall on the previous day.
             if (timeZoneInfo.IsInvalidTime(dt))
             {
                 offset = -1;
             }
 
-            return new DateTime(year, transitionTime.Month, day, transitionTime.TimeOfDay.Hour + offset, transitionTime.TimeOfDay.Minute, 0);
+            return dt.AddHours(offset);
         }
 
         /// <summary>
@@ -652,9 +651,9 @@ namespace Dorrevio.Net.Managers.Configuration
                 transition.StartDate = (transitionTime.IsFixedDateRule) ? new DateTime(year, transitionTime.Month, transitionTime.Day, transitionTime.TimeOfDay.Hour, transitionTime.TimeOfDay.Minute, 0) : GetTransitionTime(transitionTime, year, timeZoneInfo);
                 transition.Offset = adjustedRule.DaylightDelta.TotalHours;
 
-                // IsDaylightSavingTime is evaluated in the server's local zone, not timeZoneInfo,
-                // so the name reflects the host's zone.
-                transition.TimeZoneName = transition.StartDate.IsDaylightSavingTime() ? timeZoneInfo.DaylightName : timeZoneInfo.StandardName;
+                // IsDaylightSavingTime is evaluated in timeZoneInfo, so the name reflects the
+                // schedule's zone.
+                transition.TimeZoneName = timeZoneInfo.IsDaylightSavingTime(transition.StartDate) ? timeZoneInfo.DaylightName : timeZoneInfo.StandardName;
 
                 //set the end datetime of the adjustment
                 //if it lands on the following year, increment the loop year
@@ -758,7 +757,7 @@ namespace Dorrevio.Net.Managers.Configuration
 
             if (backupConfigurationSchedule.Frequency == ScheduleFrequency.WEEKLY)
             {
-                while (initialScheduledDateTime.DayOfWeek != backupConfigurationSchedule.DayOfWeek)
+                while (backupConfigurationSchedule.DayOfWeek.HasValue && initialScheduledDateTime.DayOfWeek != backupConfigurationSchedule.DayOfWeek)
                 {
                     initialScheduledDateTime = initialScheduledDateTime.AddDays(1);
                 }
