@@ -592,13 +592,13 @@ namespace Dorrevio.Net.Managers.Configuration
             int adjustSkippableHour = 0;
             DateTime dt = new DateTime( year , transitionTime.Month , result , transitionTime.TimeOfDay.Hour , transitionTime.TimeOfDay.Minute , 0 );
             // When the rule's local time falls in the hour the zone skips, one hour is taken off
-            // the returned hour.
+            // the returned time, which may fall on the previous day.
             if ( timeZoneInfo.IsInvalidTime( dt ) )
             {
                 adjustSkippableHour = -1;
             }
                         
-            return new DateTime( year , transitionTime.Month , result , transitionTime.TimeOfDay.Hour + adjustSkippableHour , transitionTime.TimeOfDay.Minute , 0 );
+            return dt.AddHours( adjustSkippableHour );
         }
 
         /// <summary>
@@ -625,7 +625,7 @@ namespace Dorrevio.Net.Managers.Configuration
                 TimeZoneInfo.TransitionTime transitionTime = adjustment.DaylightTransitionStart;
                 transition.StartDate = transitionTime.IsFixedDateRule ? new DateTime( year , transitionTime.Month , transitionTime.Day , transitionTime.TimeOfDay.Hour , transitionTime.TimeOfDay.Minute , 0 ) : GetTransitionTime( transitionTime , year , tzInfo );
                 transition.Offset = adjustment.DaylightDelta.TotalHours;
-                transition.TimeZoneName = transition.StartDate.IsDaylightSavingTime( ) ? tzInfo.DaylightName : tzInfo.StandardName;
+                transition.TimeZoneName = tzInfo.IsDaylightSavingTime( transition.StartDate ) ? tzInfo.DaylightName : tzInfo.StandardName;
 
                 // When the end month comes before the start month, daylight time spans the new
                 // year, so the end is taken from the next year. A start in month 10 and an end in
@@ -710,7 +710,7 @@ namespace Dorrevio.Net.Managers.Configuration
                 {
                     // For weekly schedules the date moves forward to the configured weekday, so
                     // the shifted times below carry the right weekday.
-                    while(InitalScheduleDateTime.DayOfWeek != backupConfigurationSchedule.DayOfWeek)
+                    while(backupConfigurationSchedule.DayOfWeek.HasValue && InitalScheduleDateTime.DayOfWeek != backupConfigurationSchedule.DayOfWeek)
                     {
                         InitalScheduleDateTime = InitalScheduleDateTime.AddDays(1);
                     }
@@ -888,7 +888,7 @@ namespace Dorrevio.Net.Managers.Configuration
                         InitialScheduledTime = backupConfigurationSchedule.InitialScheduledTime.ToString(timestampFormat, CultureInfo.InvariantCulture),
                         Frequency = backupConfigurationSchedule.Frequency.ToString(),
                         DayOfWeek = backupConfigurationSchedule.Frequency == ScheduleFrequency.DAILY ? null : InitalScheduleDateTime.ToString("dddd", CultureInfo.InvariantCulture),
-                        TimeOfDay = DateTime.Parse(backupConfigurationSchedule.TimeOfDay.ToString()).ToString("HH:mm"),
+                        TimeOfDay = InitalScheduleDateTime.ToString("HH:mm"),
                         HourlyInterval = backupConfigurationSchedule.HourInterval.GetValueOrDefault(),
                         IsDST = false,
                         Offset = schedulerTimezone.BaseUtcOffset.TotalHours
