@@ -52,9 +52,8 @@ namespace Dorrevio.Net.Managers.Notifications {
         }
 
         /// <summary>
-        /// Unlike the backup report, this sends inside the loop while reusing one message.
-        /// Recipients pile up, so the second send goes to the first and second recipient, the third
-        /// to all three.
+        /// Unlike the backup report, this sends inside the loop with a fresh message per recipient,
+        /// so each send goes to that recipient only.
         /// </summary>
         public static void NotifyRestoreReport(List<string> recipients, RestoreReport restoreReport, NotificationChannel channel) {
             var bcm = new RestoreManager();
@@ -67,6 +66,7 @@ namespace Dorrevio.Net.Managers.Notifications {
             foreach (var recipient in recipients) {
                 var subj = eg.Generate(vm, EmailType.Subject, TemplateName.RestoreReport);
                 var body = eg.Generate(vm, EmailType.EmailBody, TemplateName.RestoreReport);
+                nmsg = new NotificationMessage(channel);
                 nmsg.Subject = subj;
                 nmsg.Body = body;
                 nmsg.Recipients.Add(new NotificationAddressee(recipient, recipient));
@@ -75,14 +75,13 @@ namespace Dorrevio.Net.Managers.Notifications {
                 nmsg.Status = Status.Pending;
                 nmsg.ContentType = ContentType.Html;
 
-                // Sent once per recipient on the same message object, so earlier addressees
-                // receive repeats.
+                // Sent once per recipient, each on its own message object.
                 NotificationDataAccess.SendNotification(nmsg);
             }
         }
 
         /// <summary>
-        /// Same sending pattern as the restore report, so recipients accumulate across sends.
+        /// Same sending pattern as the restore report, one message per recipient.
         /// </summary>
         public static void NotifyBackupVaultRecreated(List<string> recipients, MachineAgent agent, NotificationChannel channel) {
             var nmsg = new NotificationMessage(channel);
@@ -96,6 +95,7 @@ namespace Dorrevio.Net.Managers.Notifications {
             foreach (var recipient in recipients) {
                 var subj = eg.Generate(vm, EmailType.Subject, TemplateName.BackupVaultRecreated);
                 var body = eg.Generate(vm, EmailType.EmailBody, TemplateName.BackupVaultRecreated);
+                nmsg = new NotificationMessage(channel);
                 nmsg.Subject = subj;
                 nmsg.Body = body;
                 nmsg.Recipients.Add(new NotificationAddressee(recipient, recipient));
