@@ -171,9 +171,8 @@ namespace Dorrevio.Net.Managers.Agent
          }
          else
          {
-            // Remote is decided by a plain inequality here. Unlike StartRestore2, a null
-            // sourceDatacenter counts as remote unless GetWhereAmI also returns null.
-            restore = restoreManager.GetRestore(restoreId, sourceDatacenter != DorrevioUtil.GetWhereAmI());
+            // As in StartRestore2, an empty sourceDatacenter counts as local.
+            restore = restoreManager.GetRestore(restoreId, !String.IsNullOrEmpty(sourceDatacenter) && sourceDatacenter != DorrevioUtil.GetWhereAmI());
          }
 
          // Unlike StartRestore2, the source machine always comes from the loaded restore; no
@@ -1408,7 +1407,7 @@ namespace Dorrevio.Net.Managers.Agent
          // The restore's source datacenter decides whether it is loaded as a remote restore.
          string restoreSourceDatacenter = restoreManager.GetRestoreSourceDatacenter( restoreId );
          Restore restore = restoreManager.GetRestore(
-            restoreId, ( restoreSourceDatacenter != DorrevioUtil.GetWhereAmI() ) );
+            restoreId, ( !String.IsNullOrEmpty( restoreSourceDatacenter ) && restoreSourceDatacenter != DorrevioUtil.GetWhereAmI() ) );
          restoreManager.UpdateRestoreState(restore.ID, RestoreState.RESTORE_CANCELLED);
       }
 

@@ -159,7 +159,7 @@ namespace Dorrevio.Net.Managers.Restores
         public void StartRestore(int restoreId, string encryptedPassword)
         {
             string sourceDatacenter = GetRestoreSourceDatacenter(restoreId);
-            bool remote_call = sourceDatacenter != DorrevioUtil.GetWhereAmI();
+            bool remote_call = !string.IsNullOrEmpty(sourceDatacenter) && sourceDatacenter != DorrevioUtil.GetWhereAmI();
 
             var restore = GetRestore(restoreId, remote_call);
 
@@ -191,7 +191,7 @@ namespace Dorrevio.Net.Managers.Restores
         public void StopRestore(int restoreId)
         {
             string sourceDatacenter = GetRestoreSourceDatacenter(restoreId);
-            bool remote_call = sourceDatacenter != DorrevioUtil.GetWhereAmI();
+            bool remote_call = !string.IsNullOrEmpty(sourceDatacenter) && sourceDatacenter != DorrevioUtil.GetWhereAmI();
 
             var restore = GetRestore(restoreId, remote_call);
 
@@ -339,7 +339,7 @@ namespace Dorrevio.Net.Managers.Restores
         {
 
             string sourceDatacenter = GetRestoreSourceDatacenter(restoreId);
-            if (!string.IsNullOrEmpty(sourceDatacenter) && sourceDatacenter == DorrevioUtil.GetWhereAmI())
+            if (string.IsNullOrEmpty(sourceDatacenter) || sourceDatacenter == DorrevioUtil.GetWhereAmI())
             {
                 return this.restoreDB.GetCompletedRestoreReport(restoreId); // local restore
             }

@@ -175,9 +175,9 @@ namespace Dorrevio.Net.Managers.Restores
         {
             // First, collect all of the information.
             string sourceDatacenter = this.GetRestoreSourceDatacenter(restoreId);
-            // Any source datacenter that differs from this environment's name takes the remote
-            // load path.
-            bool remoteCall = sourceDatacenter != DorrevioUtil.GetWhereAmI();
+            // Any non-empty source datacenter that differs from this environment's name takes the
+            // remote load path.
+            bool remoteCall = !string.IsNullOrEmpty(sourceDatacenter) && sourceDatacenter != DorrevioUtil.GetWhereAmI();
             Restore rj = this.GetRestore(restoreId, remote_call: remoteCall);
 
             // Only a restore in CREATION gets the password stored; in later states the stored
@@ -213,7 +213,7 @@ namespace Dorrevio.Net.Managers.Restores
             //
 
             String sourceDatacenter = this.GetRestoreSourceDatacenter(restoreId);
-            bool remoteCall = sourceDatacenter != DorrevioUtil.GetWhereAmI();
+            bool remoteCall = !string.IsNullOrEmpty(sourceDatacenter) && sourceDatacenter != DorrevioUtil.GetWhereAmI();
             Restore rj = this.GetRestore(restoreId, remote_call: remoteCall);
             String rseAgentKey = rj.DestinationMachine.AgentKey;
             var am_rse = new Dorrevio.Net.Managers.Agent.AgentManager(rseAgentKey);
@@ -338,9 +338,9 @@ namespace Dorrevio.Net.Managers.Restores
         {
             // Check if restore came from a different environment, and get a report from wherever default or legacylinux restores run
             String sourceMachineDatacenter = this.GetRestoreSourceDatacenter(restoreId);
-            // Only a non-empty source datacenter equal to this environment reads the local report;
-            // every other case, an empty one included, goes through the remote-agent query.
-            if (!string.IsNullOrEmpty(sourceMachineDatacenter) && sourceMachineDatacenter == DorrevioUtil.GetWhereAmI())
+            // An empty source datacenter or one equal to this environment reads the local report;
+            // every other case goes through the remote-agent query.
+            if (string.IsNullOrEmpty(sourceMachineDatacenter) || sourceMachineDatacenter == DorrevioUtil.GetWhereAmI())
                 return this.restoreDB.GetCompletedRestoreReport(restoreId);
 
             RestoreReport report = this.restoreDB.GetCompletedRestoreReportRemoteAgent(restoreId);
