@@ -116,8 +116,7 @@ namespace Dorrevio.Net.Managers.Restores
         private void UpdateRestore(Restore rj)
         {
             // Both machines must be set. The stored record, not rj, is checked for the Created
-            // state; a later state is only logged, leaving the stored restore unchanged without
-            // throwing.
+            // state; a later state is logged and thrown, leaving the stored restore unchanged.
             if ((rj.SourceMachine == null) || (rj.DestinationMachine == null))
             {
                 throw DorrevioException.LogException("Missing Source/Destination Restore Parameters for Updating a Restore", 
@@ -131,7 +130,7 @@ namespace Dorrevio.Net.Managers.Restores
             }
             else
             {
-                DorrevioException.LogException("Cannot update a restore that is past creation state.", 
+                throw DorrevioException.LogException("Cannot update a restore that is past creation state.", 
                     ERROR_CODE.UPDATE_FAILURE, ERROR_SEVERITY.INFO, new Exception());
             }
         }
@@ -139,7 +138,7 @@ namespace Dorrevio.Net.Managers.Restores
         private void UpdateRestoreRemoteAgent(Restore rj)
         {
             // Remote counterpart of UpdateRestore: only the destination machine is required, and a
-            // stored state past Created is logged rather than thrown.
+            // stored state past Created is logged and thrown.
             if (rj.DestinationMachine == null)
             {
                 throw DorrevioException.LogException("Missing Destination Restore Parameters for Updating a Restore", 
@@ -153,7 +152,7 @@ namespace Dorrevio.Net.Managers.Restores
             }
             else
             {
-                DorrevioException.LogException("Cannot update a restore that is past creation state.", 
+                throw DorrevioException.LogException("Cannot update a restore that is past creation state.", 
                     ERROR_CODE.UPDATE_FAILURE, ERROR_SEVERITY.INFO, new Exception());
             }
         }

@@ -162,7 +162,7 @@ namespace Dorrevio.Net.Managers.Restores
             }
             else
             {
-                DorrevioException.LogException("Cannot update a restore that is past creation state.", ERROR_CODE.AUTHORIZATION_FAILURE, ERROR_SEVERITY.WARNING, new Exception());
+                throw DorrevioException.LogException("Cannot update a restore that is past creation state.", ERROR_CODE.AUTHORIZATION_FAILURE, ERROR_SEVERITY.WARNING, new Exception());
             }
         }
 
