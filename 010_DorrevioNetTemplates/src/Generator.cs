@@ -60,25 +60,26 @@ namespace Dorrevio.Net.Templates
                             xslMode).OuterXml)));
 
                 // Indicate which template we will use and which assembly it is found in.
-                XmlReader xmlReader = new XmlTextReader(
-                    GetType().Assembly.GetManifestResourceStream(
-                        string.Format("Dorrevio.Net.Templates.Views.{0}.xslt", XSLTemplate)));
+                using (Stream xsltStream = GetType().Assembly.GetManifestResourceStream(
+                        string.Format("Dorrevio.Net.Templates.Views.{0}.xslt", XSLTemplate)))
+                using (XmlReader xmlReader = new XmlTextReader(xsltStream))
+                {
+                    // The stylesheet is compiled again on every call, so each notification pays the
+                    // full load and compile cost.
+                    XslCompiledTransform xsltTransform = new XslCompiledTransform();
+                    // TrustedXslt turns on the document() function and embedded script, and includes
+                    // are loaded through the resolver from this assembly's resources.
+                    xsltTransform.Load(xmlReader, XsltSettings.TrustedXslt, new EmbeddedResourceResolver());
 
-                // The stylesheet is compiled again on every call, so each notification pays the
-                // full load and compile cost.
-                XslCompiledTransform xsltTransform = new XslCompiledTransform();
-                // TrustedXslt turns on the document() function and embedded script, and includes
-                // are loaded through the resolver from this assembly's resources.
-                xsltTransform.Load(xmlReader, XsltSettings.TrustedXslt, new EmbeddedResourceResolver());
+                    StringWriter stringWriter = new StringWriter();
+                    // The result is written as text, so the output method declared in the stylesheet
+                    // decides whether HTML escaping applies.
+                    xsltTransform.Transform(xpathDocument, null, stringWriter);
 
-                StringWriter stringWriter = new StringWriter();
-                // The result is written as text, so the output method declared in the stylesheet
-                // decides whether HTML escaping applies.
-                xsltTransform.Transform(xpathDocument, null, stringWriter);
+                    resultStringBuilder.Append(stringWriter.ToString());
 
-                resultStringBuilder.Append(stringWriter.ToString());
-
-                stringWriter.Close();
+                    stringWriter.Close();
+                }
             }
             catch (Exception)
             {
