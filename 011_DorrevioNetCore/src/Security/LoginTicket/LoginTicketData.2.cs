@@ -356,6 +356,7 @@ namespace Dorrevio.Net.Core.Security.LoginTicket
             this.UserIsInDatabase = userInfo.IsInDatabase;
             this.UserIsInCloud = userInfo.IsInCloud;
             this.IsManaged = userInfo.IsManaged;
+            this.CloudAuthExpirationTS = userInfo.CloudAuthExpiration;
             this.CloudServersBaseUrl = userInfo.CloudServersUrl;
             this.CloudServersBaseUrls = userInfo.CloudServersUrls;
 

@@ -226,10 +226,8 @@ namespace Dorrevio.Net.Core.Security.LoginTicket
             Roles = userInfo.Roles;
         }
         /// <summary>
-        /// Same copy as the other constructor, with three differences. AuthToken comes from
-        /// currentAuthToken, and IsZenvimex, ZenvimexUsername and CloudAuthExpirationTS keep their
-        /// defaults. With CloudAuthExpirationTS at its default, ResetExpiration gives this ticket a
-        /// random expiry.
+        /// Same copy as the other constructor, with two differences. AuthToken comes from
+        /// currentAuthToken, and IsZenvimex and ZenvimexUsername keep their defaults.
         /// </summary>
         public LoginTicketData(AuthenticatedUserInfo userInfo, string currentAuthToken)
         {
@@ -251,6 +249,7 @@ namespace Dorrevio.Net.Core.Security.LoginTicket
             UserIsInDatabase = userInfo.IsInDatabase;
             UserIsInCloud = userInfo.IsInCloud;
             IsManaged = userInfo.IsManaged;
+            CloudAuthExpirationTS = userInfo.CloudAuthExpiration;
             CloudServersBaseUrl = userInfo.CloudServersUrl;
             CloudServersBaseUrls = userInfo.CloudServersUrls;
 
