@@ -107,10 +107,11 @@ namespace Dorrevio.Net.Core.Security.LoginTicket
         /// <returns></returns>
         public static bool UpdateLoginTicket(LoginTicketData lt)
         {
-            // The expiry must be reset and the ticket stored before Login, because Login runs even
-            // when the store failed and lt is null.
+            // The expiry must be reset and the ticket stored before Login, which runs only when the
+            // store succeeded.
             lt = ResetExpiration(lt);
-            Login(lt);
+            if (lt != null)
+                Login(lt);
             return lt != null;
         }
 

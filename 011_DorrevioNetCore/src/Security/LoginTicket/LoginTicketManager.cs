@@ -121,9 +121,12 @@ namespace Dorrevio.Net.Core.Security.LoginTicket
         public static bool UpdateLoginTicket(LoginTicketData lt)
         {
             lt = ResetExpiration(lt);
-            // Login runs even when storing failed, and then attaches the JSON text null to the
-            // thread; the return value is the only sign of the failure.
-            Login(lt);
+            // Login runs only when storing succeeded; the return value is the only sign of a
+            // failure.
+            if (lt != null)
+            {
+                Login(lt);
+            }
             return (lt != null);
         }
 
