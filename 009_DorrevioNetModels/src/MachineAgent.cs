@@ -467,6 +467,7 @@ namespace Dorrevio.Net.Models
                 case Flavor.Dedicated:
                     return new Dedicated();
                 case Flavor.Agent:
+                case Flavor.LinuxSemiManaged:
                 case Flavor.MSSQL:
                 case Flavor.Remote:
                     return new RemoteMachineAgent(flavor);
@@ -748,7 +749,8 @@ namespace Dorrevio.Net.Models
 
     /// <summary>
     /// An agent known to a row only by its id and datacenter, such as the source of a restore or
-    /// activity in another data centre (flavors Agent, MSSQL and Remote).
+    /// activity in another data centre, or the machine of a backup configuration form (flavors
+    /// Agent, LinuxSemiManaged, MSSQL and Remote).
     /// </summary>
     public class RemoteMachineAgent : MachineAgent
     {
