@@ -14,6 +14,10 @@ using Dorrevio.Net.Models.Configuration;
 using Dorrevio.Net.Models.DorrevioSystem;
 using Dorrevio.Net.Models.RSE;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.Core.Security.LoginTicket;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Dorrevio.Tests;
@@ -77,6 +81,28 @@ public class AgentTests
         var unknown = agents.GetMachineAgent(AgentManager.Register(Harness.NewAgent("sync")).ID);
         agents.SyncCloudServer(unknown);
         Assert.Equal("DELETED", unknown.HostServerStatus);
+    }
+
+    [Fact]
+    public void AgentOwnsAServerFoundByItsIpv6OrAnyIsolatedNetworkAddress()
+    {
+        static JsonArray Addr(int version, string address) => new() { new JsonObject { ["version"] = version, ["addr"] = address } };
+        var server = Harness.NewAgent("own");
+        string ipv6 = $"2001:db8::{Random.Shared.Next(1, 0xffff):x}", isolated = $"192.168.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(1, 255)}";
+        var post = new HttpRequestMessage(HttpMethod.Post, "servers/v2/900001/servers") { Content = JsonContent.Create(new JsonObject { ["server"] = new JsonObject
+        {
+            ["id"] = server.HostServerId, ["name"] = server.MachineName,
+            ["addresses"] = new JsonObject { ["public"] = Addr(6, ipv6), ["backnet"] = Addr(4, isolated), ["storenet"] = Addr(4, "10.20.0.5") },
+        } }) };
+        post.Headers.Add("X-Auth-Token", LoginTicketManager.GetActiveLoginTicket().CloudFilesToken);
+        Harness.Http.Send(post).EnsureSuccessStatusCode();
+
+        var byIpv6 = Harness.NewAgent("own");
+        Assert.True(AgentManager.VerifyServerOwnership(new IpAddresses { Ipv6 = { ipv6.ToUpperInvariant() } }, byIpv6));
+        Assert.Equal((server.HostServerId, ipv6), (byIpv6.HostServerId, byIpv6.PublicIPAddress));
+        var byFirstIsolated = Harness.NewAgent("own");
+        Assert.True(AgentManager.VerifyServerOwnership(new IpAddresses { Ipv4 = { isolated } }, byFirstIsolated));
+        Assert.Equal(server.HostServerId, byFirstIsolated.HostServerId);
     }
 
     [Fact]

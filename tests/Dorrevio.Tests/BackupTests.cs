@@ -18,6 +18,8 @@ using Dorrevio.Net.Models.Restores;
 using FileEnum = Dorrevio.Net.Models.BackupsAndRestores.FileEnum;
 using FileItemType = Dorrevio.Net.Models.BackupsAndRestores.FileItemType;
 using Dorrevio.Net.Utility;
+using Dorrevio.Net.ViewModels.Backups;
+using Dorrevio.Net.ViewModels.BackupsAndRestores;
 using Xunit;
 
 namespace Dorrevio.Tests;
@@ -137,5 +139,29 @@ public class BackupTests
         Assert.False(backups.IsScheduledBackupMissed(schedule, out _));
 
         Assert.Throws<DorrevioException>(() => new BackupConfigurationManager(authorization).CreateBackupConfiguration(new BackupConfiguration { BackupConfigurationName = "Orphan" }));
+    }
+
+    [Fact]
+    public void WeeklyFormWithoutExclusionsIsStoredInUtcAndLoadsBackInItsZone()
+    {
+        var agent = RegisterAgent();
+        var form = new BackupConfigurationViewModel
+        {
+            MachineAgentId = agent.ID, BackupConfigurationName = "Late weekly", IsActive = true, VersionRetention = 30,
+            MissedBackupActionId = 1, Frequency = "Weekly", DayOfWeekId = 1, StartTimeHour = 11, StartTimeMinute = 30, StartTimeAmPm = "PM",
+            TimeZoneId = "America/Chicago", NotifyRecipients = "",
+            Inclusions = new List<BackupRestoreFileViewModel> { new BackupRestoreFileViewModel { FilePath = "/etc", FileItemType = "Folder" } },
+        };
+        BackupConfigurationDetails details = form;
+        Assert.Empty(details.Exclusions);
+        Assert.Equal(DayOfWeek.Tuesday, details.Schedule.DayOfWeek);
+        var configs = new BackupConfigurationManager(authorization);
+        details.Config.SourceMachine = agent;
+        details.Schedule.BackupConfigurationId = configs.CreateBackupConfiguration(details.Config);
+        details.Schedule.InitialScheduledTime = DateTime.UtcNow.Date;
+        configs.CreateBackupConfigurationSchedule(details.Schedule);
+
+        BackupConfigurationViewModel loaded = configs.GetBackupConfiguration(details.Schedule.BackupConfigurationId);
+        Assert.Equal((11, 30, "PM", 1), (loaded.StartTimeHour, loaded.StartTimeMinute, loaded.StartTimeAmPm, loaded.DayOfWeekId));
     }
 }
