@@ -52,6 +52,25 @@ public class UserTests
     }
 
     [Fact]
+    public void UpdatedUserIsReadBackWithItsNewDatacenter()
+    {
+        var users = new UserDataAccess();
+        var bob = users.GetUser(10002);
+        string datacenter = bob.DefaultDatacenter;
+        try
+        {
+            bob.DefaultDatacenter = datacenter == "LON" ? "DFW" : "LON";
+            Assert.True(users.UpdateUser(bob));
+            Assert.Equal(bob.DefaultDatacenter, users.GetUser(10002).DefaultDatacenter);
+        }
+        finally
+        {
+            bob.DefaultDatacenter = datacenter;
+            users.UpdateUser(bob);
+        }
+    }
+
+    [Fact]
     public void DailySubscriberGetsTheCloudReportForTheAccountsAgents()
     {
         AuthenticationManager.Authenticate(new CloudAuthCredentials("bob", "bob-pass"));
