@@ -148,7 +148,7 @@ public class BackupTests
         var form = new BackupConfigurationViewModel
         {
             MachineAgentId = agent.ID, BackupConfigurationName = "Late weekly", IsActive = true, VersionRetention = 30,
-            MissedBackupActionId = 1, Frequency = "Weekly", DayOfWeekId = 1, StartTimeHour = 11, StartTimeMinute = 30, StartTimeAmPm = "PM",
+            MissedBackupActionId = (int)ScheduleMissedBackupAction.ASAP, Frequency = "Weekly", DayOfWeekId = (int)DayOfWeek.Monday, StartTimeHour = 11, StartTimeMinute = 30, StartTimeAmPm = "PM",
             TimeZoneId = "America/Chicago", NotifyRecipients = "",
             Inclusions = new List<BackupRestoreFileViewModel> { new BackupRestoreFileViewModel { FilePath = "/etc", FileItemType = "Folder" } },
         };
@@ -162,6 +162,6 @@ public class BackupTests
         configs.CreateBackupConfigurationSchedule(details.Schedule);
 
         BackupConfigurationViewModel loaded = configs.GetBackupConfiguration(details.Schedule.BackupConfigurationId);
-        Assert.Equal((11, 30, "PM", 1), (loaded.StartTimeHour, loaded.StartTimeMinute, loaded.StartTimeAmPm, loaded.DayOfWeekId));
+        Assert.Equal((11, 30, "PM", (int)DayOfWeek.Monday), (loaded.StartTimeHour, loaded.StartTimeMinute, loaded.StartTimeAmPm, loaded.DayOfWeekId));
     }
 }
