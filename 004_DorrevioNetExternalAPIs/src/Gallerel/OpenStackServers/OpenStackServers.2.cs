@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using Dorrevio.Net.Utility;
 using Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers.Response;
@@ -122,7 +121,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers
             serverInfo.ServerStatus = cloudServer.status;
 
             if (cloudServer.addresses != null){
-                bool isolatedSeen = false;
+                cloudServer.AllIpAddresses.isloatedNetworksIp = new List<IPDetails>();
                 foreach (var addresseType in cloudServer.addresses)
                 {
                     // Keys are compared case-sensitively. Every key other than "public" or
@@ -131,11 +130,6 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers
                         cloudServer.AllIpAddresses.@public = addresseType.Value;
                     else if(addresseType.Key == "private")
                         cloudServer.AllIpAddresses.@private = addresseType.Value;
-                    else if (!isolatedSeen)
-                    {
-                        cloudServer.AllIpAddresses.isloatedNetworksIp = addresseType.Value.ToList();
-                        isolatedSeen = true;
-                    }
                     else
                         cloudServer.AllIpAddresses.isloatedNetworksIp.AddRange(addresseType.Value);
                 }

@@ -130,7 +130,7 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers
             {
                 // Key "public" and key "private" go to their own groups; every other network
                 // key's addresses are gathered into isloatedNetworksIp.
-                bool isolatedSeen = false;
+                cloudServer.AllIpAddresses.isloatedNetworksIp = new List<IPDetails>();
                 foreach (var ipAddress in cloudServer.addresses)
                 {
                     if (ipAddress.Key == "public")
@@ -140,11 +140,6 @@ namespace Dorrevio.Net.ExternalAPIs.Gallerel.OpenStackServers
                     else if (ipAddress.Key == "private")
                     {
                         cloudServer.AllIpAddresses.@private = ipAddress.Value;
-                    }
-                    else if (!isolatedSeen)
-                    {
-                        cloudServer.AllIpAddresses.isloatedNetworksIp = new List<IPDetails>(ipAddress.Value);
-                        isolatedSeen = true;
                     }
                     else
                     {
