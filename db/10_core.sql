@@ -400,7 +400,7 @@ END$$
 DROP PROCEDURE IF EXISTS spUpdateAccountActiveStatus$$
 CREATE PROCEDURE spUpdateAccountActiveStatus(IN p_cloud_account_id INT, IN p_is_active BOOLEAN)
 BEGIN
-    -- The account and every user of it.
+    -- The account and every user of it; answers those users' ids.
     INSERT INTO CloudAccount (cloud_account_id, is_active, LUD)
     VALUES (p_cloud_account_id, p_is_active, UTC_TIMESTAMP(3))
     ON DUPLICATE KEY UPDATE is_active = p_is_active, LUD = UTC_TIMESTAMP(3);
@@ -408,6 +408,8 @@ BEGIN
     UPDATE DomainUsername
     SET is_active = p_is_active, LUD = UTC_TIMESTAMP(3)
     WHERE cloud_account_id = p_cloud_account_id;
+
+    SELECT domain_username_id FROM DomainUsername WHERE cloud_account_id = p_cloud_account_id;
 END$$
 
 -- Authentication ------------------------------------------------------------

@@ -52,6 +52,23 @@ public class UserTests
     }
 
     [Fact]
+    public void ClosedAccountsCachedUserIsReadBackInactive()
+    {
+        var users = new UserManager(new UserDataAccess());
+        Assert.True(users.GetUser(10002).IsActive);
+        try
+        {
+            users.DeactivateCloudAccount(900002, false);
+            Assert.False(users.GetUser(10002).IsActive);
+        }
+        finally
+        {
+            users.DeactivateCloudAccount(900002, true);
+        }
+        Assert.True(users.GetUser(10002).IsActive);
+    }
+
+    [Fact]
     public void UpdatedUserIsReadBackWithItsNewDatacenter()
     {
         var users = new UserDataAccess();

@@ -274,11 +274,15 @@ namespace Dorrevio.Net.DataAccess.Users
             {
                 using (SqlHelper mySqlHelper = new SqlHelper("Core"))
                 {
-                    mySqlHelper.ExecuteNonQuery("spUpdateAccountActiveStatus", cloudAccountId, isActive);
+                    System.Data.SqlClient.SqlDataReader dr = mySqlHelper.ExecuteReader("spUpdateAccountActiveStatus", cloudAccountId, isActive);
+                    // Each user of the account is dropped from the cache so the next GetUser
+                    // reloads the new flag.
+                    while (dr.Read())
+                    {
+                        DorrevioCache.Remove(string.Format("User_{0}", dr["domain_username_id"]));
+                    }
+                    dr.Close();
                 }
-
-                // This removes the key built from the cloud account id under the user key format.
-                DorrevioCache.Remove(string.Format("User_{0}", cloudAccountId));
             }
         }
     }
