@@ -485,7 +485,7 @@ public class BackupDataAccess
         }
         else
         {
-            isAuthorized = authorizationDA.HasEntityAccess(ENTITY.BackupConfiguration, backupConfigurationId, ENTITY_ACCESS_TYPE.Read);
+            isAuthorized = authorizationDA.HasEntityAccess(ENTITY.BackupConfiguration, backupConfigurationId, ENTITY_ACCESS_TYPE.Modify);
         }
 
         if ( isAuthorized )
