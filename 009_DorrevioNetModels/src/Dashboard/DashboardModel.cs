@@ -32,14 +32,15 @@ namespace Dorrevio.Net.Models.Dashboard
         public List<DBHealthModel> DBHealthInfo;
 
         /// <summary>
-        /// Explicit because Environment, Culture, RunId, TimeStamp and Errors are dropped, so
-        /// Errors stays null. The DB health list is shared, not copied.
+        /// Explicit because Environment, Culture, RunId and TimeStamp are dropped. The DB health
+        /// list is shared, not copied.
         /// </summary>
         public static explicit operator CriticalDashboardModel(DashboardModel dashModel)
         {
             return new CriticalDashboardModel() { Subsystem = dashModel.SubSystem,
                                                     Status = dashModel.Status,
                                                     Url = dashModel.Url,
+                                                    Errors = dashModel.Errors,
                                                     DBHealthInfo = dashModel.DBHealthInfo
             };
         }
